@@ -8,18 +8,20 @@ using Microsoft.Exchange.WebServices.Data;
 /// Entry points called from Java through the Java Native Interface. Each one builds a fresh
 /// EwsData.Ews from the connection arguments, so no connection state carries over between calls.
 /// </summary>
-internal class Module1
+internal partial class Module1
 {
     /// <summary>
     /// The JNI naming rule binds each of these methods to a native method on the Java side by name.
     /// Renaming a method, or changing its parameter list, breaks that binding.
     /// </summary>
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_Ews_EwsNativeHandler_getRoomUsage(JNIEnv_* jniEnv, _jobject* handler, _jobjectArray* jroomarray, _jstring* ewsUrl, _jstring* serverversion, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* startDate, _jstring* endDate, _jobjectArray* jdatarequired)
     {
         EwsData.Ews ews = new EwsData.Ews(jniEnv, domainCredentials, nativeException, ewsUrl, serverversion);
         return ews.GetRoomUsage(jroomarray, startDate, endDate, nativeListener, jdatarequired);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_Ews_EwsNativeHandler_getMailboxFolder(JNIEnv_* jniEnv, _jobject* handler, _jstring* ewsUrl, _jstring* serverversion, _jobject* domainCredentials, _jobject* nativeException, _jobjectArray* mailboxUserDNs, _jobject* nativeListener)
     {
         EwsData.Ews ews = new EwsData.Ews(jniEnv, domainCredentials, nativeException, ewsUrl, serverversion);
@@ -35,6 +37,7 @@ internal class Module1
         return ews.GetFolderDetails(jniEnv, nativeException, mailboxUserDNs, nativeListener, properties);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_Ews_EwsNativeHandler_searchMailbox(JNIEnv_* jniEnv, _jobject* handler, _jstring* ewsUrl, _jstring* serverversion, _jobject* domainCredentials, _jobject* nativeException, _jobjectArray* emailIds, _jobjectArray* mbxIds, _jstring* messageSubjectKeywords, _jstring* messageBodyKeywords, _jstring* attachmentFileKeywords, _jstring* attachmentFileSizeRelation, int attachmentFileSizeKeyword, _jobjectArray* folderArray, _jstring* startDate, _jstring* endDate, _jstring* jFileName, byte jisMSSQL)
     {
         EwsData.Ews ews = new EwsData.Ews(jniEnv, domainCredentials, nativeException, ewsUrl, serverversion);
@@ -97,6 +100,7 @@ internal class Module1
         return ews.GetMailboxContent(jniEnv, nativeException, mailAddresses, mailboxIds, searchFilter, properties, folders, jFileName, separator, notMsSql, hasAttachmentFilter);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_Ews_EwsNativeHandler_searchPublicFolder(JNIEnv_* jniEnv, _jobject* handler, _jstring* ewsUrl, _jstring* serverversion, _jobject* domainCredentials, _jobject* nativeException, _jobjectArray* entryIds, _jobjectArray* pfIds, _jstring* messageSubjectKeywords, _jstring* messageBodyKeywords, _jstring* attachmentFileKeywords, _jstring* attachmentFileSizeRelation, int attachmentFileSizeKeyword, _jstring* startDate, _jstring* endDate, _jstring* jFileName, byte jisMSSQL)
     {
         EwsData.Ews ews = new EwsData.Ews(jniEnv, domainCredentials, nativeException, ewsUrl, serverversion);
@@ -144,6 +148,7 @@ internal class Module1
         return ews.GetPublicFolderContent(jniEnv, nativeException, entries, publicFolderIds, searchFilter, properties, jFileName, separator, notMsSql, hasAttachmentFilter);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_Ews_EwsNativeHandler_getUnreadMails(JNIEnv_* jniEnv, _jobject* handler, _jstring* ewsUrl, _jstring* serverversion, _jobject* domainCredentials, _jobject* nativeException, _jobjectArray* mailboxUserDNs, _jobject* nativeListener)
     {
         EwsData.Ews ews = new EwsData.Ews(jniEnv, domainCredentials, nativeException, ewsUrl, serverversion);
@@ -155,6 +160,7 @@ internal class Module1
         return ews.GetFolderDetails(jniEnv, nativeException, mailboxUserDNs, nativeListener, properties);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_Ews_EwsNativeHandler_getAgeOfMessage(JNIEnv_* jniEnv, _jobject* handler, _jstring* ewsUrl, _jstring* serverversion, _jobject* domainCredentials, _jobject* nativeException, _jobjectArray* emailIds, _jobjectArray* mbxIds, _jobjectArray* folderArray, _jstring* startDate, _jstring* endDate, _jstring* jFileName, byte jisMSSQL, _jstring* tableName, _jobjectArray* columns)
     {
         EwsData.Ews ews = new EwsData.Ews(jniEnv, domainCredentials, nativeException, ewsUrl, serverversion);
@@ -185,6 +191,7 @@ internal class Module1
         return ews.GetAgeOfMessage(jniEnv, nativeException, mailAddresses, mailboxIds, searchFilter, properties, folders, jFileName, separator, isMsSql, tableName, columns);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_Ews_EwsNativeHandler_getMailRespTime(JNIEnv_* jniEnv, _jobject* handler, _jstring* ewsUrl, _jstring* serverversion, _jobject* domainCredentials, _jobject* nativeException, _jobjectArray* emailIds, _jobjectArray* mbxIds, _jstring* startDate, _jstring* endDate, _jstring* jFileName, byte jisMSSQL)
     {
         EwsData.Ews ews = new EwsData.Ews(jniEnv, domainCredentials, nativeException, ewsUrl, serverversion);

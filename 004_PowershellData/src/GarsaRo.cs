@@ -47,7 +47,7 @@ namespace PowershellData
 			Module1.Logging(jniEnv, loggerClass, loggerMethodID, num, logMsg);
 			// The Java string is a local reference. It is deleted once the logger call returns, so
 			// repeated logging does not fill the JNI local reference table.
-			Module1.DELREF(jniEnv, (_jobject*)logMsg);
+			Module1.DeleteLocalRef(jniEnv, (_jobject*)logMsg);
 			if (marshal_context != null)
 			{
 				IDisposable disposable = marshal_context;
@@ -109,13 +109,13 @@ namespace PowershellData
 				module = Module1.string2jstring(this.env, Module);
 			}
 			Module1.ErrorDetails(this.env, this.errHdlr, this.SetErrListID, key, severityLevel2, errorCode, module, category2, message2);
-			Module1.DELREF(this.env, (_jobject*)severityLevel2);
-			Module1.DELREF(this.env, (_jobject*)errorCode);
-			Module1.DELREF(this.env, (_jobject*)message2);
-			Module1.DELREF(this.env, (_jobject*)category2);
+			Module1.DeleteLocalRef(this.env, (_jobject*)severityLevel2);
+			Module1.DeleteLocalRef(this.env, (_jobject*)errorCode);
+			Module1.DeleteLocalRef(this.env, (_jobject*)message2);
+			Module1.DeleteLocalRef(this.env, (_jobject*)category2);
 			if (module != null)
 			{
-				Module1.DELREF(this.env, (_jobject*)module);
+				Module1.DeleteLocalRef(this.env, (_jobject*)module);
 			}
 			if (marshal_context != null)
 			{
@@ -146,11 +146,11 @@ namespace PowershellData
 			Module1.PutHashValue(this.env, pfHT, this.jMtdPutHashtable, key2, obj);
 			if (obj != null)
 			{
-				Module1.DELREF(this.env, (_jobject*)obj);
+				Module1.DeleteLocalRef(this.env, (_jobject*)obj);
 			}
 			if (key2 != null)
 			{
-				Module1.DELREF(this.env, (_jobject*)key2);
+				Module1.DeleteLocalRef(this.env, (_jobject*)key2);
 			}
 			if (marshal_context != null)
 			{
@@ -988,11 +988,7 @@ namespace PowershellData
 			}
 			else
 			{
-				appDomainSetup = new AppDomainSetup();
-				// MultiDomain lets the new domains share loaded assembly code rather than each
-				// loading its own copy.
-				appDomainSetup.LoaderOptimization = LoaderOptimization.MultiDomain;
-				AppDomain appDomain = AppDomain.CreateDomain(sessionId, null, appDomainSetup);
+				AppDomain appDomain = AppDomain.CreateDomain(sessionId);
 				PowershellData.AppDomainProcess.appDomainCache.Add(sessionId, appDomain);
 				result2 = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
 			}
@@ -1092,6 +1088,26 @@ namespace msclr.interop
 			GC.SuppressFinalize(this);
 		}
 
+		/// <summary>
+		/// The UTF-8 copy is allocated natively and freed when the context is disposed.
+		/// </summary>
+		public unsafe sbyte* Marshal_AsSByte(string _from)
+		{
+			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(_from);
+			sbyte* buffer = (sbyte*)Module1.AllocateNative((ulong)bytes.Length + 1);
+			Marshal.Copy(bytes, 0, (IntPtr)buffer, bytes.Length);
+			buffer[bytes.Length] = 0;
+			this._clean_up_list.AddLast(new NativePointerHolder(buffer));
+			return buffer;
+		}
+
+		public unsafe char* Marshal_AsChar(string _from)
+		{
+			char* result = null;
+			this._clean_up_list.AddLast(new HGlobalStringMarshaler(&result, _from));
+			return result;
+		}
+
 		public unsafe string ConvertFromNative(char** _from)
 		{
 			return marshal_context.StringMarshaler.marshal_as(_from, this._clean_up_list);
@@ -1108,7 +1124,7 @@ namespace msclr.interop
 		{
 			public unsafe static string marshal_as(char** _from, LinkedList<object> _clean_up_list)
 			{
-				return Module1.Marshalstring(_from);
+				return Module1.ConvertCharPtrStringWrapper(_from);
 			}
 
 			public StringMarshaler()
@@ -1128,6 +1144,11 @@ namespace msclr.interop
 	{
 		private unsafe sbyte* _ptr;
 
+		public unsafe NativePointerHolder(sbyte* _ptr)
+		{
+			this._ptr = _ptr;
+		}
+
 		private void DisposeManaged()
 		{
 			this.FreePointer();
@@ -1135,7 +1156,7 @@ namespace msclr.interop
 
 		private unsafe void FreePointer()
 		{
-			Module1.free(this._ptr);
+			Module1.FreeNative(this._ptr);
 		}
 
 		[HandleProcessCorruptedStateExceptions]

@@ -54,64 +54,67 @@ internal partial class Module1 {
     public static extern unsafe void* EncodePointer(void* Ptr);
 
     [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "free", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void FreeNative(void* p0);
 
     [System.Runtime.InteropServices.DllImport("KERNEL32.dll", EntryPoint = "WideCharToMultiByte", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "malloc", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* AllocateNative(ulong p0);
 
     [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "__ExceptionPtrCopy", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
 
     [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "wcslen", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe ulong wcslen(char* p0);
 
     [System.Runtime.InteropServices.DllImport("KERNEL32.dll", EntryPoint = "MultiByteToWideChar", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
 
     [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "strlen", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe ulong strlen(sbyte* p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("MSVCR100.dll")]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* _getFiberPtrId();
 
     [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "_amsg_exit", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern void _amsg_exit(int p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("MSVCR100.dll")]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
     [System.Runtime.InteropServices.DllImport("KERNEL32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern void Sleep(uint p0);
 
     [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "_cexit", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
     [System.Runtime.InteropServices.DllImport("MSVCR100.dll", EntryPoint = "__FrameUnwindFilter", SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
@@ -139,6 +142,7 @@ internal partial class Module1 {
     /// Column names are copied into managed strings one by one, and each local reference is deleted
     /// right away so long column arrays do not exhaust the JNI local reference table.
     /// </summary>
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeSearchMailboxLogs(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* serverName, _jstring* connectionUri, _jobject* domainCredentials, _jobjectArray* oldIdentities, _jobjectArray* colList, _jobject* mailboxUpnList, _jobject* nativeException, _jobject* callbacklist, _jobject* mbxNames, _jobject* startDates, _jobject* endDates, _jstring* command) {
         PowershellData.Powershell powershell = null;
         int index;
@@ -171,6 +175,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getPublicFolderSize(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* serverParam, _jstring* command, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn, byte createSession) {
         PowershellData.Powershell powershell = null;
         System.Collections.Generic.List<string> strings = null;
@@ -194,6 +199,7 @@ internal partial class Module1 {
         }
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getPublicFolderReplicas(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* serverParam, _jobject* domainCredentials, _jobject* psListener, _jobject* nativeException, _jobject* templateValues, _jobject* sourceListener, _jstring* command, byte createSession) {
         PowershellData.Powershell powershell = null;
         System.Collections.Generic.List<string> strings = null;
@@ -210,6 +216,7 @@ internal partial class Module1 {
         powershell.executeCmdLets(cmdlist, templateValues, sourceListener, 0);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* command, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn) {
         PowershellData.Powershell powershell = null;
 
@@ -220,6 +227,7 @@ internal partial class Module1 {
         powershell.executeCommand(command, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeArchiveCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobjectArray* mbxDNArray, _jobjectArray* columns, _jobjectArray* pipelineColumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn, byte createSession) {
         PowershellData.Powershell powershell = null;
 
@@ -228,6 +236,7 @@ internal partial class Module1 {
         powershell.executeArchiveCommand(mbxDNArray, columns, pipelineColumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getRoomDetails(JNIEnv_* jniEnv, _jobject* javaObject, _jobjectArray* jmbxarray, _jstring* connectserverName, _jstring* connectionUri, _jstring* serverParam, _jstring* serverVersion, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jobjectArray* jcolumns, _jstring* emsSnapIn) {
         PowershellData.Powershell powershell = null;
 
@@ -236,6 +245,7 @@ internal partial class Module1 {
         powershell.getRoomDetails(jmbxarray, serverParam, serverVersion, nativeListener, jcolumns);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeStatisticsCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn, byte createSession) {
         PowershellData.Powershell powershell = null;
 
@@ -244,6 +254,7 @@ internal partial class Module1 {
         powershell.executeStatisticsCommand(connectserverName, jmbxarray, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeCreationCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn, byte createSession) {
         PowershellData.Powershell powershell = null;
 
@@ -252,6 +263,7 @@ internal partial class Module1 {
         powershell.executeCreationCommand(connectserverName, jmbxarray, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeSearchAdminAuditLogs(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* serverName, _jstring* connectionUri, _jobject* domainCredentials, _jstring* jcommand, _jobjectArray* oldIdentities, _jobjectArray* colList, _jobjectArray* jselObjColList, _jobject* nativeException, _jobject* callbacklist) {
         PowershellData.Powershell powershell = null;
         int index;
@@ -288,6 +300,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getAdminAuditLogPolicy(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* serverName, _jstring* connectionUri, _jobject* domainCredentials, _jstring* jcommand, _jobjectArray* colList, _jobject* nativeException) {
         PowershellData.Powershell powershell = null;
         powershell = new PowershellData.Powershell(jniEnv, serverName, connectionUri, domainCredentials, (byte)0, nativeException, null, null);
@@ -297,6 +310,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeMonitorCommandNative(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* serverName, _jstring* connectionUri, _jobject* domainCredentials, _jstring* jcommand, _jobjectArray* colList, _jobject* monitorList, _jobject* nativeException, _jobject* callbacklistener) {
         PowershellData.Powershell powershell = null;
         powershell = new PowershellData.Powershell(jniEnv, serverName, connectionUri, domainCredentials, jcommand, colList, monitorList, nativeException, callbacklistener);
@@ -313,6 +327,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jstring* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_configureUnconfigureAdminAuditLogPolicy(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* serverName, _jstring* connectionUri, _jobject* domainCredentials, _jstring* jcommand, _jobject* nativeException) {
         PowershellData.Powershell powershell = null;
         powershell = new PowershellData.Powershell(jniEnv, serverName, connectionUri, domainCredentials, (byte)0, nativeException, null, null);
@@ -322,6 +337,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeO365Commands(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* command, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException) {
         PowershellData.O365Powershell o365Powershell = null;
 
@@ -330,6 +346,7 @@ internal partial class Module1 {
         o365Powershell.executeCommand(command, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeO365Command(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* command, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeException) {
         _jobject* result;
         PowershellData.O365Powershell o365Powershell = null;
@@ -343,6 +360,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeO365StatisticsCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jobjectArray* jmbxarray, _jstring* jcommand, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException) {
         PowershellData.O365Powershell o365Powershell = null;
 
@@ -351,6 +369,7 @@ internal partial class Module1 {
         o365Powershell.executeCommand(jmbxarray, jcommand, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeO365SyncCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException) {
         PowershellData.O365Powershell o365Powershell = null;
 
@@ -359,6 +378,7 @@ internal partial class Module1 {
         o365Powershell.executeCommand(jmbxarray, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_rmvO365RunSpaceCache(JNIEnv_* jniEnv, _jobject* javaObject, _jobject* domainCredentials, _jobject* nativeException) {
         PowershellData.O365Powershell o365Powershell = null;
 
@@ -367,6 +387,7 @@ internal partial class Module1 {
         o365Powershell.removeRunSpace();
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executePFAdminPermissionCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn) {
         PowershellData.Powershell powershell = null;
         powershell = new PowershellData.Powershell(jniEnv, connectserverName, connectionUri, domainCredentials, (byte)0, nativeException, null, emsSnapIn);
@@ -374,6 +395,7 @@ internal partial class Module1 {
         powershell.GetPFAdminPermission(serverName, serverVersion, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executePFClientPermissionCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn) {
         PowershellData.Powershell powershell = null;
         powershell = new PowershellData.Powershell(jniEnv, connectserverName, connectionUri, domainCredentials, (byte)0, nativeException, null, emsSnapIn);
@@ -381,6 +403,7 @@ internal partial class Module1 {
         powershell.GetPFClientPermission(serverName, serverVersion, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_setCalendarpermission(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobject* domainCredentials, _jobject* nativeException, _jstring* domain, _jstring* user, _jobjectArray* jmbxarray) {
         PowershellData.Powershell powershell = null;
 
@@ -389,6 +412,7 @@ internal partial class Module1 {
         powershell.setCalendarpermission(domain, user, jmbxarray);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_setMbxPermission(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobject* domainCredentials, _jobject* nativeException, _jstring* domain, _jstring* user, _jobjectArray* jserverArray, _jobjectArray* jmbxArray) {
         PowershellData.Powershell powershell = null;
 
@@ -397,6 +421,7 @@ internal partial class Module1 {
         powershell.setMbxPermission(domain, user, jserverArray, jmbxArray);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_assignRolePermission(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobject* domainCredentials, _jobject* nativeException, _jstring* domain, _jstring* user) {
         PowershellData.Powershell powershell = null;
 
@@ -408,6 +433,7 @@ internal partial class Module1 {
     /// <summary>
     /// Returns the count reported by getForwardAddress to Java.
     /// </summary>
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe int Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getInboxRules(JNIEnv_* jniEnv, _jobject* javaObject, _jobjectArray* jmbxarray, _jstring* connectserverName, _jstring* connectionUri, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn) {
         int result;
         PowershellData.InboxRulePowershell inboxrulepowershell = null;
@@ -421,6 +447,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeArrayCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* jcommand, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jobject* templateValues, _jobject* sourceListener, _jstring* emsSnapIn) {
         int index;
         PowershellData.Powershell powershell = null;
@@ -444,6 +471,7 @@ internal partial class Module1 {
         powershell.executeCmdLets(cmdlist, templateValues, sourceListener, 0);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getMailboxPermission(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobjectArray* jmailboxEmailArray, _jobjectArray* jmailboxIdArray, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jobjectArray* jcolumns, _jstring* emsSnapIn, byte createSession) {
         PowershellData.Powershell powershell = null;
         powershell = new PowershellData.Powershell(jniEnv, connectserverName, connectionUri, domainCredentials, createSession, nativeException, null, emsSnapIn);
@@ -451,6 +479,7 @@ internal partial class Module1 {
         powershell.getMailboxPermission(connectserverName, jmailboxEmailArray, jmailboxIdArray, jcolumns, nativeListener);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_createTestUserMbx(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobject* domainCredentials, _jstring* testUserName, _jstring* uPN, _jstring* password, _jstring* orgUnit, _jobject* nativeException) {
         PowershellData.Powershell powershell = null;
 
@@ -463,6 +492,7 @@ internal partial class Module1 {
     /// Only builds the connection; any connect failure is reported through nativeException by the
     /// constructor, and the object is then discarded.
     /// </summary>
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_testPowershellConnectionPS(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jobject* domainCredentials, _jobject* nativeException) {
         PowershellData.Powershell powershell = null;
         powershell = new PowershellData.Powershell(jniEnv, connectserverName, connectionUri, domainCredentials, (byte)0, nativeException, null, null);
@@ -471,6 +501,7 @@ internal partial class Module1 {
     /// <summary>
     /// Each call creates a fresh InvokeCmd; the runspace name is passed along to getVolume.
     /// </summary>
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getVolumeSizeNative(JNIEnv_* jniEnv, _jobject* javaObject, _jobject* domainCredentials, _jstring* jserverName, _jobjectArray* jdrivesName, _jobjectArray* jcolumnList, _jstring* jrunspaceName) {
         _jobject* result;
         PowershellData.InvokeCmd powershellinvokecmd = null;
@@ -484,6 +515,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe _jobject* Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getCultureNative(JNIEnv_* jniEnv, _jobject* javaObject, _jobject* domainCredentials, _jstring* jserverName, _jstring* jrunspaceName) {
         _jobject* result;
         PowershellData.InvokeCmd powershellinvokecmd = null;
@@ -497,6 +529,7 @@ internal partial class Module1 {
         return result;
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getNativeCPUDetails(JNIEnv_* jniEnv, _jobject* javaObject, _jobject* domainCredentials, _jstring* serverName, _jobject* monitorList, _jobject* nativeException, _jobject* callbacklistener, _jstring* script, _jstring* jrunspaceName) {
         PowershellData.InvokeCmd powershellinvokecmd = null;
         powershellinvokecmd = new PowershellData.InvokeCmd(jniEnv, domainCredentials, nativeException, callbacklistener, jrunspaceName);
@@ -504,6 +537,7 @@ internal partial class Module1 {
         powershellinvokecmd.getCPUDetails(serverName, monitorList, script);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_getNativeMemoryDetails(JNIEnv_* jniEnv, _jobject* javaObject, _jobject* domainCredentials, _jstring* serverName, _jobject* monitorList, _jobject* nativeException, _jobject* callbacklistener, _jstring* jrunspaceName) {
         PowershellData.InvokeCmd powershellinvokecmd = null;
         powershellinvokecmd = new PowershellData.InvokeCmd(jniEnv, domainCredentials, nativeException, callbacklistener, jrunspaceName);
@@ -511,6 +545,7 @@ internal partial class Module1 {
         powershellinvokecmd.getMemoryDetails(serverName, monitorList);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeSyncCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* command, _jobjectArray* jcolumns, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn, _jobjectArray* deviceIdarray) {
         PowershellData.Powershell powershell = null;
 
@@ -519,6 +554,7 @@ internal partial class Module1 {
         powershell.executeCommand(command, jcolumns, nativeListener, deviceIdarray);
     }
 
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     internal static unsafe void Java_com_welrerel_erp_server_datacollection_powershell_PSNativeHandler_executeMailboxFolderPermissionCommand(JNIEnv_* jniEnv, _jobject* javaObject, _jstring* connectserverName, _jstring* connectionUri, _jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobjectArray* jmailboxDNArrayList, _jobjectArray* jfolderArray, _jobject* domainCredentials, _jobject* nativeListener, _jobject* nativeException, _jstring* emsSnapIn) {
         PowershellData.MailboxFoldPermPowershell mailboxFoldPermPowershell = null;
 

@@ -208,7 +208,7 @@ namespace PowershellData
                 string c = ConvertJStringToCSString(command) + "'" + deviceIdCmd + "'";
 
                 sCommand = c;
-                sbyte* s_Command = context.marshal_as(sCommand);
+                sbyte* s_Command = context.Marshal_AsSByte(sCommand);
 
                 _jstring* jsCommand = env->NewStringUTF(s_Command);
                 this.executeCommand(jsCommand, columns, nativeListener);

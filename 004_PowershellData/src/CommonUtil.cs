@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Management.Automation;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using msclr.interop;
+
+namespace PowershellData
+{
+	public partial class CommonUtil
+	{
+		public CommonUtil()
+		{
+		}
+
+		/// <summary>
+		/// Looks up the Java classes and method ids that the native code calls. The ids belong to
+		/// the calling thread's JNIEnv, so each entry point builds its own object.
+		/// </summary>
+		public unsafe void InitializeJNIIDs(JNIEnv_* jniEnv)
+		{
+			this.env = jniEnv;
+			this.loggerClass = jniEnv->FindClass(Utf8("com/welrerel/erp/server/datacollection/NativeLogger"u8));
+			this.loggerMethodID = jniEnv->GetStaticMethodID(this.loggerClass, Utf8("log"u8), Utf8("(ILjava/lang/String;)V"u8));
+			this.NativeErrClass = jniEnv->FindClass(Utf8("com/welrerel/erp/server/datacollection/NativeException"u8));
+			this.SetErrListID = jniEnv->GetMethodID(this.NativeErrClass, Utf8("setErrList"u8), Utf8("(Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;)V"u8));
+			this.refnativeListenerInterface = jniEnv->FindClass(Utf8("com/welrerel/erp/server/datacollection/NativeListener"u8));
+			this.updateData = jniEnv->GetMethodID(this.refnativeListenerInterface, Utf8("updateData"u8), Utf8("(Ljava/util/Hashtable;)V"u8));
+			this.jClHashtable = jniEnv->FindClass(Utf8("java/util/Hashtable"u8));
+			this.jConHashtable = jniEnv->GetMethodID(this.jClHashtable, Utf8("<init>"u8), Utf8("()V"u8));
+			this.jMtdPutHashtable = jniEnv->GetMethodID(this.jClHashtable, Utf8("put"u8), Utf8("(Ljava/lang/Object;Ljava/lang/Object;)Ljava/lang/Object;"u8));
+			this.listClass = jniEnv->FindClass(Utf8("java/util/ArrayList"u8));
+			this.listConID = jniEnv->GetMethodID(this.listClass, Utf8("<init>"u8), Utf8("()V"u8));
+			this.listAddID = jniEnv->GetMethodID(this.listClass, Utf8("add"u8), Utf8("(Ljava/lang/Object;)Z"u8));
+			this.propClass = jniEnv->FindClass(Utf8("java/util/Properties"u8));
+			this.propGetPropertyID = jniEnv->GetMethodID(this.propClass, Utf8("getProperty"u8), Utf8("(Ljava/lang/String;)Ljava/lang/String;"u8));
+		}
+
+		private static unsafe sbyte* Utf8(ReadOnlySpan<byte> text)
+		{
+			// UTF-8 literals are stored null-terminated in the assembly's data, so the pointer stays valid.
+			return (sbyte*)Unsafe.AsPointer(ref MemoryMarshal.GetReference(text));
+		}
+
+		public unsafe String ConvertJStringToCSString(_jstring* jstr)
+		{
+			if (jstr == null)
+			{
+				return null;
+			}
+			ushort* chars = this.env->GetStringChars(jstr, null);
+			String result = new String((char*)chars, 0, this.env->GetStringLength(jstr));
+			this.env->ReleaseStringChars(jstr, chars);
+			return result;
+		}
+
+		public unsafe List<String> convertJsObjArrayToList(_jobjectArray* array)
+		{
+			List<String> result = new List<String>();
+			int length = array == null ? 0 : Module1.GetArrayElementCount(this.env, (_jarray*)array);
+			for (int i = 0; i < length; i++)
+			{
+				_jstring* element = (_jstring*)Module1.GetObjectArrayElement(this.env, array, i);
+				result.Add(this.ConvertJStringToCSString(element));
+				if (element != null)
+				{
+					Module1.DeleteLocalRef(this.env, (_jobject*)element);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Reads one entry of a java.util.Properties, such as the userName of domainCredentials.
+		/// </summary>
+		public unsafe String GetJNIPropertyValue(_jobject* properties, String key)
+		{
+			if (properties == null)
+			{
+				return null;
+			}
+			jvalue arg = default;
+			arg.l = (_jobject*)this.ConvertCSStringToJString(key);
+			_jstring* value = (_jstring*)this.env->CallObjectMethodA(properties, this.propGetPropertyID, &arg);
+			Module1.DeleteLocalRef(this.env, arg.l);
+			String result = this.ConvertJStringToCSString(value);
+			if (value != null)
+			{
+				Module1.DeleteLocalRef(this.env, (_jobject*)value);
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The credential of domainCredentials as domainName\userName, or null when it names no user.
+		/// </summary>
+		public unsafe PSCredential GetJNICredential(_jobject* domainCredentials)
+		{
+			String userName = this.GetJNIPropertyValue(domainCredentials, "userName");
+			if (userName == null || userName.Equals(""))
+			{
+				return null;
+			}
+			String domainName = this.GetJNIPropertyValue(domainCredentials, "domainName");
+			SecureString password = new SecureString();
+			foreach (char c in this.GetJNIPropertyValue(domainCredentials, "password") ?? "")
+			{
+				password.AppendChar(c);
+			}
+			return new PSCredential(String.IsNullOrEmpty(domainName) ? userName : domainName + "\\" + userName, password);
+		}
+
+		public unsafe _jstring* ConvertCSStringToJString(String value)
+		{
+			fixed (char* chars = value)
+			{
+				return Module1.wcstojstring(this.env, (ushort*)chars, value.Length);
+			}
+		}
+
+		public unsafe _jobject* NewJNIHashtable()
+		{
+			return this.env->NewObjectA(this.jClHashtable, this.jConHashtable, null);
+		}
+
+		public unsafe _jobject* NewJNIList()
+		{
+			return this.env->NewObjectA(this.listClass, this.listConID, null);
+		}
+
+		public unsafe void AddJNIListValue(_jobject* list, _jobject* value)
+		{
+			jvalue arg = default;
+			arg.l = value;
+			this.env->CallBooleanMethodA(list, this.listAddID, &arg);
+		}
+
+		/// <summary>
+		/// Hands one row to the listener's updateData as soon as it is made.
+		/// </summary>
+		public unsafe void UpdateJNIListener(_jobject* listener, _jobject* row)
+		{
+			jvalue arg = default;
+			arg.l = row;
+			this.env->CallVoidMethodA(listener, this.updateData, &arg);
+		}
+
+		public unsafe void FillError(String key, String severityLevel, String errorCodeStr, String Module, String category, String message)
+		{
+			marshal_context marshal_context = new marshal_context();
+			this.FillError(marshal_context.Marshal_AsSByte(key), marshal_context.Marshal_AsSByte(severityLevel), errorCodeStr, marshal_context.Marshal_AsSByte(Module), category, message);
+			marshal_context.Dispose();
+		}
+	}
+}
+
+internal partial class Module1
+{
+	internal static unsafe _jstring* string2jstring(JNIEnv_* env, sbyte* str)
+	{
+		string text = Marshal.PtrToStringUTF8((IntPtr)str);
+		fixed (char* chars = text)
+		{
+			return wcstojstring(env, (ushort*)chars, text.Length);
+		}
+	}
+
+	internal static unsafe _jstring* wcstojstring(JNIEnv_* env, ushort* str, int len)
+	{
+		return env->NewString(str, len);
+	}
+
+	internal static unsafe void Logging(JNIEnv_* env, _jclass* loggerClass, _jmethodID* loggerMethodID, int level, _jstring* logMsg)
+	{
+		jvalue* args = stackalloc jvalue[2];
+		args[0].i = level;
+		args[1].l = (_jobject*)logMsg;
+		env->CallStaticVoidMethodA(loggerClass, loggerMethodID, args);
+	}
+
+	internal static unsafe void DeleteLocalRef(JNIEnv_* env, _jobject* obj)
+	{
+		env->DeleteLocalRef(obj);
+	}
+
+	internal static unsafe void ErrorDetails(JNIEnv_* env, _jobject* errHdlr, _jmethodID* setErrListID, _jstring* key, _jstring* severityLevel, _jstring* errorCode, _jstring* module, _jstring* category, _jstring* message)
+	{
+		jvalue* args = stackalloc jvalue[6];
+		args[0].l = (_jobject*)key;
+		args[1].l = (_jobject*)severityLevel;
+		args[2].l = (_jobject*)errorCode;
+		args[3].l = (_jobject*)module;
+		args[4].l = (_jobject*)category;
+		args[5].l = (_jobject*)message;
+		env->CallVoidMethodA(errHdlr, setErrListID, args);
+	}
+
+	internal static unsafe void PutHashValue(JNIEnv_* env, _jobject* hashtable, _jmethodID* putID, _jstring* key, _jstring* value)
+	{
+		jvalue* args = stackalloc jvalue[2];
+		args[0].l = (_jobject*)key;
+		args[1].l = (_jobject*)value;
+		_jobject* previous = env->CallObjectMethodA(hashtable, putID, args);
+		if (previous != null)
+		{
+			env->DeleteLocalRef(previous);
+		}
+	}
+
+	internal static unsafe int GetArrayElementCount(JNIEnv_* env, _jarray* array)
+	{
+		return env->GetArrayLength(array);
+	}
+
+	internal static unsafe _jobject* GetObjectArrayElement(JNIEnv_* env, _jobjectArray* array, int index)
+	{
+		return env->GetObjectArrayElement(array, index);
+	}
+}
