@@ -214,7 +214,7 @@ namespace PowershellData
         {
             Log(2, "Powershell::executeSetCommand starts");
             String status = "success";
-            Collection<PSObject> results = runCommand(ConvertJStringToCSString(jcommand), "executeSetCommand", ref status);
+            runCommand(ConvertJStringToCSString(jcommand), "executeSetCommand", ref status);
             return ConvertCSStringToJString(status);
         }
 
