@@ -153,7 +153,9 @@ namespace PowershellData
                 Log(2, "Powershell::connectRemotePowerShell exception: " + e.Message);
                 connectError = e.Message;
                 gotpowershellConnection = false;
-                runSpace.Dispose();
+                PowerShellHost?.Dispose();
+                PowerShellHost = null;
+                runSpace?.Dispose();
                 runSpace = null;
             }
         }
