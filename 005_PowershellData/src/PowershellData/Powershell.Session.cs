@@ -180,14 +180,7 @@ namespace PowershellData
         public void executeCommand(_jstring* command, _jobjectArray* columns, _jobject* nativeListener)
         {
             Log(2, "Powershell::executeCommand starts");
-            Collection<PSObject> results = runCommand(ConvertJStringToCSString(command), "executeCommand");
-            List<String> columnNames = convertJsObjArrayToList(columns);
-            foreach (PSObject pso in results)
-            {
-                _jobject* row = getRow(pso, columnNames);
-                UpdateJNIListener(nativeListener, row);
-                Module1.DeleteLocalRef(env, row);
-            }
+            sendRows(runCommand(ConvertJStringToCSString(command), "executeCommand"), columns, nativeListener, null);
             Log(2, "Powershell::executeCommand ends");
         }
 
@@ -198,15 +191,30 @@ namespace PowershellData
         {
             Log(2, "Powershell::executeCommand list starts");
             _jobject* list = NewJNIList();
-            Collection<PSObject> results = runCommand(ConvertJStringToCSString(command), "executeCommand");
+            sendRows(runCommand(ConvertJStringToCSString(command), "executeCommand"), columns, null, list);
+            return list;
+        }
+
+        /// <summary>
+        /// Makes a row of the columns from each object and hands it to the listener, or adds it to
+        /// the list when there is no listener.
+        /// </summary>
+        private void sendRows(Collection<PSObject> results, _jobjectArray* columns, _jobject* listener, _jobject* list)
+        {
             List<String> columnNames = convertJsObjArrayToList(columns);
             foreach (PSObject pso in results)
             {
                 _jobject* row = getRow(pso, columnNames);
-                AddJNIListValue(list, row);
+                if (listener != null)
+                {
+                    UpdateJNIListener(listener, row);
+                }
+                else
+                {
+                    AddJNIListValue(list, row);
+                }
                 Module1.DeleteLocalRef(env, row);
             }
-            return list;
         }
 
         /// <summary>
