@@ -10,6 +10,7 @@
         'Get-MailboxPermission'
         'Get-AdminAuditLogConfig'
         'Set-AdminAuditLogConfig'
+        'Get-MailboxDatabase'
     )
     CmdletsToExport   = @()
     VariablesToExport = @()

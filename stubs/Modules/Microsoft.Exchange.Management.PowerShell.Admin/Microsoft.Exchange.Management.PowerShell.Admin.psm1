@@ -20,8 +20,17 @@
 #       "AdminAuditLogAgeLimit": "90.00:00:00", "LogLevel": "None|Verbose",
 #       "TestCmdletLoggingEnabled": bool
 #   }
-#   # Later cmdlets add further top-level keys (e.g. "Servers", "PublicFolders",
-#   # "AdminAuditLogs", "RoleAssignments") and document them here.
+#   "Databases": [ {                   # mailbox databases
+#       "Name", "Server", "Mounted": bool, "DatabaseSize",   # the last two shown with -Status
+#       "Permissions": [ { "User", "AccessRights": [string] } ]
+#   } ],
+#   # Shared by several cmdlets (document their further keys here):
+#   #   Mailboxes[].Folders: [ { "Name", "FolderPath" ("/Inbox/Projects", from the mailbox
+#   #     root), "FolderClass" ("IPF.Note", "IPF.Appointment" ...),
+#   #     "Permissions": [ { "User", "AccessRights": [string] } ], "Items": [ item ] } ]
+#   #   "PublicFolders": [ { "Name", "ParentPath", "EntryID", "Replicas": [string], ... } ]
+#   # Later cmdlets add further top-level keys (e.g. "Servers", "AdminAuditLogs",
+#   # "RoleAssignments") and document them here.
 # }
 
 Set-StrictMode -Version 3.0
@@ -192,4 +201,32 @@ function Set-AdminAuditLogConfig {
         Set-Prop $config $key $value
     }
     if ($PSCmdlet.ShouldProcess('Admin Audit Log Settings', 'Set-AdminAuditLogConfig')) { Save-StandInData $data }
+}
+
+function Get-MailboxDatabase {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [string] $Server,
+        [switch] $Status
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $databases = @(Get-Prop $data 'Databases' | Where-Object { $null -ne $_ })
+        if ($Identity) {
+            $databases = @($databases | Where-Object { (Get-Prop $_ 'Name') -eq $Identity })
+            if ($databases.Count -eq 0) {
+                $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+                        [System.Management.Automation.ItemNotFoundException]::new("The operation couldn't be performed because object '$Identity' couldn't be found."),
+                        'ManagementObjectNotFound', [System.Management.Automation.ErrorCategory]::ObjectNotFound, $Identity))
+            }
+        }
+        foreach ($db in @($databases | Where-Object { -not $Server -or (Get-Prop $_ 'Server') -eq $Server })) {
+            $o = [ordered]@{ Name = Get-Prop $db 'Name'; Identity = Get-Prop $db 'Name'; Server = Get-Prop $db 'Server' }
+            # Mounted and DatabaseSize are only known with -Status, as on Exchange.
+            $o.Mounted = if ($Status) { [bool](Get-Prop $db 'Mounted') } else { $null }
+            $o.DatabaseSize = if ($Status) { Get-Prop $db 'DatabaseSize' } else { $null }
+            [pscustomobject]$o
+        }
+    }
 }
