@@ -40,6 +40,17 @@ namespace PowershellData
         }
 
         /// <summary>
+        /// For O365Powershell: runs commands on its remote session and makes their rows. It opens
+        /// no session of its own.
+        /// </summary>
+        public Powershell(JNIEnv_* jniEnv, PowerShell remoteHost)
+        {
+            InitializeJNIIDs(jniEnv);
+            this.isRemoteShell = true;
+            this.PowerShellHost = remoteHost;
+        }
+
+        /// <summary>
         /// Reads the arguments and loads the server's session. A session that can't be opened is
         /// reported through nativeException here, and the jobs then run nothing.
         /// </summary>
@@ -199,7 +210,7 @@ namespace PowershellData
         /// Makes a row of the columns from each object and hands it to the listener, or adds it to
         /// the list when there is no listener.
         /// </summary>
-        private void sendRows(Collection<PSObject> results, _jobjectArray* columns, _jobject* listener, _jobject* list)
+        internal void sendRows(Collection<PSObject> results, _jobjectArray* columns, _jobject* listener, _jobject* list)
         {
             List<String> columnNames = convertJsObjArrayToList(columns);
             foreach (PSObject pso in results)
