@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.Collections.ObjectModel;
 using System.Management.Automation;
+using System.Management.Automation.Runspaces;
 
 namespace PowershellData
 {
@@ -52,12 +55,179 @@ namespace PowershellData
     // Declarations of the Exchange Online members that later work fills; each throws until then.
     public unsafe partial class O365Powershell
     {
-        public void setCredentials(JNIEnv_* jniEnv, _jobject* domainCredentials, msclr.interop.marshal_context context) { throw new NotImplementedException(); }
-        public bool connectRemotePowerShell(Uri connectionUri, int attempt) { throw new NotImplementedException(); }
-        public void executeCommand(_jstring* command, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public _jobject* executeCommand(_jstring* command, _jobjectArray* jcolumns) { throw new NotImplementedException(); }
-        public void executeCommand(_jobjectArray* jmbxarray, _jstring* jcommand, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void executeCommand(_jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Takes the credential of domainCredentials and its user name, which keys the session cache.
+        /// </summary>
+        public void setCredentials(JNIEnv_* jniEnv, _jobject* domainCredentials, msclr.interop.marshal_context context)
+        {
+            creds = GetJNICredential(domainCredentials);
+            isCredRcvd = creds != null;
+            userNameFinal = isCredRcvd ? creds.UserName : "";
+            Log(2, "O365Powershell::setCredentials user: " + userNameFinal);
+        }
+
+        /// <summary>
+        /// Opens a session at connectionUri with Basic authentication, imports it and caches it for
+        /// the user. A failure leaves its message in errMessage.
+        /// </summary>
+        public bool connectRemotePowerShell(Uri connectionUri, int attempt)
+        {
+            try
+            {
+                Log(2, "O365Powershell::connectRemotePowerShell attempt " + attempt + " at " + connectionUri);
+                // The host owns its runspace, so removeRunSpace's Dispose of the cached host closes it.
+                ps = PowerShell.Create(RunspaceMode.NewRunspace);
+                runSpace = ps.Runspace;
+                PSCommand cmd = new PSCommand();
+                cmd.AddCommand("New-PSSession");
+                cmd.AddParameter("ConfigurationName", "Microsoft.Exchange");
+                cmd.AddParameter("ConnectionUri", connectionUri);
+                if (isCredRcvd)
+                {
+                    cmd.AddParameter("Credential", creds);
+                }
+                cmd.AddParameter("Authentication", "Basic");
+                cmd.AddParameter("AllowRedirection");
+                ps.Commands = cmd;
+                Collection<PSSession> sessions = ps.Invoke<PSSession>();
+                String errMsg = null;
+                Powershell session = new Powershell(env, ps);
+                session.readError("connectRemotePowerShell", ref errMsg);
+                if (sessions.Count != 1)
+                {
+                    throw new Exception(errMsg ?? "Unexpected number of Remote Runspace connections returned.");
+                }
+                cmd = new PSCommand();
+                cmd.AddCommand("Set-Variable").AddParameter("Name", "session").AddParameter("Value", sessions[0]);
+                ps.Commands = cmd;
+                ps.Invoke();
+                session.executeCommand("Import-PSSession -Session $session -AllowClobber", "connectRemotePowerShell", ref errMsg, false);
+                runSpaceHash = new Hashtable();
+                runSpaceHash.Add("powershell", ps);
+                O365RunSpaceCache.addRunSpaceHash(userNameFinal, runSpaceHash);
+                useCachedRunSpace = true;
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log(2, "O365Powershell::connectRemotePowerShell exception: " + e.Message);
+                errMessage = e.Message;
+                ps?.Dispose();
+                ps = null;
+                runSpace = null;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Runs the command and hands each output object to the listener as a row of the columns.
+        /// </summary>
+        public void executeCommand(_jstring* command, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "O365Powershell::executeCommand starts");
+            loadSession();
+            runCommand(ConvertJStringToCSString(command), userNameFinal, "executeCommand", jcolumns, nativeListener, null);
+            Log(2, "O365Powershell::executeCommand ends");
+        }
+
+        /// <summary>
+        /// Runs the command and returns its output as a java.util.ArrayList of rows.
+        /// </summary>
+        public _jobject* executeCommand(_jstring* command, _jobjectArray* jcolumns)
+        {
+            Log(2, "O365Powershell::executeCommand list starts");
+            _jobject* list = NewJNIList();
+            loadSession();
+            runCommand(ConvertJStringToCSString(command), userNameFinal, "executeCommand", jcolumns, null, list);
+            return list;
+        }
+
+        /// <summary>
+        /// Runs jcommand with -Identity for each mailbox, e.g. Get-MailboxStatistics, and sends the rows
+        /// to the listener.
+        /// </summary>
+        public void executeCommand(_jobjectArray* jmbxarray, _jstring* jcommand, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "O365Powershell::executeCommand statistics starts");
+            CmdletDetails cmdLetDetails = new CmdletDetails(ConvertJStringToCSString(jcommand), null, "Identity", null);
+            loadSession();
+            foreach (String mailbox in convertJsObjArrayToList(jmbxarray))
+            {
+                runCommand(cmdLetDetails.GetConstructedCommand(mailbox), mailbox, "executeCommand", jcolumns, nativeListener, null);
+            }
+        }
+
+        /// <summary>
+        /// The mobile devices of each mailbox (Get-MobileDeviceStatistics -Mailbox), sent to the
+        /// listener as rows of the columns.
+        /// </summary>
+        public void executeCommand(_jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "O365Powershell::executeCommand sync starts");
+            CmdletDetails cmdLetDetails = new CmdletDetails("Get-MobileDeviceStatistics", null, "Mailbox", null);
+            loadSession();
+            foreach (String mailbox in convertJsObjArrayToList(jmbxarray))
+            {
+                runCommand(cmdLetDetails.GetConstructedCommand(mailbox), mailbox, "executeCommand", jcolumns, nativeListener, null);
+            }
+        }
+
+        /// <summary>
+        /// Takes the user's cached session, or prepares one. A session that can't be opened is
+        /// reported through nativeException, and no command then runs.
+        /// </summary>
+        private bool loadSession()
+        {
+            if (useCachedRunSpace)
+            {
+                ps = (PowerShell)runSpaceHash["powershell"];
+            }
+            else if (!prepareRemotePowerShell())
+            {
+                FillError(userNameFinal, "ERROR", "CONNECTION_FAILED", "PowerShell", "Connection", errMessage);
+            }
+            return ps != null;
+        }
+
+        /// <summary>
+        /// Runs the command in the session and sends its rows to the listener, or adds them to the
+        /// list. An error is reported under key. When the session throws, it is dropped and the
+        /// command runs once more in a new one.
+        /// </summary>
+        private void runCommand(String command, String key, String method, _jobjectArray* jcolumns, _jobject* listener, _jobject* list)
+        {
+            if (ps == null)
+            {
+                return;
+            }
+            String errMsg = null;
+            Powershell session = new Powershell(env, ps);
+            Collection<PSObject> results = new Collection<PSObject>();
+            try
+            {
+                results = session.executeCommand(command, method, ref errMsg, false);
+            }
+            catch (Exception e)
+            {
+                Log(2, "O365Powershell::" + method + " exception: " + e.Message);
+                errMsg = e.Message;
+                if (reloadOnException)
+                {
+                    reloadOnException = false;
+                    removeRunSpace();
+                    useCachedRunSpace = false;
+                    ps = null;
+                    loadSession();
+                    runCommand(command, key, method, jcolumns, listener, list);
+                    return;
+                }
+            }
+            if (errMsg != null)
+            {
+                FillError(key, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", errMsg);
+            }
+            session.sendRows(results, jcolumns, listener, list);
+        }
     }
 
     // Declarations of the WMI members that later work fills; each throws until then.
