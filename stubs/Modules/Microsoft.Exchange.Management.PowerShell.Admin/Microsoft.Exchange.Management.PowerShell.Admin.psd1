@@ -11,6 +11,13 @@
         'Get-AdminAuditLogConfig'
         'Set-AdminAuditLogConfig'
         'Get-MailboxDatabase'
+        'Add-MailboxFolderPermission'
+        'Add-MailboxPermission'
+        'Add-ADPermission'
+        'Get-ADPermission'
+        'New-ManagementRoleAssignment'
+        'Get-ManagementRoleAssignment'
+        'New-Mailbox'
     )
     CmdletsToExport   = @()
     VariablesToExport = @()

@@ -22,7 +22,8 @@
 #   }
 #   "Databases": [ {                   # mailbox databases
 #       "Name", "Server", "Mounted": bool, "DatabaseSize",   # the last two shown with -Status
-#       "Permissions": [ { "User", "AccessRights": [string] } ]
+#       "Permissions": [ { "User", "AccessRights": [string],   # Add-/Get-ADPermission
+#                          "ExtendedRights": [string] } ]     # e.g. ["Receive-As"]
 #   } ],
 #   # Shared by several cmdlets (document their further keys here):
 #   #   Mailboxes[].Folders: [ { "Name", "FolderPath" ("/Inbox/Projects", from the mailbox
@@ -31,6 +32,10 @@
 #   #   "PublicFolders": [ { "Name", "ParentPath", "EntryID", "Replicas": [string], ... } ]
 #   # Later cmdlets add further top-level keys (e.g. "Servers", "AdminAuditLogs",
 #   # "RoleAssignments") and document them here.
+#   "RoleAssignments": [ {             # New-/Get-ManagementRoleAssignment
+#       "Name",                        # "<Role>-<user>" unless given
+#       "Role", "RoleAssigneeName"     # the role and the user as given, e.g. "CONTOSO\\svc"
+#   } ],
 # }
 
 Set-StrictMode -Version 3.0
@@ -229,4 +234,180 @@ function Get-MailboxDatabase {
             [pscustomobject]$o
         }
     }
+}
+
+# --- P18, P19, P20, P23: permission and provisioning -----------------------------------
+
+# Writes the error with which Exchange refuses a change, through the calling cmdlet.
+function Write-StandInRefusal($Cmdlet, [string] $Message, $Target, [string] $Category = 'ResourceExists') {
+    $Cmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+            [System.InvalidOperationException]::new($Message), 'OperationRefused', $Category, $Target))
+}
+
+# Whether an entry of $Permissions already gives $User every right of $Rights (listed under $Key).
+function Test-StandInGrant($Permissions, [string] $User, [string[]] $Rights, [string] $Key) {
+    foreach ($perm in $Permissions) {
+        $held = @(Get-Prop $perm $Key)
+        if ((Get-Prop $perm 'User') -eq $User -and -not (Get-Prop $perm 'Deny') -and -not @($Rights | Where-Object { $_ -and $_ -notin $held })) { return $true }
+    }
+    $false
+}
+
+function Add-MailboxFolderPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0)] [string] $Identity,
+        [Parameter(Mandatory)] [string] $User,
+        [Parameter(Mandatory)] [string[]] $AccessRights
+    )
+    $data = Read-StandInData
+    $mailbox, $path = $Identity -split ':\\', 2
+    $mbx = Resolve-StandInMailbox $PSCmdlet $data $mailbox
+    if (-not $mbx) { return }
+    $folder = @(Get-Prop $mbx 'Folders' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'FolderPath') -eq '/' + ($path -replace '\\', '/') })
+    if (-not $folder) {
+        return Write-StandInRefusal $PSCmdlet "The operation couldn't be performed because '$Identity' couldn't be found." $Identity 'ObjectNotFound'
+    }
+    $perms = @(Get-Prop $folder[0] 'Permissions' | Where-Object { $null -ne $_ })
+    # A user holds one entry per folder: Exchange refuses a second one whatever its rights.
+    if ($perms | Where-Object { (Get-Prop $_ 'User') -eq $User }) {
+        return Write-StandInRefusal $PSCmdlet "An existing permission entry was found for user: $User." $Identity
+    }
+    $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = [string[]]$AccessRights }
+    Set-Prop $folder[0] 'Permissions' @($perms + $perm)
+    Save-StandInData $data
+    [pscustomobject][ordered]@{ Identity = $Identity; FolderName = Get-Prop $folder[0] 'Name'; User = $User; AccessRights = [string[]]$AccessRights }
+}
+
+function Add-MailboxPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [Parameter(Mandatory)] [string] $User,
+        [Parameter(Mandatory)] [string[]] $AccessRights
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if (-not $mbx) { return }
+        $perms = @(Get-Prop $mbx 'Permissions' | Where-Object { $null -ne $_ })
+        if (Test-StandInGrant $perms $User $AccessRights 'AccessRights') {
+            return Write-StandInRefusal $PSCmdlet "An existing permission entry was found for user: $User." $Identity
+        }
+        $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = [string[]]$AccessRights; IsInherited = $false; Deny = $false }
+        Set-Prop $mbx 'Permissions' @($perms + $perm)
+        Save-StandInData $data
+        [pscustomobject][ordered]@{ Identity = Get-Prop $mbx 'Name'; User = $User; AccessRights = [string[]]$AccessRights; IsInherited = $false; Deny = $false }
+    }
+}
+
+# Permissions on a mailbox database (the only directory objects that the stand-in holds).
+function Find-StandInDatabase($Cmdlet, $Data, [string] $Identity) {
+    $db = @(Get-Prop $Data 'Databases' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'Name') -eq $Identity })
+    if ($db) { return $db[0] }
+    Write-StandInRefusal $Cmdlet "The operation couldn't be performed because object '$Identity' couldn't be found." $Identity 'ObjectNotFound'
+}
+
+function Add-ADPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [Parameter(Mandatory)] [string] $User,
+        [string[]] $AccessRights,
+        [string[]] $ExtendedRights
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $db = Find-StandInDatabase $PSCmdlet $data $Identity
+        if (-not $db) { return }
+        # Extended rights are granted as the ExtendedRight access right, as Exchange shows them.
+        $rights = [string[]]@(if ($AccessRights) { $AccessRights } elseif ($ExtendedRights) { 'ExtendedRight' })
+        $perms = @(Get-Prop $db 'Permissions' | Where-Object { $null -ne $_ })
+        if ((Test-StandInGrant $perms $User $rights 'AccessRights') -and (Test-StandInGrant $perms $User $ExtendedRights 'ExtendedRights')) {
+            return Write-StandInRefusal $PSCmdlet "The permission for user '$User' already exists on '$Identity'." $Identity
+        }
+        $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = $rights; ExtendedRights = [string[]]@($ExtendedRights | Where-Object { $_ }) }
+        Set-Prop $db 'Permissions' @($perms + $perm)
+        Save-StandInData $data
+        [pscustomobject][ordered]@{ Identity = $Identity; User = $User; AccessRights = $rights; ExtendedRights = $perm.ExtendedRights }
+    }
+}
+
+function Get-ADPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [string] $User
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $db = Find-StandInDatabase $PSCmdlet $data $Identity
+        if (-not $db) { return }
+        foreach ($perm in @(Get-Prop $db 'Permissions' | Where-Object { $null -ne $_ -and (-not $User -or (Get-Prop $_ 'User') -eq $User) })) {
+            [pscustomobject][ordered]@{
+                Identity       = $Identity
+                User           = Get-Prop $perm 'User'
+                AccessRights   = [string[]]@(Get-Prop $perm 'AccessRights')
+                ExtendedRights = [string[]]@(Get-Prop $perm 'ExtendedRights')
+            }
+        }
+    }
+}
+
+function New-ManagementRoleAssignment {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0)] [string] $Name,
+        [Parameter(Mandatory)] [string] $Role,
+        [Parameter(Mandatory)] [string] $User
+    )
+    $data = Read-StandInData
+    # Exchange names an assignment after the role and the user, unless -Name is given.
+    if (-not $Name) { $Name = $Role + '-' + ($User -split '\\')[-1] }
+    $assignments = @(Get-Prop $data 'RoleAssignments' | Where-Object { $null -ne $_ })
+    if ($assignments | Where-Object { (Get-Prop $_ 'Name') -eq $Name -or ((Get-Prop $_ 'Role') -eq $Role -and (Get-Prop $_ 'RoleAssigneeName') -eq $User) }) {
+        return Write-StandInRefusal $PSCmdlet "The role assignment couldn't be created because '$User' is already assigned the role '$Role' as '$Name'." $Name
+    }
+    $assignment = [pscustomobject][ordered]@{ Name = $Name; Role = $Role; RoleAssigneeName = $User }
+    Set-Prop $data 'RoleAssignments' @($assignments + $assignment)
+    Save-StandInData $data
+    $assignment
+}
+
+function Get-ManagementRoleAssignment {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0)] [string] $Identity,
+        [string] $Role,
+        [string] $RoleAssignee
+    )
+    Get-Prop (Read-StandInData) 'RoleAssignments' | Where-Object {
+        $null -ne $_ -and (-not $Identity -or (Get-Prop $_ 'Name') -eq $Identity) -and
+        (-not $Role -or (Get-Prop $_ 'Role') -eq $Role) -and (-not $RoleAssignee -or (Get-Prop $_ 'RoleAssigneeName') -eq $RoleAssignee) }
+}
+
+function New-Mailbox {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0)] [string] $Name,
+        [Parameter(Mandatory)] [string] $UserPrincipalName,
+        [Parameter(Mandatory)] [securestring] $Password,
+        [string] $OrganizationalUnit
+    )
+    $data = Read-StandInData
+    $mailboxes = Get-StandInMailboxes $data
+    if ($mailboxes | Where-Object { (Get-Prop $_ 'Name') -eq $Name }) {
+        return Write-StandInRefusal $PSCmdlet "The name '$Name' is already being used. Please try another name." $Name
+    }
+    if ($mailboxes | Where-Object { (Get-Prop $_ 'UserPrincipalName') -eq $UserPrincipalName }) {
+        return Write-StandInRefusal $PSCmdlet "The user principal name '$UserPrincipalName' is already being used. Please try another one." $UserPrincipalName
+    }
+    # The password only creates the account; the stand-in keeps none.
+    $mbx = [pscustomobject][ordered]@{
+        Name = $Name; Alias = ($UserPrincipalName -split '@')[0]; DisplayName = $Name; UserPrincipalName = $UserPrincipalName
+        OrganizationalUnit = $OrganizationalUnit; RecipientTypeDetails = 'UserMailbox'; WhenCreated = (Get-Date).ToString('s')
+    }
+    Set-Prop $data 'Mailboxes' @($mailboxes + $mbx)
+    Save-StandInData $data
+    ConvertTo-MailboxOutput $mbx
 }
