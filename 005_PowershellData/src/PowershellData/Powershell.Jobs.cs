@@ -1,5 +1,7 @@
 using System;
 using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using System.Net;
 
 namespace PowershellData
 {
@@ -22,11 +24,108 @@ namespace PowershellData
         public _jobject* executeMonitorCommand() { throw new NotImplementedException(); }
         public void GetPFAdminPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
         public void GetPFClientPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void setCalendarpermission(_jstring* domain, _jstring* user, _jobjectArray* jmbxarray) { throw new NotImplementedException(); }
-        public void setMbxPermission(_jstring* domain, _jstring* user, _jobjectArray* jserverArray, _jobjectArray* jmbxArray) { throw new NotImplementedException(); }
-        public void assignRolePermission(_jstring* domain, _jstring* user) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Gives domain\user read access (Reviewer) to each mailbox's Calendar folder. A mailbox
+        /// that fails is reported and the others still run.
+        /// </summary>
+        public void setCalendarpermission(_jstring* domain, _jstring* user, _jobjectArray* jmbxarray)
+        {
+            Log(2, "Powershell::setCalendarpermission starts");
+            try
+            {
+                String account = EscapeString(ConvertJStringToCSString(domain) + "\\" + ConvertJStringToCSString(user), "'");
+                foreach (String mailbox in convertJsObjArrayToList(jmbxarray))
+                {
+                    runCommand("Add-MailboxFolderPermission -Identity '" + EscapeString(mailbox, "'") + ":\\Calendar' -User '" + account + "' -AccessRights Reviewer", "setCalendarpermission");
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::setCalendarpermission exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::setCalendarpermission ends");
+        }
+
+        /// <summary>
+        /// Gives domain\user Receive-As on every mailbox database of each server, and FullAccess
+        /// on each mailbox, so that the mailbox jobs can open the mailboxes. A server or mailbox
+        /// that fails is reported and the others still run.
+        /// </summary>
+        public void setMbxPermission(_jstring* domain, _jstring* user, _jobjectArray* jserverArray, _jobjectArray* jmbxArray)
+        {
+            Log(2, "Powershell::setMbxPermission starts");
+            try
+            {
+                String account = EscapeString(ConvertJStringToCSString(domain) + "\\" + ConvertJStringToCSString(user), "'");
+                foreach (String server in convertJsObjArrayToList(jserverArray))
+                {
+                    runCommand("Get-MailboxDatabase -Server '" + EscapeString(server, "'") + "' | Add-ADPermission -User '" + account + "' -ExtendedRights Receive-As", "setMbxPermission");
+                }
+                foreach (String mailbox in convertJsObjArrayToList(jmbxArray))
+                {
+                    runCommand("Add-MailboxPermission -Identity '" + EscapeString(mailbox, "'") + "' -User '" + account + "' -AccessRights FullAccess", "setMbxPermission");
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::setMbxPermission exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::setMbxPermission ends");
+        }
+
+        /// <summary>
+        /// Assigns domain\user the roles that the Exchange jobs read through: View-Only
+        /// Configuration (databases, servers, public folders), View-Only Recipients (mailboxes,
+        /// their permissions and statistics) and Audit Logs (the audit log searches and policy).
+        /// A role that fails is reported and the others are still assigned.
+        /// </summary>
+        public void assignRolePermission(_jstring* domain, _jstring* user)
+        {
+            Log(2, "Powershell::assignRolePermission starts");
+            try
+            {
+                String account = EscapeString(ConvertJStringToCSString(domain) + "\\" + ConvertJStringToCSString(user), "'");
+                foreach (String role in new String[] { "View-Only Configuration", "View-Only Recipients", "Audit Logs" })
+                {
+                    runCommand("New-ManagementRoleAssignment -Role '" + role + "' -User '" + account + "'", "assignRolePermission");
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::assignRolePermission exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::assignRolePermission ends");
+        }
+
         public void getMailboxPermission(_jstring* serverName, _jobjectArray* jmailboxEmailArray, _jobjectArray* jmailboxIdArray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void createTestUser(_jstring* serverName, _jstring* testUserName, _jstring* uPN, _jstring* password, _jstring* orgUnit) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Creates the test user's mailbox. The password goes to the session as a SecureString
+        /// variable, so it is not in the command text that is logged.
+        /// </summary>
+        public void createTestUser(_jstring* serverName, _jstring* testUserName, _jstring* uPN, _jstring* password, _jstring* orgUnit)
+        {
+            Log(2, "Powershell::createTestUser starts on " + ConvertJStringToCSString(serverName));
+            try
+            {
+                if (isRunSpaceLoaded)
+                {
+                    ((Runspace)runSpaceHash["runspace"]).SessionStateProxy.SetVariable("testUserPassword", new NetworkCredential("", ConvertJStringToCSString(password)).SecurePassword);
+                }
+                runCommand("New-Mailbox -Name '" + EscapeString(ConvertJStringToCSString(testUserName), "'") + "' -UserPrincipalName '" + EscapeString(ConvertJStringToCSString(uPN), "'")
+                           + "' -Password $testUserPassword -OrganizationalUnit '" + EscapeString(ConvertJStringToCSString(orgUnit), "'") + "'", "createTestUser");
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::createTestUser exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::createTestUser ends");
+        }
     }
 
     public unsafe class InboxRulePowershell : Powershell
