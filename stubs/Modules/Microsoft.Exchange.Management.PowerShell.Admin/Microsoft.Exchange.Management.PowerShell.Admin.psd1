@@ -11,6 +11,11 @@
         'Get-AdminAuditLogConfig'
         'Set-AdminAuditLogConfig'
         'Get-MailboxDatabase'
+        'Get-MailboxStatistics'
+        'Get-CalendarProcessing'
+        'Get-MailboxCalendarSettings'
+        'Get-InboxRule'
+        'Get-MailboxFolderPermission'
     )
     CmdletsToExport   = @()
     VariablesToExport = @()

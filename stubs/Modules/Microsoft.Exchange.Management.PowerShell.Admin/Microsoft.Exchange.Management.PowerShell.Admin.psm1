@@ -12,6 +12,13 @@
 #       "RecipientTypeDetails",       # e.g. UserMailbox, SharedMailbox, RoomMailbox
 #       "WhenCreated",                # ISO 8601 string; emitted as [datetime]
 #       "Permissions": [ { "User", "AccessRights": [string], "IsInherited": bool, "Deny": bool } ]
+#       "Statistics": { "ItemCount", "TotalItemSize", ... },        # Get-MailboxStatistics
+#       "ArchiveStatistics": { ... },   # the archive's, for -Archive; no key: no archive
+#       "CalendarProcessing": { "AutomateProcessing", "BookingWindowInDays", ... },  # booking
+#       "CalendarSettings": { ... },    # settings, as Get-CalendarProcessing and as Exchange
+#                                       # 2007's Get-MailboxCalendarSettings show them
+#       "InboxRules": [ { "Name", "ForwardTo": [string], "ForwardAsAttachmentTo": [string],
+#                         "RedirectTo": [string], ... } ]             # Get-InboxRule
 #       ... any further mailbox properties are passed through as-is
 #   } ],
 #   "AdminAuditLogConfig": {          # missing keys take the defaults in $AuditDefaults
@@ -227,6 +234,107 @@ function Get-MailboxDatabase {
             $o.Mounted = if ($Status) { [bool](Get-Prop $db 'Mounted') } else { $null }
             $o.DatabaseSize = if ($Status) { Get-Prop $db 'DatabaseSize' } else { $null }
             [pscustomobject]$o
+        }
+    }
+}
+
+# --- mailbox data jobs (P12, P13, P14, P15, P21, P22, P24) ------------------------------
+
+# Output form of one record of a mailbox (its statistics, its booking settings): Identity, the
+# mailbox's $MailboxKeys, then the record's own properties.
+function ConvertTo-MailboxRecord($Mailbox, $Record, [string[]] $MailboxKeys = @()) {
+    $o = [ordered]@{ Identity = Get-Prop $Mailbox 'Name' }
+    foreach ($key in $MailboxKeys) { $o[$key] = Get-Prop $Mailbox $key }
+    if ($Record) { foreach ($p in $Record.PSObject.Properties) { $o[$p.Name] = $p.Value } }
+    [pscustomobject]$o
+}
+
+function Get-MailboxStatistics {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [switch] $Archive
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if (-not $mbx) { return }
+        $stats = Get-Prop $mbx ($Archive ? 'ArchiveStatistics' : 'Statistics')
+        if ($Archive -and -not $stats) {
+            $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+                    [System.InvalidOperationException]::new("The mailbox '$Identity' doesn't have an archive."),
+                    'ArchiveNotFound', [System.Management.Automation.ErrorCategory]::InvalidOperation, $Identity))
+            return
+        }
+        ConvertTo-MailboxRecord $mbx $stats 'DisplayName', 'Database', 'ServerName'
+    }
+}
+
+function Get-CalendarProcessing {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity)
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if ($mbx) { ConvertTo-MailboxRecord $mbx (Get-Prop $mbx 'CalendarProcessing') }
+    }
+}
+
+# Exchange 2007's form of Get-CalendarProcessing.
+function Get-MailboxCalendarSettings {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity)
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if ($mbx) { ConvertTo-MailboxRecord $mbx (Get-Prop $mbx 'CalendarSettings') }
+    }
+}
+
+function Get-InboxRule {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, ValueFromPipelineByPropertyName)] [string] $Mailbox)
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Mailbox
+        if (-not $mbx) { return }
+        $priority = 0
+        foreach ($rule in @(Get-Prop $mbx 'InboxRules' | Where-Object { $null -ne $_ })) {
+            $priority++
+            $o = [ordered]@{ MailboxOwnerId = Get-Prop $mbx 'Name'; Identity = "$(Get-Prop $mbx 'Name')\$(Get-Prop $rule 'Name')"
+                Enabled = $true; Priority = $priority }
+            foreach ($p in $rule.PSObject.Properties) { $o[$p.Name] = $p.Value }
+            foreach ($key in 'ForwardTo', 'ForwardAsAttachmentTo', 'RedirectTo') { $o[$key] = [string[]]@(Get-Prop $rule $key | Where-Object { $null -ne $_ }) }
+            [pscustomobject]$o
+        }
+    }
+}
+
+# -Identity is 'mailbox:\folder\subfolder', the folder being Folders[].FolderPath "/folder/subfolder".
+function Get-MailboxFolderPermission {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity)
+    begin { $data = Read-StandInData }
+    process {
+        $mailboxId, $path = $Identity -split ':\\', 2
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $mailboxId
+        if (-not $mbx) { return }
+        $folderPath = '/' + ("$path" -replace '\\', '/').Trim('/')
+        $folder = @(Get-Prop $mbx 'Folders' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'FolderPath') -eq $folderPath }) | Select-Object -First 1
+        if (-not $folder) {
+            $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+                    [System.Management.Automation.ItemNotFoundException]::new("The operation couldn't be performed because '$Identity' couldn't be found."),
+                    'ManagementObjectNotFound', [System.Management.Automation.ErrorCategory]::ObjectNotFound, $Identity))
+            return
+        }
+        foreach ($perm in @(Get-Prop $folder 'Permissions' | Where-Object { $null -ne $_ })) {
+            [pscustomobject][ordered]@{
+                Identity     = "$(Get-Prop $mbx 'Name'):$($folderPath -replace '/', '\')"
+                FolderName   = Get-Prop $folder 'Name'
+                User         = Get-Prop $perm 'User'
+                AccessRights = [string[]]@(Get-Prop $perm 'AccessRights')
+                IsValid      = $true
+            }
         }
     }
 }
