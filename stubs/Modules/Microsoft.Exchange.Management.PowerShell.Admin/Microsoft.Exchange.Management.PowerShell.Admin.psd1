@@ -18,6 +18,11 @@
         'New-ManagementRoleAssignment'
         'Get-ManagementRoleAssignment'
         'New-Mailbox'
+        'Get-MailboxStatistics'
+        'Get-CalendarProcessing'
+        'Get-MailboxCalendarSettings'
+        'Get-InboxRule'
+        'Get-MailboxFolderPermission'
     )
     CmdletsToExport   = @()
     VariablesToExport = @()
