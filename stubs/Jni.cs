@@ -1,6 +1,7 @@
-// Stand-in for the JDK's jni.h: the opaque JNI reference types, jvalue, and JNIEnv_, the pointer
-// to the JNI function table, with the member functions this code calls. Each member calls its
-// slot of the table (indices as in jni.h's JNINativeInterface_).
+// Stand-in for the JDK's jni.h: the opaque JNI reference types, jvalue, and JNIEnv_ and JavaVM_,
+// the pointers to the JNI and invocation function tables, with the member functions this code
+// calls. Each member calls its slot of the table (indices as in jni.h's JNINativeInterface_ and
+// JNIInvokeInterface_).
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -28,6 +29,8 @@ public unsafe struct JNIEnv_
     public _jclass* FindClass(sbyte* name) => ((delegate* unmanaged<JNIEnv_*, sbyte*, _jclass*>)functions[6])(Self, name);
     public void ExceptionDescribe() => ((delegate* unmanaged<JNIEnv_*, void>)functions[16])(Self);
     public void ExceptionClear() => ((delegate* unmanaged<JNIEnv_*, void>)functions[17])(Self);
+    public _jobject* NewGlobalRef(_jobject* obj) => ((delegate* unmanaged<JNIEnv_*, _jobject*, _jobject*>)functions[21])(Self, obj);
+    public void DeleteGlobalRef(_jobject* obj) => ((delegate* unmanaged<JNIEnv_*, _jobject*, void>)functions[22])(Self, obj);
     public void DeleteLocalRef(_jobject* obj) => ((delegate* unmanaged<JNIEnv_*, _jobject*, void>)functions[23])(Self, obj);
     public _jobject* NewObjectA(_jclass* cls, _jmethodID* id, jvalue* args) => ((delegate* unmanaged<JNIEnv_*, _jclass*, _jmethodID*, jvalue*, _jobject*>)functions[30])(Self, cls, id, args);
     public _jmethodID* GetMethodID(_jclass* cls, sbyte* name, sbyte* sig) => ((delegate* unmanaged<JNIEnv_*, _jclass*, sbyte*, sbyte*, _jmethodID*>)functions[33])(Self, cls, name, sig);
@@ -45,5 +48,19 @@ public unsafe struct JNIEnv_
     public _jstring* NewStringUTF(sbyte* utf) => ((delegate* unmanaged<JNIEnv_*, sbyte*, _jstring*>)functions[167])(Self, utf);
     public int GetArrayLength(_jarray* array) => ((delegate* unmanaged<JNIEnv_*, _jarray*, int>)functions[171])(Self, array);
     public _jobject* GetObjectArrayElement(_jobjectArray* array, int index) => ((delegate* unmanaged<JNIEnv_*, _jobjectArray*, int, _jobject*>)functions[173])(Self, array, index);
+    public int GetJavaVM(JavaVM_** vm) => ((delegate* unmanaged<JNIEnv_*, JavaVM_**, int>)functions[219])(Self, vm);
     public byte ExceptionCheck() => ((delegate* unmanaged<JNIEnv_*, byte>)functions[228])(Self);
+}
+
+/// <summary>
+/// jni.h's JavaVM: a thread that the JVM did not start attaches to it to get its own JNIEnv.
+/// </summary>
+public unsafe struct JavaVM_
+{
+    public void** functions;
+
+    private JavaVM_* Self => (JavaVM_*)Unsafe.AsPointer(ref this);
+
+    public int AttachCurrentThread(JNIEnv_** env, void* args) => ((delegate* unmanaged<JavaVM_*, JNIEnv_**, void*, int>)functions[4])(Self, env, args);
+    public int DetachCurrentThread() => ((delegate* unmanaged<JavaVM_*, int>)functions[5])(Self);
 }

@@ -33,6 +33,10 @@ namespace PowershellData
 			this.listClass = jniEnv->FindClass(Utf8("java/util/ArrayList"u8));
 			this.listConID = jniEnv->GetMethodID(this.listClass, Utf8("<init>"u8), Utf8("()V"u8));
 			this.listAddID = jniEnv->GetMethodID(this.listClass, Utf8("add"u8), Utf8("(Ljava/lang/Object;)Z"u8));
+			this.listSizeID = jniEnv->GetMethodID(this.listClass, Utf8("size"u8), Utf8("()I"u8));
+			this.listGetID = jniEnv->GetMethodID(this.listClass, Utf8("get"u8), Utf8("(I)Ljava/lang/Object;"u8));
+			this.intClass = jniEnv->FindClass(Utf8("java/lang/Integer"u8));
+			this.intConID = jniEnv->GetMethodID(this.intClass, Utf8("<init>"u8), Utf8("(I)V"u8));
 			this.propClass = jniEnv->FindClass(Utf8("java/util/Properties"u8));
 			this.propGetPropertyID = jniEnv->GetMethodID(this.propClass, Utf8("getProperty"u8), Utf8("(Ljava/lang/String;)Ljava/lang/String;"u8));
 		}
