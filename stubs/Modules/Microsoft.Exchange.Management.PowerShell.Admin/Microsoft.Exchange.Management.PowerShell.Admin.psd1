@@ -11,6 +11,8 @@
         'Get-AdminAuditLogConfig'
         'Set-AdminAuditLogConfig'
         'Get-MailboxDatabase'
+        'Search-MailboxAuditLog'
+        'Search-AdminAuditLog'
     )
     CmdletsToExport   = @()
     VariablesToExport = @()

@@ -12,6 +12,9 @@
 #       "RecipientTypeDetails",       # e.g. UserMailbox, SharedMailbox, RoomMailbox
 #       "WhenCreated",                # ISO 8601 string; emitted as [datetime]
 #       "Permissions": [ { "User", "AccessRights": [string], "IsInherited": bool, "Deny": bool } ]
+#       "AuditLog": [ {               # mailbox audit log entries (Search-MailboxAuditLog)
+#           "Identity", "LastAccessed" (ISO 8601, emitted as [datetime]), "Operation",
+#           "LogonUserDisplayName", "FolderPathName", ... further keys passed through } ]
 #       ... any further mailbox properties are passed through as-is
 #   } ],
 #   "AdminAuditLogConfig": {          # missing keys take the defaults in $AuditDefaults
@@ -20,6 +23,10 @@
 #       "AdminAuditLogAgeLimit": "90.00:00:00", "LogLevel": "None|Verbose",
 #       "TestCmdletLoggingEnabled": bool
 #   }
+#   "AdminAuditLogs": [ {             # admin audit log entries (Search-AdminAuditLog)
+#       "Identity", "RunDate" (ISO 8601, emitted as [datetime]), "CmdletName", "ObjectModified",
+#       "Caller", "Succeeded": bool, "CmdletParameters": [string], ... further keys passed through
+#   } ],
 #   "Databases": [ {                   # mailbox databases
 #       "Name", "Server", "Mounted": bool, "DatabaseSize",   # the last two shown with -Status
 #       "Permissions": [ { "User", "AccessRights": [string] } ]
@@ -228,5 +235,60 @@ function Get-MailboxDatabase {
             $o.DatabaseSize = if ($Status) { Get-Prop $db 'DatabaseSize' } else { $null }
             [pscustomobject]$o
         }
+    }
+}
+
+# --- P6, P7: audit log searches ----------------------------------------------------------
+
+# Entries of $Entries whose $DateKey falls between StartDate and EndDate (either may be absent),
+# newest first, with that date as [datetime].
+function Select-StandInAuditEntries($Entries, [string] $DateKey, $StartDate, $EndDate) {
+    @($Entries | Where-Object { $null -ne $_ -and (Get-Prop $_ $DateKey) } | ForEach-Object {
+            $o = [ordered]@{}
+            foreach ($p in $_.PSObject.Properties) { $o[$p.Name] = $p.Value }
+            $o[$DateKey] = [datetime](Get-Prop $_ $DateKey)
+            [pscustomobject]$o
+        } | Where-Object { ($null -eq $StartDate -or $_.$DateKey -ge $StartDate) -and ($null -eq $EndDate -or $_.$DateKey -le $EndDate) } |
+        Sort-Object $DateKey -Descending)
+}
+
+function Search-MailboxAuditLog {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0)] [string] $Identity,
+        [Nullable[datetime]] $StartDate,
+        [Nullable[datetime]] $EndDate,
+        [switch] $ShowDetails
+    )
+    $data = Read-StandInData
+    $mailboxes = if ($Identity) { Resolve-StandInMailbox $PSCmdlet $data $Identity } else { Get-StandInMailboxes $data }
+    foreach ($mbx in @($mailboxes)) {
+        $entries = Select-StandInAuditEntries (Get-Prop $mbx 'AuditLog') 'LastAccessed' $StartDate $EndDate
+        $owner = [ordered]@{ MailboxIdentity = Get-Prop $mbx 'Name'; MailboxResolvedOwnerName = Get-Prop $mbx 'DisplayName'
+            MailboxOwnerUPN = Get-Prop $mbx 'UserPrincipalName' }
+        if ($ShowDetails) {
+            # One record per entry, carrying its mailbox's owner.
+            foreach ($e in $entries) {
+                $o = [ordered]@{} + $owner
+                foreach ($p in $e.PSObject.Properties) { $o[$p.Name] = $p.Value }
+                [pscustomobject]$o
+            }
+        } elseif ($entries.Count -gt 0) {
+            # Without -ShowDetails, one summary per mailbox: its latest access.
+            $owner.LastAccessed = $entries[0].LastAccessed
+            [pscustomobject]$owner
+        }
+    }
+}
+
+function Search-AdminAuditLog {
+    [CmdletBinding()]
+    param(
+        [Nullable[datetime]] $StartDate,
+        [Nullable[datetime]] $EndDate
+    )
+    foreach ($e in (Select-StandInAuditEntries (Get-Prop (Read-StandInData) 'AdminAuditLogs') 'RunDate' $StartDate $EndDate)) {
+        Set-Prop $e 'CmdletParameters' ([string[]]@(Get-Prop $e 'CmdletParameters' | Where-Object { $null -ne $_ }))
+        $e
     }
 }
