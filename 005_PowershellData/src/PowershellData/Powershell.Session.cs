@@ -236,9 +236,9 @@ namespace PowershellData
 
         /// <summary>
         /// Runs the command in the loaded session. Any error is logged, reported through
-        /// nativeException and left in status.
+        /// nativeException and left in status. isMonitoring keeps the command text out of the log.
         /// </summary>
-        private Collection<PSObject> runCommand(String command, String method, ref String status)
+        private Collection<PSObject> runCommand(String command, String method, ref String status, bool isMonitoring = false)
         {
             String errMsg = null;
             Collection<PSObject> results = new Collection<PSObject>();
@@ -250,7 +250,7 @@ namespace PowershellData
             {
                 try
                 {
-                    results = executeCommand(command, method, ref errMsg, false);
+                    results = executeCommand(command, method, ref errMsg, isMonitoring);
                 }
                 catch (Exception e)
                 {
