@@ -11,6 +11,8 @@
         'Get-AdminAuditLogConfig'
         'Set-AdminAuditLogConfig'
         'Get-MailboxDatabase'
+        'Search-MailboxAuditLog'
+        'Search-AdminAuditLog'
         'Add-MailboxFolderPermission'
         'Add-MailboxPermission'
         'Add-ADPermission'
