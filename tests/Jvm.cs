@@ -84,6 +84,7 @@ namespace Tests
         private const string Template = """
             import com.welrerel.erp.server.datacollection.*;
             import com.welrerel.erp.server.datacollection.powershell.PSNativeHandler;
+            import com.welrerel.erp.server.datacollection.Ews.EwsNativeHandler;
             import java.util.*;
 
             public class Job {
@@ -95,6 +96,7 @@ namespace Tests
                     NativeException errors = new NativeException();
                     NativeListener listener = row -> System.out.println("row " + new TreeMap<Object, Object>(row));
                     PSNativeHandler ps = new PSNativeHandler();
+                    EwsNativeHandler ews = new EwsNativeHandler();
                     String uri = "http://EX01/powershell?serializationLevel=Full";
                     String snapIn = "Microsoft.Exchange.Management.PowerShell.Admin";
                     BODY

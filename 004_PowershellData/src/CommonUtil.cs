@@ -35,6 +35,10 @@ namespace PowershellData
 			this.listAddID = jniEnv->GetMethodID(this.listClass, Utf8("add"u8), Utf8("(Ljava/lang/Object;)Z"u8));
 			this.propClass = jniEnv->FindClass(Utf8("java/util/Properties"u8));
 			this.propGetPropertyID = jniEnv->GetMethodID(this.propClass, Utf8("getProperty"u8), Utf8("(Ljava/lang/String;)Ljava/lang/String;"u8));
+			this.intClass = jniEnv->FindClass(Utf8("java/lang/Integer"u8));
+			this.intConID = jniEnv->GetMethodID(this.intClass, Utf8("<init>"u8), Utf8("(I)V"u8));
+			this.longClass = jniEnv->FindClass(Utf8("java/lang/Long"u8));
+			this.longValueID = jniEnv->GetMethodID(this.longClass, Utf8("longValue"u8), Utf8("()J"u8));
 		}
 
 		private static unsafe sbyte* Utf8(ReadOnlySpan<byte> text)

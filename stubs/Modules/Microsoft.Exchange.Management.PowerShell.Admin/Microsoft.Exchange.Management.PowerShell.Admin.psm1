@@ -29,6 +29,14 @@
 #   #     root), "FolderClass" ("IPF.Note", "IPF.Appointment" ...),
 #   #     "Permissions": [ { "User", "AccessRights": [string] } ], "Items": [ item ] } ]
 #   #   "PublicFolders": [ { "Name", "ParentPath", "EntryID", "Replicas": [string], ... } ]
+#   # EWS (stubs/EwsManagedApi.cs, jobs E1-E7) reads these keys as well:
+#   #   Folders[].Items: [ item ]; a folder's size is the sum of its items' Size.
+#   #   item (all keys optional): "Subject", "Size" (bytes), "IsRead" (default false);
+#   #     a meeting (in the "/Calendar" folder): "Start", "End" (ISO 8601), "Organizer",
+#   #     "RequiredAttendees": [address], "OptionalAttendees": [address], "Location".
+#   #   EWS finds a mailbox by PrimarySmtpAddress or LegacyExchangeDN.
+#   #   "EwsCredentials": { "UserName", "Password", "Domain" } (optional): the only account
+#   #     that EWS accepts; without it any account is accepted.
 #   # Later cmdlets add further top-level keys (e.g. "Servers", "AdminAuditLogs",
 #   # "RoleAssignments") and document them here.
 # }

@@ -4,10 +4,12 @@ import java.util.ArrayList;
 import java.util.Arrays;
 import java.util.Properties;
 
+import com.welrerel.erp.server.datacollection.Ews.EwsNativeHandler;
 import com.welrerel.erp.server.datacollection.powershell.PSNativeHandler;
 
 /**
- * Runs a few PowerShell jobs through libPowershellData.so, as the reporting server does.
+ * Runs a few PowerShell jobs and an EWS job through libPowershellData.so, as the reporting
+ * server does.
  * Arguments: [server [snap-in]], or -Dserver=... -Dsnapin=...; credentials come from
  * -DuserName, -Dpassword and -DdomainName.
  */
@@ -44,6 +46,12 @@ public class Example {
                 "Get-AdminAuditLogConfig",
                 new String[] { "AdminAuditLogEnabled", "LogLevel", "AdminAuditLogAgeLimit" }, errors);
         System.out.println("  rows: " + rows);
+
+        System.out.println("E2 getMailboxFolder alice@contoso.com, o'neil@contoso.com");
+        Object sent = new EwsNativeHandler().getMailboxFolder("https://" + server + "/EWS/Exchange.asmx",
+                "2013", credentials, errors,
+                new String[] { "alice@contoso.com", "o'neil@contoso.com" }, listener);
+        System.out.println("  rows sent: " + sent);
 
         System.out.println("Errors reported: " + errors.getErrList().size());
         for (String[] e : errors.getErrList()) {
