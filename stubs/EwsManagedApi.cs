@@ -20,6 +20,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public enum BasePropertySet { IdOnly, FirstClassProperties }
     public enum MapiPropertyType { Long, String }
     public enum LogicalOperator { And, Or }
+    public enum IdFormat { EwsId, HexEntryId }
 
     public abstract class ExchangeCredentials { }
 
@@ -31,33 +32,40 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class Mailbox
     {
-        public string Address { get; }
+        internal readonly string Address;
         public Mailbox(string smtpAddress) { Address = smtpAddress; }
     }
 
-    /// <summary>A well-known folder of a mailbox, or the id that EWS gave a folder.</summary>
+    /// <summary>
+    /// A well-known folder of a mailbox, or the id that EWS gave a folder: here "address:path"
+    /// (for a public folder ":" and its EntryID), base64-encoded.
+    /// </summary>
     public class FolderId
     {
         internal readonly string Address, Path;
-        public FolderId(WellKnownFolderName folderName, Mailbox mailbox)
-        {
-            Address = mailbox.Address;
-            Path = folderName == WellKnownFolderName.Calendar ? "/Calendar" : "";
-        }
-        public FolderId(string uniqueId)
-        {
-            string key = Encoding.UTF8.GetString(Convert.FromBase64String(uniqueId));
-            Address = key.Substring(0, key.IndexOf(':'));
-            Path = key.Substring(key.IndexOf(':') + 1);
-        }
+        public FolderId(WellKnownFolderName folderName, Mailbox mailbox) : this(mailbox.Address, folderName == WellKnownFolderName.Calendar ? "/Calendar" : "") { }
+        public FolderId(string uniqueId) : this(Encoding.UTF8.GetString(Convert.FromBase64String(uniqueId)).Split(':', 2)) { }
+        private FolderId(string[] key) : this(key[0], key[1]) { }
         internal FolderId(string address, string path) { Address = address; Path = path; }
         public string UniqueId => Convert.ToBase64String(Encoding.UTF8.GetBytes(Address + ":" + Path));
     }
 
-    public abstract class PropertyDefinitionBase
+    public class ItemId
+    {
+        public string UniqueId { get; internal init; }
+    }
+
+    public class AlternatePublicFolderId
+    {
+        public string FolderId { get; }
+        public AlternatePublicFolderId(IdFormat format, string folderId) { FolderId = folderId; }
+    }
+
+    /// <summary>FirstClass properties come with FindFolders/FindItems; the others need loading.</summary>
+    public class PropertyDefinitionBase
     {
         internal string Key;
-        internal bool FirstClass = true;
+        internal bool FirstClass;
     }
 
     public class PropertyDefinition : PropertyDefinitionBase
@@ -68,7 +76,7 @@ namespace Microsoft.Exchange.WebServices.Data
     /// <summary>A MAPI property by tag: 0x0E08 is the folder size, 0x66B5 the folder path.</summary>
     public class ExtendedPropertyDefinition : PropertyDefinitionBase
     {
-        public ExtendedPropertyDefinition(int tag, MapiPropertyType type) { Key = "0x" + tag.ToString("X4"); FirstClass = false; }
+        public ExtendedPropertyDefinition(int tag, MapiPropertyType type) { Key = "0x" + tag.ToString("X4"); }
     }
 
     public static class FolderSchema
@@ -78,26 +86,33 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class ItemSchema
     {
-        public static readonly PropertyDefinition Subject = new("Subject");
+        public static readonly PropertyDefinition Subject = new("Subject"), ItemClass = new("ItemClass"), Size = new("Size"),
+            DateTimeReceived = new("DateTimeReceived"), DateTimeSent = new("DateTimeSent"), HasAttachments = new("HasAttachments"),
+            Body = new("Body", false), Attachments = new("Attachments", false);
+    }
+
+    public class EmailMessageSchema : ItemSchema
+    {
+        public static readonly PropertyDefinition From = new("From"), InternetMessageId = new("InternetMessageId"), InReplyTo = new("InReplyTo"),
+            ReceivedBy = new("ReceivedBy"), ToRecipients = new("ToRecipients", false);
     }
 
     public class AppointmentSchema : ItemSchema
     {
-        public static readonly PropertyDefinition Start = new("Start"), End = new("End"), Organizer = new("Organizer"),
-            Location = new("Location"), RequiredAttendees = new("RequiredAttendees", false), OptionalAttendees = new("OptionalAttendees", false);
+        public static readonly PropertyDefinition Start = new("Start"), End = new("End"), Organizer = new("Organizer"), Location = new("Location"),
+            RequiredAttendees = new("RequiredAttendees", false), OptionalAttendees = new("OptionalAttendees", false);
     }
 
     public class PropertySet
     {
-        private readonly BasePropertySet basePropertySet;
-        private readonly List<PropertyDefinitionBase> additional;
+        private readonly bool firstClass;
+        private readonly PropertyDefinitionBase[] additional;
         public PropertySet(BasePropertySet basePropertySet, params PropertyDefinitionBase[] additionalProperties)
         {
-            this.basePropertySet = basePropertySet;
-            additional = additionalProperties.ToList();
+            firstClass = basePropertySet == BasePropertySet.FirstClassProperties;
+            additional = additionalProperties;
         }
-        internal bool Has(PropertyDefinitionBase property) =>
-            (basePropertySet == BasePropertySet.FirstClassProperties && property.FirstClass) || additional.Any(p => p.Key == property.Key);
+        internal bool Has(PropertyDefinitionBase property) => (firstClass && property.FirstClass) || additional.Any(p => p.Key == property.Key);
     }
 
     public class ServiceLocalException : Exception { public ServiceLocalException(string message) : base(message) { } }
@@ -105,19 +120,18 @@ namespace Microsoft.Exchange.WebServices.Data
     public class ServiceRequestException : Exception { public ServiceRequestException(string message) : base(message) { } }
     public class ServiceResponseException : Exception { public ServiceResponseException(string message) : base(message) { } }
 
-    /// <summary>A folder or item: its properties as the server computed them, readable when loaded.</summary>
+    /// <summary>A folder or item: the properties that the server computed, readable once loaded.</summary>
     public abstract class ServiceObject
     {
         internal readonly Dictionary<string, object> Values = new();
         internal PropertySet Loaded;
 
-        internal T Get<T>(PropertyDefinitionBase property) => Loaded.Has(property)
-            ? (T)Values[property.Key]
+        internal T Get<T>(PropertyDefinitionBase property) => Loaded.Has(property) ? (T)Values[property.Key]
             : throw new ServiceObjectPropertyException("You must load or assign this property before you can read its value.");
 
         public bool TryGetProperty<T>(PropertyDefinitionBase property, out T value)
         {
-            bool found = Loaded.Has(property) && Values.TryGetValue(property.Key, out object v) && v != null;
+            bool found = Loaded.Has(property) && Values.GetValueOrDefault(property.Key) is T;
             value = found ? (T)Values[property.Key] : default;
             return found;
         }
@@ -125,27 +139,48 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class Folder : ServiceObject
     {
-        public FolderId Id { get; internal set; }
+        public FolderId Id { get; internal init; }
         public string DisplayName => Get<string>(FolderSchema.DisplayName);
         public int TotalCount => Get<int>(FolderSchema.TotalCount);
         public int UnreadCount => Get<int>(FolderSchema.UnreadCount);
+        public static Folder Bind(ExchangeService service, FolderId id) => service.BindFolder(id);
     }
 
     public class EmailAddress
     {
-        public string Name { get; }
-        public string Address { get; }
-        internal EmailAddress(string address) { Name = address; Address = address; }
-        public override string ToString() => Address;
+        public string Address { get; internal init; }
     }
 
-    public class Attendee : EmailAddress { internal Attendee(string address) : base(address) { } }
+    public class Attendee : EmailAddress { }
+    public class AttendeeCollection : Collection<Attendee> { internal AttendeeCollection(IList<Attendee> list) : base(list) { } }
+    public class EmailAddressCollection : Collection<EmailAddress> { internal EmailAddressCollection(IList<EmailAddress> list) : base(list) { } }
 
-    public class AttendeeCollection : Collection<Attendee> { internal AttendeeCollection(IEnumerable<Attendee> attendees) : base(attendees.ToList()) { } }
+    public class Attachment
+    {
+        public string Name { get; internal init; }
+        public int Size { get; internal init; }
+    }
+
+    public class AttachmentCollection : Collection<Attachment> { internal AttachmentCollection(IList<Attachment> list) : base(list) { } }
 
     public class Item : ServiceObject
     {
+        public ItemId Id { get; internal init; }
         public string Subject => Get<string>(ItemSchema.Subject);
+        public string ItemClass => Get<string>(ItemSchema.ItemClass);
+        public int Size => Get<int>(ItemSchema.Size);
+        public DateTime DateTimeReceived => Get<DateTime>(ItemSchema.DateTimeReceived);
+        public DateTime DateTimeSent => Get<DateTime>(ItemSchema.DateTimeSent);
+        public AttachmentCollection Attachments => Get<AttachmentCollection>(ItemSchema.Attachments);
+    }
+
+    public class EmailMessage : Item
+    {
+        public EmailAddress From => Get<EmailAddress>(EmailMessageSchema.From);
+        public EmailAddressCollection ToRecipients => Get<EmailAddressCollection>(EmailMessageSchema.ToRecipients);
+        public string InternetMessageId => Get<string>(EmailMessageSchema.InternetMessageId);
+        public string InReplyTo => Get<string>(EmailMessageSchema.InReplyTo);
+        public EmailAddress ReceivedBy => Get<EmailAddress>(EmailMessageSchema.ReceivedBy);
     }
 
     public class Appointment : Item
@@ -160,7 +195,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public abstract class PagedView
     {
-        public int PageSize { get; }
+        internal readonly int PageSize;
         public int Offset { get; set; }
         public PropertySet PropertySet { get; set; } = new PropertySet(BasePropertySet.FirstClassProperties);
         protected PagedView(int pageSize) { PageSize = pageSize; }
@@ -172,12 +207,12 @@ namespace Microsoft.Exchange.WebServices.Data
         public FolderView(int pageSize) : base(pageSize) { }
     }
 
-    /// <summary>The appointments that overlap the range from StartDate to EndDate.</summary>
+    public class ItemView : PagedView { public ItemView(int pageSize) : base(pageSize) { } }
+
+    /// <summary>The appointments that overlap the range from startDate to endDate.</summary>
     public class CalendarView
     {
-        public DateTime StartDate { get; }
-        public DateTime EndDate { get; }
-        public PropertySet PropertySet { get; set; } = new PropertySet(BasePropertySet.FirstClassProperties);
+        internal readonly DateTime StartDate, EndDate;
         public CalendarView(DateTime startDate, DateTime endDate) { StartDate = startDate; EndDate = endDate; }
     }
 
@@ -201,67 +236,121 @@ namespace Microsoft.Exchange.WebServices.Data
         public ExchangeCredentials Credentials { get; set; }
         public Uri Url { get; set; }
 
-        public FindFoldersResults FindFolders(FolderId parentFolderId, FolderView view)
+        public FindFoldersResults FindFolders(FolderId parentFolderId, SearchFilter searchFilter, FolderView view)
         {
-            JsonNode mailbox = Open(parentFolderId);
+            JsonNode mailbox = Mailbox(Open(), parentFolderId.Address);
             string under = parentFolderId.Path + "/";
-            List<JsonNode> folders = Nodes(mailbox["Folders"]).Where(f =>
-            {
-                string path = (string)f["FolderPath"];
-                return path.StartsWith(under) && (view.Traversal == FolderTraversal.Deep || !path.Substring(under.Length).Contains('/'));
-            }).ToList();
+            List<Folder> folders = Nodes(mailbox["Folders"])
+                .Where(f => ((string)f["FolderPath"]).StartsWith(under) && (view.Traversal == FolderTraversal.Deep || !((string)f["FolderPath"]).Substring(under.Length).Contains('/')))
+                .Select(f => MakeFolder(f, new FolderId((string)mailbox["PrimarySmtpAddress"], (string)f["FolderPath"]), view.PropertySet))
+                .Where(f => searchFilter == null || searchFilter.Matches(f)).ToList();
             FindFoldersResults results = new FindFoldersResults();
-            foreach (JsonNode f in folders.Skip(view.Offset).Take(view.PageSize))
-            {
-                List<JsonNode> items = Nodes(f["Items"]);
-                string path = (string)f["FolderPath"];
-                Folder folder = new Folder { Id = new FolderId((string)mailbox["PrimarySmtpAddress"], path), Loaded = view.PropertySet };
-                folder.Values["DisplayName"] = (string)f["Name"];
-                folder.Values["TotalCount"] = items.Count;
-                folder.Values["UnreadCount"] = items.Count(i => !((bool?)i["IsRead"] ?? false));
-                folder.Values["0x0E08"] = items.Sum(i => (long?)i["Size"] ?? 0);
-                folder.Values["0x66B5"] = path.Replace('/', '\uFFFE');
-                results.Folders.Add(folder);
-            }
-            results.MoreAvailable = view.Offset + results.Folders.Count < folders.Count;
-            results.NextPageOffset = results.MoreAvailable ? view.Offset + results.Folders.Count : null;
+            (results.MoreAvailable, results.NextPageOffset) = Page(folders, view, results.Folders);
+            return results;
+        }
+
+        public FindItemsResults<Item> FindItems(FolderId parentFolderId, SearchFilter searchFilter, ItemView view)
+        {
+            FindItemsResults<Item> results = new FindItemsResults<Item>();
+            (results.MoreAvailable, results.NextPageOffset) = Page(Items(parentFolderId, view.PropertySet).Where(i => searchFilter == null || searchFilter.Matches(i)).ToList(), view, results.Items);
             return results;
         }
 
         public FindItemsResults<Appointment> FindAppointments(FolderId parentFolderId, CalendarView calendarView)
         {
-            JsonNode mailbox = Open(parentFolderId);
             FindItemsResults<Appointment> results = new FindItemsResults<Appointment>();
-            foreach (JsonNode i in Nodes(Nodes(mailbox["Folders"]).FirstOrDefault(f => (string)f["FolderPath"] == parentFolderId.Path)?["Items"]))
+            foreach (Appointment a in Items(parentFolderId, new PropertySet(BasePropertySet.FirstClassProperties)).OfType<Appointment>())
             {
-                DateTime start = (DateTime)i["Start"], end = (DateTime)i["End"];
-                if (start >= calendarView.EndDate || end <= calendarView.StartDate) continue;
-                Appointment appointment = new Appointment { Loaded = calendarView.PropertySet };
-                appointment.Values["Subject"] = (string)i["Subject"];
-                appointment.Values["Start"] = start;
-                appointment.Values["End"] = end;
-                appointment.Values["Organizer"] = new EmailAddress((string)i["Organizer"]);
-                appointment.Values["RequiredAttendees"] = new AttendeeCollection(Nodes(i["RequiredAttendees"]).Select(a => new Attendee((string)a)));
-                appointment.Values["OptionalAttendees"] = new AttendeeCollection(Nodes(i["OptionalAttendees"]).Select(a => new Attendee((string)a)));
-                appointment.Values["Location"] = (string)i["Location"];
-                results.Items.Add(appointment);
+                if (a.Start < calendarView.EndDate && a.End > calendarView.StartDate) results.Items.Add(a);
             }
             return results;
         }
 
-        /// <summary>Loads the properties that FindItem does not return, such as attendees.</summary>
+        /// <summary>Loads the properties that FindItems does not return, such as attachments.</summary>
         public void LoadPropertiesForItems(IEnumerable<Item> items, PropertySet propertySet)
         {
             foreach (Item item in items) item.Loaded = propertySet;
         }
 
+        /// <summary>A public folder's HexEntryId (its EntryID in the data) as an EwsId.</summary>
+        public AlternatePublicFolderId ConvertId(AlternatePublicFolderId id, IdFormat destinationFormat)
+        {
+            PublicFolder(Open(), id.FolderId);
+            return new AlternatePublicFolderId(destinationFormat, new FolderId("", id.FolderId).UniqueId);
+        }
+
+        internal Folder BindFolder(FolderId id) => MakeFolder(Folder(Open(), id), id, new PropertySet(BasePropertySet.FirstClassProperties));
+
+        private static (bool, int?) Page<T>(List<T> all, PagedView view, Collection<T> page)
+        {
+            foreach (T o in all.Skip(view.Offset).Take(view.PageSize)) page.Add(o);
+            bool more = view.Offset + page.Count < all.Count;
+            return (more, more ? view.Offset + page.Count : null);
+        }
+
+        private static Folder MakeFolder(JsonNode f, FolderId id, PropertySet loaded)
+        {
+            List<JsonNode> items = Nodes(f["Items"]);
+            Folder folder = new Folder { Id = id, Loaded = loaded };
+            folder.Values["DisplayName"] = (string)f["Name"];
+            folder.Values["TotalCount"] = items.Count;
+            folder.Values["UnreadCount"] = items.Count(i => !((bool?)i["IsRead"] ?? false));
+            folder.Values["0x0E08"] = items.Sum(i => (long?)i["Size"] ?? 0);
+            folder.Values["0x66B5"] = ((string)f["FolderPath"])?.Replace('/', '\uFFFE');
+            return folder;
+        }
+
+        /// <summary>The items of a mailbox folder or public folder, each with every property computed.</summary>
+        private List<Item> Items(FolderId folderId, PropertySet loaded)
+        {
+            List<JsonNode> nodes = Nodes(Folder(Open(), folderId)["Items"]);
+            List<Item> items = new List<Item>();
+            for (int n = 0; n < nodes.Count; n++)
+            {
+                JsonNode i = nodes[n];
+                string itemClass = (string)i["ItemClass"] ?? (folderId.Path == "/Calendar" ? "IPM.Appointment" : "IPM.Note");
+                ItemId id = new ItemId { UniqueId = Convert.ToBase64String(Encoding.UTF8.GetBytes(folderId.Address + ":" + folderId.Path + "#" + n)) };
+                Item item = itemClass.StartsWith("IPM.Appointment") ? new Appointment { Id = id, Loaded = loaded } : new EmailMessage { Id = id, Loaded = loaded };
+                DateTime? received = Date(i["DateTimeReceived"]) ?? Date(i["DateTimeSent"]);
+                List<Attachment> attachments = Nodes(i["Attachments"]).Select(a => new Attachment { Name = (string)a["Name"], Size = (int?)a["Size"] ?? 0 }).ToList();
+                foreach (string key in new[] { "Subject", "Body", "InternetMessageId", "InReplyTo", "Location" }) item.Values[key] = (string)i[key];
+                foreach (string key in new[] { "From", "ReceivedBy", "Organizer" }) item.Values[key] = i[key] == null ? null : new EmailAddress { Address = (string)i[key] };
+                foreach (string key in new[] { "RequiredAttendees", "OptionalAttendees" }) item.Values[key] = new AttendeeCollection(Nodes(i[key]).Select(a => new Attendee { Address = (string)a }).ToList());
+                item.Values["ToRecipients"] = new EmailAddressCollection(Nodes(i["To"]).Select(a => new EmailAddress { Address = (string)a }).ToList());
+                item.Values["ItemClass"] = itemClass;
+                item.Values["Size"] = (int?)i["Size"] ?? 0;
+                item.Values["DateTimeReceived"] = received ?? DateTime.MinValue;
+                item.Values["DateTimeSent"] = Date(i["DateTimeSent"]) ?? received ?? DateTime.MinValue;
+                item.Values["Start"] = Date(i["Start"]) ?? DateTime.MinValue;
+                item.Values["End"] = Date(i["End"]) ?? DateTime.MinValue;
+                item.Values["HasAttachments"] = attachments.Count > 0;
+                item.Values["Attachments"] = new AttachmentCollection(attachments);
+                items.Add(item);
+            }
+            return items;
+        }
+
         private static List<JsonNode> Nodes(JsonNode array) => array == null ? new List<JsonNode>() : array.AsArray().Where(n => n != null).ToList();
+        private static DateTime? Date(JsonNode value) => value == null ? null : (DateTime)value;
+
+        private static JsonNode Folder(JsonNode data, FolderId id) => id.Address == "" ? PublicFolder(data, id.Path)
+            : Nodes(Mailbox(data, id.Address)["Folders"]).FirstOrDefault(f => (string)f["FolderPath"] == id.Path)
+              ?? throw new ServiceResponseException("The specified folder could not be found in the store.");
+
+        private static JsonNode PublicFolder(JsonNode data, string entryId) =>
+            Nodes(data["PublicFolders"]).FirstOrDefault(f => string.Equals((string)f["EntryID"], entryId, StringComparison.OrdinalIgnoreCase))
+            ?? throw new ServiceResponseException("The specified object was not found in the store.");
+
+        private static JsonNode Mailbox(JsonNode data, string address) =>
+            Nodes(data["Mailboxes"]).FirstOrDefault(m => string.Equals((string)m["PrimarySmtpAddress"], address, StringComparison.OrdinalIgnoreCase)
+                || string.Equals((string)m["LegacyExchangeDN"], address, StringComparison.OrdinalIgnoreCase))
+            ?? throw new ServiceResponseException("The SMTP address has no mailbox associated with it.");
 
         /// <summary>
-        /// Reads the data file and makes the checks that EWS makes on each request: the Url, the credentials
-        /// against the optional EwsCredentials key, then the mailbox by SMTP address or legacy DN.
+        /// Reads the data file and makes the checks that EWS makes on each request: the Url, and the
+        /// credentials against the optional EwsCredentials key.
         /// </summary>
-        private JsonNode Open(FolderId folderId)
+        private JsonNode Open()
         {
             if (Url == null) throw new ServiceLocalException("The Url property on the ExchangeService object must be set.");
             JsonNode data = JsonNode.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("EXCHANGE_STANDIN_DATA")));
@@ -272,15 +361,56 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 throw new ServiceRequestException("The request failed. The remote server returned an error: (401) Unauthorized.");
             }
-            return Nodes(data["Mailboxes"]).FirstOrDefault(m =>
-                    string.Equals((string)m["PrimarySmtpAddress"], folderId.Address, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals((string)m["LegacyExchangeDN"], folderId.Address, StringComparison.OrdinalIgnoreCase))
-                ?? throw new ServiceResponseException("The SMTP address has no mailbox associated with it.");
+            return data;
         }
     }
 
+    /// <summary>
+    /// Restrictions, evaluated over the properties that the server holds: strings compare ignoring
+    /// case, a missing property matches no comparison, and an empty collection restricts nothing.
+    /// </summary>
     public abstract class SearchFilter
     {
+        private readonly PropertyDefinitionBase property;
+        private readonly object value;
+        private SearchFilter() { }
+        private SearchFilter(PropertyDefinitionBase property, object value) { this.property = property; this.value = value; }
+
+        internal abstract bool Matches(ServiceObject o);
+
+        private int? Compare(ServiceObject o) => o.Values.GetValueOrDefault(property.Key) switch
+        {
+            null => null,
+            DateTime d => d.CompareTo(Convert.ToDateTime(value)),
+            string s => string.Compare(s, Convert.ToString(value), StringComparison.OrdinalIgnoreCase),
+            bool b => b == Convert.ToBoolean(value) ? 0 : null,
+            object held => Convert.ToDouble(held).CompareTo(Convert.ToDouble(value)),
+        };
+
+        public class IsEqualTo : SearchFilter
+        {
+            public IsEqualTo(PropertyDefinitionBase propertyDefinition, object value) : base(propertyDefinition, value) { }
+            internal override bool Matches(ServiceObject o) => Compare(o) == 0;
+        }
+
+        public class IsGreaterThanOrEqualTo : SearchFilter
+        {
+            public IsGreaterThanOrEqualTo(PropertyDefinitionBase propertyDefinition, object value) : base(propertyDefinition, value) { }
+            internal override bool Matches(ServiceObject o) => Compare(o) >= 0;
+        }
+
+        public class IsLessThanOrEqualTo : SearchFilter
+        {
+            public IsLessThanOrEqualTo(PropertyDefinitionBase propertyDefinition, object value) : base(propertyDefinition, value) { }
+            internal override bool Matches(ServiceObject o) => Compare(o) <= 0;
+        }
+
+        public class ContainsSubstring : SearchFilter
+        {
+            public ContainsSubstring(PropertyDefinitionBase propertyDefinition, string value) : base(propertyDefinition, value) { }
+            internal override bool Matches(ServiceObject o) => o.Values.GetValueOrDefault(property.Key) is string s && s.Contains((string)value, StringComparison.OrdinalIgnoreCase);
+        }
+
         public class SearchFilterCollection : SearchFilter
         {
             public LogicalOperator LogicalOperator { get; }
@@ -291,6 +421,9 @@ namespace Microsoft.Exchange.WebServices.Data
                 LogicalOperator = logicalOperator;
                 Filters = new List<SearchFilter>(searchFilters);
             }
+
+            internal override bool Matches(ServiceObject o) => Filters.Count == 0
+                || (LogicalOperator == LogicalOperator.And ? Filters.All(f => f.Matches(o)) : Filters.Any(f => f.Matches(o)));
         }
     }
 }

@@ -30,11 +30,17 @@
 #   #     "Permissions": [ { "User", "AccessRights": [string] } ], "Items": [ item ] } ]
 #   #   "PublicFolders": [ { "Name", "ParentPath", "EntryID", "Replicas": [string], ... } ]
 #   # EWS (stubs/EwsManagedApi.cs, jobs E1-E7) reads these keys as well:
-#   #   Folders[].Items: [ item ]; a folder's size is the sum of its items' Size.
-#   #   item (all keys optional): "Subject", "Size" (bytes), "IsRead" (default false);
-#   #     a meeting (in the "/Calendar" folder): "Start", "End" (ISO 8601), "Organizer",
-#   #     "RequiredAttendees": [address], "OptionalAttendees": [address], "Location".
+#   #   Folders[].Items and PublicFolders[].Items: [ item ]; a folder's size is the sum of its
+#   #   items' Size. Its items' ids are counted from 0 in this order.
+#   #   item (all keys optional): "Subject", "Body" (text), "Size" (bytes), "IsRead" (default
+#   #     false), "ItemClass" (default IPM.Appointment in "/Calendar", else IPM.Note),
+#   #     "DateTimeReceived", "DateTimeSent" (ISO 8601; each defaults to the other),
+#   #     a message's "From", "To": [address], "ReceivedBy", "InternetMessageId", "InReplyTo",
+#   #     "Attachments": [ { "Name", "Size" (bytes) } ];
+#   #     a meeting's "Start", "End" (ISO 8601), "Organizer", "RequiredAttendees": [address],
+#   #     "OptionalAttendees": [address], "Location".
 #   #   EWS finds a mailbox by PrimarySmtpAddress or LegacyExchangeDN.
+#   #   EWS finds a public folder by its EntryID (a hex entry id).
 #   #   "EwsCredentials": { "UserName", "Password", "Domain" } (optional): the only account
 #   #     that EWS accepts; without it any account is accepted.
 #   # Later cmdlets add further top-level keys (e.g. "Servers", "AdminAuditLogs",
