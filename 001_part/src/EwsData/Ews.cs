@@ -194,8 +194,7 @@ namespace EwsData
         }
 
         /// <summary>
-        /// Every item of the folder that searchFilter finds (all of them when it is null), page by
-        /// page, with its recipients and attachments.
+        /// Every item of the folder that searchFilter finds, page by page, with recipients and attachments.
         /// </summary>
         private List<Item> findItems(FolderId folderId, SearchFilter searchFilter)
         {
@@ -269,9 +268,8 @@ namespace EwsData
         }
 
         /// <summary>
-        /// Writes a line of the properties for each item that searchFilter finds in the listed
-        /// folders of each mailbox (all of its folders when none are listed), and returns a
-        /// java.util.ArrayList of the number of lines written for each mailbox.
+        /// Writes a line for each item that searchFilter finds in the listed folders of each mailbox
+        /// (all of them when none are listed).
         /// </summary>
         public _jobject* GetMailboxContent(JNIEnv_* jniEnv, _jobject* nativeException, List<string> mailAddresses, List<int> mailboxIds, SearchFilter searchFilter, List<string> properties, List<string> folders, _jstring* jFileName, string separator, bool notMsSql, bool hasAttachmentFilter)
         {
@@ -300,8 +298,8 @@ namespace EwsData
         }
 
         /// <summary>
-        /// Creates the file and writes the lines of the folders of each source (a mailbox or public
-        /// folder, with its id), and returns a java.util.ArrayList of the lines written for each.
+        /// Creates the file, writes the lines of each source's folders (a mailbox or public folder,
+        /// with its id), and returns a java.util.ArrayList of the lines written for each source.
         /// </summary>
         private _jobject* writeContent(List<String> sources, List<int> ids, Func<String, List<Folder>> foldersOf, SearchFilter searchFilter, List<String> properties, _jstring* jFileName, String separator, bool notMsSql, bool hasAttachmentFilter)
         {
@@ -400,9 +398,8 @@ namespace EwsData
         }
 
         /// <summary>
-        /// The values of the properties, in order, joined by the separator, ending in a newline. For
-        /// a tab-separated file a backslash, tab, carriage return or newline in a value is written as
-        /// \\, \t, \r or \n; for MS SQL's bulk load, which has no escapes, line breaks become spaces.
+        /// The values of the properties joined by the separator: escaped for a tab-separated load,
+        /// and with line breaks as spaces for MS SQL's bulk load, which has no escapes.
         /// </summary>
         private String formatLine(Dictionary<String, String> values, List<String> properties, String separator, bool notMsSql)
         {
