@@ -135,6 +135,13 @@ namespace PowershellData
 			return this.env->NewObjectA(this.listClass, this.listConID, null);
 		}
 
+		public unsafe _jobject* NewJNIInteger(int value)
+		{
+			jvalue arg = default;
+			arg.i = value;
+			return this.env->NewObjectA(this.intClass, this.intConID, &arg);
+		}
+
 		public unsafe void AddJNIListValue(_jobject* list, _jobject* value)
 		{
 			jvalue arg = default;

@@ -89,7 +89,7 @@ namespace PowershellData
                 jCallBackList = callBackList;
             }
             Log(2, "Powershell::executeSearchCmdAsync ends, records: " + total);
-            return newInteger(total);
+            return NewJNIInteger(total);
         }
 
         /// <summary>
@@ -169,13 +169,6 @@ namespace PowershellData
                 env->DeleteLocalRef((_jobject*)value);
             }
             return result;
-        }
-
-        private _jobject* newInteger(int value)
-        {
-            jvalue arg = default;
-            arg.i = value;
-            return env->NewObjectA(intClass, intConID, &arg);
         }
 
         public void ExecuteCmdletAsync(CmdletDetails cmdLetDetails) { throw new NotImplementedException(); }
@@ -298,7 +291,7 @@ namespace PowershellData
                 env->DeleteGlobalRef(jCallBackList);
                 jCallBackList = callBackList;
             }
-            return newInteger(recordCount);
+            return NewJNIInteger(recordCount);
         }
 
         /// <summary>
@@ -314,7 +307,7 @@ namespace PowershellData
             {
                 sendRecord(record);
             }
-            return newInteger(recordCount);
+            return NewJNIInteger(recordCount);
         }
 
         /// <summary>
@@ -367,7 +360,7 @@ namespace PowershellData
                 env->DeleteLocalRef(row);
                 count++;
             }
-            return newInteger(count);
+            return NewJNIInteger(count);
         }
 
         /// <summary>
