@@ -24,6 +24,14 @@
 #       "Name", "Server", "Mounted": bool, "DatabaseSize",   # the last two shown with -Status
 #       "Permissions": [ { "User", "AccessRights": [string] } ]
 #   } ],
+#   "Servers": [ {                     # Windows servers, for the WMI stand-in (WindowsServerWmi)
+#       "Name",                        # Get-WmiObject -ComputerName; other names are unreachable
+#       "Volumes": [ { "DriveLetter" ("C:"), "Label", "Capacity", "FreeSpace" } ],  # Win32_Volume
+#       "OperatingSystem": { "Locale" ("0409"), "TotalVisibleMemorySize", "FreePhysicalMemory",
+#           "TotalVirtualMemorySize", "FreeVirtualMemory" },    # Win32_OperatingSystem, in KB
+#       "Processors": [ { "DeviceID", "Name", "LoadPercentage" } ]                   # Win32_Processor
+#       ... each object's further properties are passed through as-is
+#   } ],
 #   # Shared by several cmdlets (document their further keys here):
 #   #   Mailboxes[].Folders: [ { "Name", "FolderPath" ("/Inbox/Projects", from the mailbox
 #   #     root), "FolderClass" ("IPF.Note", "IPF.Appointment" ...),
