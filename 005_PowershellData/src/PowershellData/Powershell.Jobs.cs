@@ -1,5 +1,11 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
 using System.Management.Automation;
+using msclr.interop;
 
 namespace PowershellData
 {
@@ -60,13 +66,201 @@ namespace PowershellData
         public void executeCommand(_jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
     }
 
-    // Declarations of the WMI members that later work fills; each throws until then.
+    // The WMI jobs (P26-P29), each in the runspace cached under the name that Java gives.
     public unsafe partial class InvokeCmd
     {
-        public void initializeRunspace(JNIEnv_* jniEnv, _jobject* domainCredentials, _jstring* runSpaceName) { throw new NotImplementedException(); }
-        public _jobject* getVolume(JNIEnv_* jniEnv, _jstring* jserverName, _jobjectArray* jdrivesName, _jobjectArray* jcolumnList, _jobject* domainCredentials, _jstring* jrunspaceName) { throw new NotImplementedException(); }
-        public _jobject* getCulture(JNIEnv_* jniEnv, _jstring* jserverName, _jobject* domainCredentials, _jstring* jrunspaceName) { throw new NotImplementedException(); }
-        public void getCPUDetails(_jstring* serverName, _jobject* monitorList, _jstring* script) { throw new NotImplementedException(); }
-        public void getMemoryDetails(_jstring* serverName, _jobject* monitorList) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Takes the credentials, then opens or reuses the runspace cached under runSpaceName.
+        /// </summary>
+        public void initializeRunspace(JNIEnv_* jniEnv, _jobject* domainCredentials, _jstring* runSpaceName)
+        {
+            Log(2, "InvokeCmd::initializeRunspace starts");
+            creds = GetJNICredential(domainCredentials);
+            isCredRcvd = creds != null;
+            userNameFinal = isCredRcvd ? creds.UserName : "";
+            this.runSpaceName = ConvertJStringToCSString(runSpaceName);
+            reloadOnException = true;
+            gotrunSpace = true;
+            configureRunspace(this.runSpaceName);
+            Log(2, "InvokeCmd::initializeRunspace ends for user: " + userNameFinal);
+        }
+
+        /// <summary>
+        /// The server's volumes of the asked drives ("C:", as WMI names them) as a java.util.ArrayList
+        /// of rows of the columns. The constructor used here sets no error object, so failures are
+        /// only logged.
+        /// </summary>
+        public _jobject* getVolume(JNIEnv_* jniEnv, _jstring* jserverName, _jobjectArray* jdrivesName, _jobjectArray* jcolumnList, _jobject* domainCredentials, _jstring* jrunspaceName)
+        {
+            Log(2, "InvokeCmd::getVolume starts");
+            _jobject* volumes = NewJNIList();
+            String serverName = ConvertJStringToCSString(jserverName);
+            initializeRunspace(jniEnv, domainCredentials, jrunspaceName);
+            colNames = convertJsObjArrayToList(jcolumnList);
+            List<String> drives = convertJsObjArrayToList(jdrivesName).ConvertAll(drive => "DriveLetter = '" + drive + "'");
+            if (drives.Count > 0)
+            {
+                String filter = EscapeString(String.Join(" OR ", drives), "'");
+                sendRows(getWmiObject(serverName, "Win32_Volume -Filter '" + filter + "'", "getVolume"), volumes, serverName);
+            }
+            Log(2, "InvokeCmd::getVolume ends");
+            return volumes;
+        }
+
+        /// <summary>
+        /// The culture name of the server's locale (e.g. "en-US" for 0409) as a java.lang.String,
+        /// or null when it can't be read. Failures are only logged, as in getVolume.
+        /// </summary>
+        public _jobject* getCulture(JNIEnv_* jniEnv, _jstring* jserverName, _jobject* domainCredentials, _jstring* jrunspaceName)
+        {
+            Log(2, "InvokeCmd::getCulture starts");
+            _jobject* culture = null;
+            String serverName = ConvertJStringToCSString(jserverName);
+            initializeRunspace(jniEnv, domainCredentials, jrunspaceName);
+            try
+            {
+                foreach (PSObject pso in getWmiObject(serverName, "Win32_OperatingSystem", "getCulture"))
+                {
+                    int locale = Convert.ToInt32(pso.Properties["Locale"].Value.ToString(), 16);
+                    culture = (_jobject*)ConvertCSStringToJString(CultureInfo.GetCultureInfo(locale).Name);
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "InvokeCmd::getCulture exception: " + e.Message);
+                FillError(serverName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            return culture;
+        }
+
+        /// <summary>
+        /// Runs the caller's script, which finds the server in $ComputerName and the credential in
+        /// $Credential. Each output object becomes a row of its properties, sent to the listener
+        /// and added to monitorList.
+        /// </summary>
+        public void getCPUDetails(_jstring* serverName, _jobject* monitorList, _jstring* script)
+        {
+            Log(2, "InvokeCmd::getCPUDetails starts");
+            String server = ConvertJStringToCSString(serverName);
+            sendRows(runScript(server, ConvertJStringToCSString(script), "getCPUDetails"), monitorList, server);
+            Log(2, "InvokeCmd::getCPUDetails ends");
+        }
+
+        /// <summary>
+        /// The memory figures (in KB) of the server's operating system, as a row sent to the
+        /// listener and added to monitorList.
+        /// </summary>
+        public void getMemoryDetails(_jstring* serverName, _jobject* monitorList)
+        {
+            Log(2, "InvokeCmd::getMemoryDetails starts");
+            String server = ConvertJStringToCSString(serverName);
+            colNames = new List<String> { "TotalVisibleMemorySize", "FreePhysicalMemory", "TotalVirtualMemorySize", "FreeVirtualMemory" };
+            sendRows(getWmiObject(server, "Win32_OperatingSystem", "getMemoryDetails"), monitorList, server);
+            Log(2, "InvokeCmd::getMemoryDetails ends");
+        }
+
+        private Collection<PSObject> getWmiObject(String serverName, String arguments, String method)
+        {
+            return runScript(serverName, "Get-WmiObject -Class " + arguments + " -ComputerName $ComputerName" + (isCredRcvd ? " -Credential $Credential" : ""), method);
+        }
+
+        /// <summary>
+        /// Runs the script in the runspace, with the server in $ComputerName and the credential in
+        /// $Credential. A failure reinitialises the runspace once and runs the script again; a
+        /// failure after that is logged and reported.
+        /// </summary>
+        private Collection<PSObject> runScript(String serverName, String script, String method)
+        {
+            Collection<PSObject> results = new Collection<PSObject>();
+            String errMsg = null;
+            try
+            {
+                if (!gotrunSpace)
+                {
+                    throw new Exception("Unable to open the runspace " + runSpaceName);
+                }
+                ps.Streams.ClearStreams();
+                ps.Runspace.SessionStateProxy.SetVariable("ComputerName", serverName);
+                ps.Runspace.SessionStateProxy.SetVariable("Credential", creds);
+                ps.Commands = new PSCommand().AddScript(script);
+                results = ps.Invoke();
+                foreach (ErrorRecord error in ps.Streams.Error)
+                {
+                    errMsg += error.ToString();
+                }
+            }
+            catch (Exception e)
+            {
+                errMsg = e.Message;
+            }
+            if (errMsg != null && reloadOnException)
+            {
+                Log(2, "InvokeCmd::" + method + " exception: " + errMsg + ", reinitialising the runspace");
+                reloadOnException = false;
+                gotrunSpace = true;
+                reintializeRunspace();
+                return runScript(serverName, script, method);
+            }
+            if (errMsg != null)
+            {
+                Log(2, "InvokeCmd::" + method + " exception: " + errMsg);
+                FillError(serverName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", errMsg);
+            }
+            return results;
+        }
+
+        /// <summary>
+        /// Adds a row of each object to the list, and hands it to the listener when there is one.
+        /// </summary>
+        private void sendRows(Collection<PSObject> results, _jobject* list, String serverName)
+        {
+            try
+            {
+                foreach (PSObject pso in results)
+                {
+                    _jobject* row = getRow(pso);
+                    if (nativeListener != null)
+                    {
+                        UpdateJNIListener(nativeListener, row);
+                    }
+                    AddJNIListValue(list, row);
+                    Module1.DeleteLocalRef(env, row);
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "InvokeCmd::sendRows exception: " + e.Message);
+                FillError(serverName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+        }
+
+        /// <summary>
+        /// A java.util.Hashtable of colNames, or of all the object's properties when there are none,
+        /// to their text: "" when missing, "a;b;" when multi-valued.
+        /// </summary>
+        private _jobject* getRow(PSObject pso)
+        {
+            _jobject* row = NewJNIHashtable();
+            marshal_context context = new marshal_context();
+            foreach (String column in colNames ?? pso.Properties.Select(property => property.Name).ToList())
+            {
+                Object value = pso.Properties[column]?.Value;
+                String text = "";
+                if (value is ICollection)
+                {
+                    foreach (Object item in (ICollection)value)
+                    {
+                        text += item + ";";
+                    }
+                }
+                else if (value != null)
+                {
+                    text = value.ToString();
+                }
+                PutJNIHashValue(row, text, context.Marshal_AsSByte(column));
+            }
+            context.Dispose();
+            return row;
+        }
     }
 }
