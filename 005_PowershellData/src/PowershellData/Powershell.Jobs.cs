@@ -5,6 +5,8 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using System.Net;
 using msclr.interop;
 
 namespace PowershellData
@@ -18,21 +20,246 @@ namespace PowershellData
         public void ExecuteCmdletAsync(CmdletDetails cmdLetDetails) { throw new NotImplementedException(); }
         public void getPublicFolderSize(CmdletDetails cmdLetDetails) { throw new NotImplementedException(); }
         public void executeCmdLets(CmdletDetails cmdLetDetails, _jobject* templateValues, _jobject* sourceListener, int index) { throw new NotImplementedException(); }
-        public void executeArchiveCommand(_jobjectArray* mbxDNArray, _jobjectArray* columns, _jobjectArray* pipelineColumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void getRoomDetails(_jobjectArray* jmbxarray, _jstring* serverParam, _jstring* serverVersion, _jobject* nativeListener, _jobjectArray* jcolumns) { throw new NotImplementedException(); }
-        public void executeStatisticsCommand(_jstring* serverName, _jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void executeCreationCommand(_jstring* serverName, _jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// For each mailbox DN, the archive's statistics give the columns, and the mailbox that
+        /// Get-Mailbox passes down the pipeline gives the pipelineColumns, in one row.
+        /// </summary>
+        public void executeArchiveCommand(_jobjectArray* mbxDNArray, _jobjectArray* columns, _jobjectArray* pipelineColumns, _jobject* nativeListener)
+        {
+            Log(2, "Powershell::executeArchiveCommand starts");
+            List<String> columnNames = convertJsObjArrayToList(columns);
+            List<String> pipelineNames = convertJsObjArrayToList(pipelineColumns);
+            columnNames.AddRange(pipelineNames);
+            CmdletDetails cmdLetDetails = new CmdletDetails("Get-Mailbox", null, "Identity", null);
+            foreach (String mbxDN in convertJsObjArrayToList(mbxDNArray))
+            {
+                try
+                {
+                    String command = cmdLetDetails.GetConstructedCommand(mbxDN) + " -PipelineVariable mailbox | Get-MailboxStatistics -Archive"
+                                     + " | Select-Object @{n='Statistics';e={$_}}, @{n='Mailbox';e={$mailbox}}";
+                    foreach (PSObject pso in runCommand(command, "executeArchiveCommand"))
+                    {
+                        PSObject statistics = PSObject.AsPSObject(pso.Properties["Statistics"].Value);
+                        PSObject mailbox = PSObject.AsPSObject(pso.Properties["Mailbox"].Value);
+                        foreach (String column in pipelineNames)
+                        {
+                            statistics.Properties.Remove(column);
+                            statistics.Properties.Add(new PSNoteProperty(column, mailbox.Properties[column]?.Value));
+                        }
+                        _jobject* row = getRow(statistics, columnNames);
+                        UpdateJNIListener(nativeListener, row);
+                        Module1.DeleteLocalRef(env, row);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log(2, "Powershell::executeArchiveCommand exception: " + e.Message);
+                    FillError(mbxDN, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+                }
+            }
+            Log(2, "Powershell::executeArchiveCommand ends");
+        }
+
+        /// <summary>
+        /// The booking settings of each room mailbox. Exchange 2007 (a serverVersion such as
+        /// "Exchange2007_SP1") shows them with Get-MailboxCalendarSettings, later versions with
+        /// Get-CalendarProcessing.
+        /// </summary>
+        public void getRoomDetails(_jobjectArray* jmbxarray, _jstring* serverParam, _jstring* serverVersion, _jobject* nativeListener, _jobjectArray* jcolumns)
+        {
+            Log(2, "Powershell::getRoomDetails starts");
+            String version = ConvertJStringToCSString(serverVersion) ?? "";
+            String command = version.Contains("2007") ? "Get-MailboxCalendarSettings" : "Get-CalendarProcessing";
+            sendRowsForEach(new CmdletDetails(command, null, "Identity", null), convertJsObjArrayToList(jmbxarray), "", jcolumns, nativeListener, "getRoomDetails");
+            Log(2, "Powershell::getRoomDetails ends");
+        }
+
+        public void executeStatisticsCommand(_jstring* serverName, _jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "Powershell::executeStatisticsCommand starts");
+            sendRowsForEach(new CmdletDetails("Get-MailboxStatistics", null, "Identity", null), convertJsObjArrayToList(jmbxarray), "", jcolumns, nativeListener, "executeStatisticsCommand");
+            Log(2, "Powershell::executeStatisticsCommand ends");
+        }
+
+        /// <summary>
+        /// The creation details of each mailbox (WhenCreated and the like) from Get-Mailbox.
+        /// </summary>
+        public void executeCreationCommand(_jstring* serverName, _jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "Powershell::executeCreationCommand starts");
+            sendRowsForEach(new CmdletDetails("Get-Mailbox", null, "Identity", null), convertJsObjArrayToList(jmbxarray), "", jcolumns, nativeListener, "executeCreationCommand");
+            Log(2, "Powershell::executeCreationCommand ends");
+        }
+
+        /// <summary>
+        /// Runs the cmdlet once for each value of its parameter, followed by the pipeline, and
+        /// hands each output object to the listener as a row of the columns. A failure for one
+        /// value is reported and the others still run. Returns the number of rows sent.
+        /// </summary>
+        protected int sendRowsForEach(CmdletDetails cmdLetDetails, List<String> values, String pipeline, _jobjectArray* jcolumns, _jobject* nativeListener, String method)
+        {
+            int count = 0;
+            foreach (String value in values)
+            {
+                try
+                {
+                    Collection<PSObject> results = runCommand(cmdLetDetails.GetConstructedCommand(value) + pipeline, method);
+                    sendRows(results, jcolumns, nativeListener, null);
+                    count += results.Count;
+                }
+                catch (Exception e)
+                {
+                    Log(2, "Powershell::" + method + " exception: " + e.Message);
+                    FillError(value, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+                }
+            }
+            return count;
+        }
         public _jobject* execAdminAuditSearchCmdAsync(CmdletDetails cmdLetDetails) { throw new NotImplementedException(); }
         public _jobject* execAdminAuditSearchCmdEms(CmdletDetails cmdLetDetails) { throw new NotImplementedException(); }
         public _jobject* executeMonitorCommandAsync() { throw new NotImplementedException(); }
         public _jobject* executeMonitorCommand() { throw new NotImplementedException(); }
         public void GetPFAdminPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
         public void GetPFClientPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void setCalendarpermission(_jstring* domain, _jstring* user, _jobjectArray* jmbxarray) { throw new NotImplementedException(); }
-        public void setMbxPermission(_jstring* domain, _jstring* user, _jobjectArray* jserverArray, _jobjectArray* jmbxArray) { throw new NotImplementedException(); }
-        public void assignRolePermission(_jstring* domain, _jstring* user) { throw new NotImplementedException(); }
-        public void getMailboxPermission(_jstring* serverName, _jobjectArray* jmailboxEmailArray, _jobjectArray* jmailboxIdArray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void createTestUser(_jstring* serverName, _jstring* testUserName, _jstring* uPN, _jstring* password, _jstring* orgUnit) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Gives domain\user read access (Reviewer) to each mailbox's Calendar folder. A mailbox
+        /// that fails is reported and the others still run.
+        /// </summary>
+        public void setCalendarpermission(_jstring* domain, _jstring* user, _jobjectArray* jmbxarray)
+        {
+            Log(2, "Powershell::setCalendarpermission starts");
+            try
+            {
+                String account = EscapeString(ConvertJStringToCSString(domain) + "\\" + ConvertJStringToCSString(user), "'");
+                foreach (String mailbox in convertJsObjArrayToList(jmbxarray))
+                {
+                    runCommand("Add-MailboxFolderPermission -Identity '" + EscapeString(mailbox, "'") + ":\\Calendar' -User '" + account + "' -AccessRights Reviewer", "setCalendarpermission");
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::setCalendarpermission exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::setCalendarpermission ends");
+        }
+
+        /// <summary>
+        /// Gives domain\user Receive-As on every mailbox database of each server, and FullAccess
+        /// on each mailbox, so that the mailbox jobs can open the mailboxes. A server or mailbox
+        /// that fails is reported and the others still run.
+        /// </summary>
+        public void setMbxPermission(_jstring* domain, _jstring* user, _jobjectArray* jserverArray, _jobjectArray* jmbxArray)
+        {
+            Log(2, "Powershell::setMbxPermission starts");
+            try
+            {
+                String account = EscapeString(ConvertJStringToCSString(domain) + "\\" + ConvertJStringToCSString(user), "'");
+                foreach (String server in convertJsObjArrayToList(jserverArray))
+                {
+                    runCommand("Get-MailboxDatabase -Server '" + EscapeString(server, "'") + "' | Add-ADPermission -User '" + account + "' -ExtendedRights Receive-As", "setMbxPermission");
+                }
+                foreach (String mailbox in convertJsObjArrayToList(jmbxArray))
+                {
+                    runCommand("Add-MailboxPermission -Identity '" + EscapeString(mailbox, "'") + "' -User '" + account + "' -AccessRights FullAccess", "setMbxPermission");
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::setMbxPermission exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::setMbxPermission ends");
+        }
+
+        /// <summary>
+        /// Assigns domain\user the roles that the Exchange jobs read through: View-Only
+        /// Configuration (databases, servers, public folders), View-Only Recipients (mailboxes,
+        /// their permissions and statistics) and Audit Logs (the audit log searches and policy).
+        /// A role that fails is reported and the others are still assigned.
+        /// </summary>
+        public void assignRolePermission(_jstring* domain, _jstring* user)
+        {
+            Log(2, "Powershell::assignRolePermission starts");
+            try
+            {
+                String account = EscapeString(ConvertJStringToCSString(domain) + "\\" + ConvertJStringToCSString(user), "'");
+                foreach (String role in new String[] { "View-Only Configuration", "View-Only Recipients", "Audit Logs" })
+                {
+                    runCommand("New-ManagementRoleAssignment -Role '" + role + "' -User '" + account + "'", "assignRolePermission");
+                }
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::assignRolePermission exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::assignRolePermission ends");
+        }
+
+        /// <summary>
+        /// For each (email, id) pair, the rows of Get-MailboxPermission carry the id as mailboxId.
+        /// </summary>
+        public void getMailboxPermission(_jstring* serverName, _jobjectArray* jmailboxEmailArray, _jobjectArray* jmailboxIdArray, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "Powershell::getMailboxPermission starts");
+            List<String> columnNames = convertJsObjArrayToList(jcolumns);
+            List<String> emails = convertJsObjArrayToList(jmailboxEmailArray);
+            CmdletDetails cmdLetDetails = new CmdletDetails("Get-MailboxPermission", null, "Identity", null);
+            msclr.interop.marshal_context context = new msclr.interop.marshal_context();
+            for (int i = 0; i < emails.Count; i++)
+            {
+                try
+                {
+                    _jobject* jid = Module1.GetObjectArrayElement(env, jmailboxIdArray, i);
+                    String mailboxId = jid == null ? "" : env->CallLongMethodA(jid, longValueID, null).ToString();
+                    if (jid != null)
+                    {
+                        Module1.DeleteLocalRef(env, jid);
+                    }
+                    foreach (PSObject pso in runCommand(cmdLetDetails.GetConstructedCommand(emails[i]), "getMailboxPermission"))
+                    {
+                        _jobject* row = getRow(pso, columnNames);
+                        PutJNIHashValue(row, mailboxId, context.Marshal_AsSByte("mailboxId"));
+                        UpdateJNIListener(nativeListener, row);
+                        Module1.DeleteLocalRef(env, row);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log(2, "Powershell::getMailboxPermission exception: " + e.Message);
+                    FillError(emails[i], "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+                }
+            }
+            context.Dispose();
+            Log(2, "Powershell::getMailboxPermission ends");
+        }
+
+        /// <summary>
+        /// Creates the test user's mailbox. The password goes to the session as a SecureString
+        /// variable, so it is not in the command text that is logged.
+        /// </summary>
+        public void createTestUser(_jstring* serverName, _jstring* testUserName, _jstring* uPN, _jstring* password, _jstring* orgUnit)
+        {
+            Log(2, "Powershell::createTestUser starts on " + ConvertJStringToCSString(serverName));
+            try
+            {
+                if (isRunSpaceLoaded)
+                {
+                    ((Runspace)runSpaceHash["runspace"]).SessionStateProxy.SetVariable("testUserPassword", new NetworkCredential("", ConvertJStringToCSString(password)).SecurePassword);
+                }
+                runCommand("New-Mailbox -Name '" + EscapeString(ConvertJStringToCSString(testUserName), "'") + "' -UserPrincipalName '" + EscapeString(ConvertJStringToCSString(uPN), "'")
+                           + "' -Password $testUserPassword -OrganizationalUnit '" + EscapeString(ConvertJStringToCSString(orgUnit), "'") + "'", "createTestUser");
+            }
+            catch (Exception e)
+            {
+                Log(2, "Powershell::createTestUser exception: " + e.Message);
+                FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
+            }
+            Log(2, "Powershell::createTestUser ends");
+        }
     }
 
     public unsafe class InboxRulePowershell : Powershell
@@ -42,7 +269,18 @@ namespace PowershellData
         {
         }
 
-        public int getForwardAddress(_jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The inbox rules of each mailbox that forward or redirect mail become rows of the
+        /// columns. Returns how many such rules were found.
+        /// </summary>
+        public int getForwardAddress(_jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "InboxRulePowershell::getForwardAddress starts");
+            int count = sendRowsForEach(new CmdletDetails("Get-InboxRule", null, "Mailbox", null), convertJsObjArrayToList(jmbxarray),
+                                        " | Where-Object { $_.ForwardTo -or $_.ForwardAsAttachmentTo -or $_.RedirectTo }", jcolumns, nativeListener, "getForwardAddress");
+            Log(2, "InboxRulePowershell::getForwardAddress found " + count);
+            return count;
+        }
     }
 
     public unsafe class MailboxFoldPermPowershell : Powershell
@@ -52,18 +290,203 @@ namespace PowershellData
         {
         }
 
-        public void GetMailboxFolderPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobjectArray* jmailboxDNArrayList, _jobjectArray* jfolderArray, _jobject* nativeListener) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The permissions on each mailbox's folders, one Get-MailboxFolderPermission on
+        /// 'mailbox:\folder' for each pair.
+        /// </summary>
+        public void GetMailboxFolderPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobjectArray* jmailboxDNArrayList, _jobjectArray* jfolderArray, _jobject* nativeListener)
+        {
+            Log(2, "MailboxFoldPermPowershell::GetMailboxFolderPermission starts");
+            List<String> folders = convertJsObjArrayToList(jfolderArray);
+            List<String> identities = new List<String>();
+            foreach (String mailbox in convertJsObjArrayToList(jmailboxDNArrayList))
+            {
+                foreach (String folder in folders)
+                {
+                    identities.Add(mailbox + ":\\" + folder);
+                }
+            }
+            sendRowsForEach(new CmdletDetails("Get-MailboxFolderPermission", null, "Identity", null), identities, "", jcolumns, nativeListener, "GetMailboxFolderPermission");
+            Log(2, "MailboxFoldPermPowershell::GetMailboxFolderPermission ends");
+        }
     }
 
     // Declarations of the Exchange Online members that later work fills; each throws until then.
     public unsafe partial class O365Powershell
     {
-        public void setCredentials(JNIEnv_* jniEnv, _jobject* domainCredentials, msclr.interop.marshal_context context) { throw new NotImplementedException(); }
-        public bool connectRemotePowerShell(Uri connectionUri, int attempt) { throw new NotImplementedException(); }
-        public void executeCommand(_jstring* command, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public _jobject* executeCommand(_jstring* command, _jobjectArray* jcolumns) { throw new NotImplementedException(); }
-        public void executeCommand(_jobjectArray* jmbxarray, _jstring* jcommand, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void executeCommand(_jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Takes the credential of domainCredentials and its user name, which keys the session cache.
+        /// </summary>
+        public void setCredentials(JNIEnv_* jniEnv, _jobject* domainCredentials, msclr.interop.marshal_context context)
+        {
+            creds = GetJNICredential(domainCredentials);
+            isCredRcvd = creds != null;
+            userNameFinal = isCredRcvd ? creds.UserName : "";
+            Log(2, "O365Powershell::setCredentials user: " + userNameFinal);
+        }
+
+        /// <summary>
+        /// Opens a session at connectionUri with Basic authentication, imports it and caches it for
+        /// the user. A failure leaves its message in errMessage.
+        /// </summary>
+        public bool connectRemotePowerShell(Uri connectionUri, int attempt)
+        {
+            try
+            {
+                Log(2, "O365Powershell::connectRemotePowerShell attempt " + attempt + " at " + connectionUri);
+                // The host owns its runspace, so removeRunSpace's Dispose of the cached host closes it.
+                ps = PowerShell.Create(RunspaceMode.NewRunspace);
+                runSpace = ps.Runspace;
+                PSCommand cmd = new PSCommand();
+                cmd.AddCommand("New-PSSession");
+                cmd.AddParameter("ConfigurationName", "Microsoft.Exchange");
+                cmd.AddParameter("ConnectionUri", connectionUri);
+                if (isCredRcvd)
+                {
+                    cmd.AddParameter("Credential", creds);
+                }
+                cmd.AddParameter("Authentication", "Basic");
+                cmd.AddParameter("AllowRedirection");
+                ps.Commands = cmd;
+                Collection<PSSession> sessions = ps.Invoke<PSSession>();
+                String errMsg = null;
+                Powershell session = new Powershell(env, ps);
+                session.readError("connectRemotePowerShell", ref errMsg);
+                if (sessions.Count != 1)
+                {
+                    throw new Exception(errMsg ?? "Unexpected number of Remote Runspace connections returned.");
+                }
+                cmd = new PSCommand();
+                cmd.AddCommand("Set-Variable").AddParameter("Name", "session").AddParameter("Value", sessions[0]);
+                ps.Commands = cmd;
+                ps.Invoke();
+                session.executeCommand("Import-PSSession -Session $session -AllowClobber", "connectRemotePowerShell", ref errMsg, false);
+                runSpaceHash = new Hashtable();
+                runSpaceHash.Add("powershell", ps);
+                O365RunSpaceCache.addRunSpaceHash(userNameFinal, runSpaceHash);
+                useCachedRunSpace = true;
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log(2, "O365Powershell::connectRemotePowerShell exception: " + e.Message);
+                errMessage = e.Message;
+                ps?.Dispose();
+                ps = null;
+                runSpace = null;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Runs the command and hands each output object to the listener as a row of the columns.
+        /// </summary>
+        public void executeCommand(_jstring* command, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "O365Powershell::executeCommand starts");
+            loadSession();
+            runCommand(ConvertJStringToCSString(command), userNameFinal, "executeCommand", jcolumns, nativeListener, null);
+            Log(2, "O365Powershell::executeCommand ends");
+        }
+
+        /// <summary>
+        /// Runs the command and returns its output as a java.util.ArrayList of rows.
+        /// </summary>
+        public _jobject* executeCommand(_jstring* command, _jobjectArray* jcolumns)
+        {
+            Log(2, "O365Powershell::executeCommand list starts");
+            _jobject* list = NewJNIList();
+            loadSession();
+            runCommand(ConvertJStringToCSString(command), userNameFinal, "executeCommand", jcolumns, null, list);
+            return list;
+        }
+
+        /// <summary>
+        /// Runs jcommand with -Identity for each mailbox, e.g. Get-MailboxStatistics, and sends the rows
+        /// to the listener.
+        /// </summary>
+        public void executeCommand(_jobjectArray* jmbxarray, _jstring* jcommand, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "O365Powershell::executeCommand statistics starts");
+            CmdletDetails cmdLetDetails = new CmdletDetails(ConvertJStringToCSString(jcommand), null, "Identity", null);
+            loadSession();
+            foreach (String mailbox in convertJsObjArrayToList(jmbxarray))
+            {
+                runCommand(cmdLetDetails.GetConstructedCommand(mailbox), mailbox, "executeCommand", jcolumns, nativeListener, null);
+            }
+        }
+
+        /// <summary>
+        /// The mobile devices of each mailbox (Get-MobileDeviceStatistics -Mailbox), sent to the
+        /// listener as rows of the columns.
+        /// </summary>
+        public void executeCommand(_jobjectArray* jmbxarray, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "O365Powershell::executeCommand sync starts");
+            CmdletDetails cmdLetDetails = new CmdletDetails("Get-MobileDeviceStatistics", null, "Mailbox", null);
+            loadSession();
+            foreach (String mailbox in convertJsObjArrayToList(jmbxarray))
+            {
+                runCommand(cmdLetDetails.GetConstructedCommand(mailbox), mailbox, "executeCommand", jcolumns, nativeListener, null);
+            }
+        }
+
+        /// <summary>
+        /// Takes the user's cached session, or prepares one. A session that can't be opened is
+        /// reported through nativeException, and no command then runs.
+        /// </summary>
+        private bool loadSession()
+        {
+            if (useCachedRunSpace)
+            {
+                ps = (PowerShell)runSpaceHash["powershell"];
+            }
+            else if (!prepareRemotePowerShell())
+            {
+                FillError(userNameFinal, "ERROR", "CONNECTION_FAILED", "PowerShell", "Connection", errMessage);
+            }
+            return ps != null;
+        }
+
+        /// <summary>
+        /// Runs the command in the session and sends its rows to the listener, or adds them to the
+        /// list. An error is reported under key. When the session throws, it is dropped and the
+        /// command runs once more in a new one.
+        /// </summary>
+        private void runCommand(String command, String key, String method, _jobjectArray* jcolumns, _jobject* listener, _jobject* list)
+        {
+            if (ps == null)
+            {
+                return;
+            }
+            String errMsg = null;
+            Powershell session = new Powershell(env, ps);
+            Collection<PSObject> results = new Collection<PSObject>();
+            try
+            {
+                results = session.executeCommand(command, method, ref errMsg, false);
+            }
+            catch (Exception e)
+            {
+                Log(2, "O365Powershell::" + method + " exception: " + e.Message);
+                errMsg = e.Message;
+                if (reloadOnException)
+                {
+                    reloadOnException = false;
+                    removeRunSpace();
+                    useCachedRunSpace = false;
+                    ps = null;
+                    loadSession();
+                    runCommand(command, key, method, jcolumns, listener, list);
+                    return;
+                }
+            }
+            if (errMsg != null)
+            {
+                FillError(key, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", errMsg);
+            }
+            session.sendRows(results, jcolumns, listener, list);
+        }
     }
 
     // The WMI jobs (P26-P29), each in the runspace cached under the name that Java gives.

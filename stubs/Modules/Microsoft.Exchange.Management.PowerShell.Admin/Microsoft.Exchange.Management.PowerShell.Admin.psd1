@@ -11,6 +11,18 @@
         'Get-AdminAuditLogConfig'
         'Set-AdminAuditLogConfig'
         'Get-MailboxDatabase'
+        'Add-MailboxFolderPermission'
+        'Add-MailboxPermission'
+        'Add-ADPermission'
+        'Get-ADPermission'
+        'New-ManagementRoleAssignment'
+        'Get-ManagementRoleAssignment'
+        'New-Mailbox'
+        'Get-MailboxStatistics'
+        'Get-CalendarProcessing'
+        'Get-MailboxCalendarSettings'
+        'Get-InboxRule'
+        'Get-MailboxFolderPermission'
     )
     CmdletsToExport   = @()
     VariablesToExport = @()

@@ -12,6 +12,13 @@
 #       "RecipientTypeDetails",       # e.g. UserMailbox, SharedMailbox, RoomMailbox
 #       "WhenCreated",                # ISO 8601 string; emitted as [datetime]
 #       "Permissions": [ { "User", "AccessRights": [string], "IsInherited": bool, "Deny": bool } ]
+#       "Statistics": { "ItemCount", "TotalItemSize", ... },        # Get-MailboxStatistics
+#       "ArchiveStatistics": { ... },   # the archive's, for -Archive; no key: no archive
+#       "CalendarProcessing": { "AutomateProcessing", "BookingWindowInDays", ... },  # booking
+#       "CalendarSettings": { ... },    # settings, as Get-CalendarProcessing and as Exchange
+#                                       # 2007's Get-MailboxCalendarSettings show them
+#       "InboxRules": [ { "Name", "ForwardTo": [string], "ForwardAsAttachmentTo": [string],
+#                         "RedirectTo": [string], ... } ]             # Get-InboxRule
 #       ... any further mailbox properties are passed through as-is
 #   } ],
 #   "AdminAuditLogConfig": {          # missing keys take the defaults in $AuditDefaults
@@ -22,7 +29,8 @@
 #   }
 #   "Databases": [ {                   # mailbox databases
 #       "Name", "Server", "Mounted": bool, "DatabaseSize",   # the last two shown with -Status
-#       "Permissions": [ { "User", "AccessRights": [string] } ]
+#       "Permissions": [ { "User", "AccessRights": [string],   # Add-/Get-ADPermission
+#                          "ExtendedRights": [string] } ]     # e.g. ["Receive-As"]
 #   } ],
 #   "Servers": [ {                     # Windows servers, for the WMI stand-in (WindowsServerWmi)
 #       "Name",                        # Get-WmiObject -ComputerName; other names are unreachable
@@ -39,6 +47,10 @@
 #   #   "PublicFolders": [ { "Name", "ParentPath", "EntryID", "Replicas": [string], ... } ]
 #   # Later cmdlets add further top-level keys (e.g. "Servers", "AdminAuditLogs",
 #   # "RoleAssignments") and document them here.
+#   "RoleAssignments": [ {             # New-/Get-ManagementRoleAssignment
+#       "Name",                        # "<Role>-<user>" unless given
+#       "Role", "RoleAssigneeName"     # the role and the user as given, e.g. "CONTOSO\\svc"
+#   } ],
 # }
 
 Set-StrictMode -Version 3.0
@@ -235,6 +247,283 @@ function Get-MailboxDatabase {
             $o.Mounted = if ($Status) { [bool](Get-Prop $db 'Mounted') } else { $null }
             $o.DatabaseSize = if ($Status) { Get-Prop $db 'DatabaseSize' } else { $null }
             [pscustomobject]$o
+        }
+    }
+}
+
+# --- P18, P19, P20, P23: permission and provisioning -----------------------------------
+
+# Writes the error with which Exchange refuses a change, through the calling cmdlet.
+function Write-StandInRefusal($Cmdlet, [string] $Message, $Target, [string] $Category = 'ResourceExists') {
+    $Cmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+            [System.InvalidOperationException]::new($Message), 'OperationRefused', $Category, $Target))
+}
+
+# Whether an entry of $Permissions already gives $User every right of $Rights (listed under $Key).
+function Test-StandInGrant($Permissions, [string] $User, [string[]] $Rights, [string] $Key) {
+    foreach ($perm in $Permissions) {
+        $held = @(Get-Prop $perm $Key)
+        if ((Get-Prop $perm 'User') -eq $User -and -not (Get-Prop $perm 'Deny') -and -not @($Rights | Where-Object { $_ -and $_ -notin $held })) { return $true }
+    }
+    $false
+}
+
+function Add-MailboxFolderPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0)] [string] $Identity,
+        [Parameter(Mandatory)] [string] $User,
+        [Parameter(Mandatory)] [string[]] $AccessRights
+    )
+    $data = Read-StandInData
+    $mailbox, $path = $Identity -split ':\\', 2
+    $mbx = Resolve-StandInMailbox $PSCmdlet $data $mailbox
+    if (-not $mbx) { return }
+    $folder = @(Get-Prop $mbx 'Folders' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'FolderPath') -eq '/' + ($path -replace '\\', '/') })
+    if (-not $folder) {
+        return Write-StandInRefusal $PSCmdlet "The operation couldn't be performed because '$Identity' couldn't be found." $Identity 'ObjectNotFound'
+    }
+    $perms = @(Get-Prop $folder[0] 'Permissions' | Where-Object { $null -ne $_ })
+    # A user holds one entry per folder: Exchange refuses a second one whatever its rights.
+    if ($perms | Where-Object { (Get-Prop $_ 'User') -eq $User }) {
+        return Write-StandInRefusal $PSCmdlet "An existing permission entry was found for user: $User." $Identity
+    }
+    $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = [string[]]$AccessRights }
+    Set-Prop $folder[0] 'Permissions' @($perms + $perm)
+    Save-StandInData $data
+    [pscustomobject][ordered]@{ Identity = $Identity; FolderName = Get-Prop $folder[0] 'Name'; User = $User; AccessRights = [string[]]$AccessRights }
+}
+
+function Add-MailboxPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [Parameter(Mandatory)] [string] $User,
+        [Parameter(Mandatory)] [string[]] $AccessRights
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if (-not $mbx) { return }
+        $perms = @(Get-Prop $mbx 'Permissions' | Where-Object { $null -ne $_ })
+        if (Test-StandInGrant $perms $User $AccessRights 'AccessRights') {
+            return Write-StandInRefusal $PSCmdlet "An existing permission entry was found for user: $User." $Identity
+        }
+        $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = [string[]]$AccessRights; IsInherited = $false; Deny = $false }
+        Set-Prop $mbx 'Permissions' @($perms + $perm)
+        Save-StandInData $data
+        [pscustomobject][ordered]@{ Identity = Get-Prop $mbx 'Name'; User = $User; AccessRights = [string[]]$AccessRights; IsInherited = $false; Deny = $false }
+    }
+}
+
+# Permissions on a mailbox database (the only directory objects that the stand-in holds).
+function Find-StandInDatabase($Cmdlet, $Data, [string] $Identity) {
+    $db = @(Get-Prop $Data 'Databases' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'Name') -eq $Identity })
+    if ($db) { return $db[0] }
+    Write-StandInRefusal $Cmdlet "The operation couldn't be performed because object '$Identity' couldn't be found." $Identity 'ObjectNotFound'
+}
+
+function Add-ADPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [Parameter(Mandatory)] [string] $User,
+        [string[]] $AccessRights,
+        [string[]] $ExtendedRights
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $db = Find-StandInDatabase $PSCmdlet $data $Identity
+        if (-not $db) { return }
+        # Extended rights are granted as the ExtendedRight access right, as Exchange shows them.
+        $rights = [string[]]@(if ($AccessRights) { $AccessRights } elseif ($ExtendedRights) { 'ExtendedRight' })
+        $perms = @(Get-Prop $db 'Permissions' | Where-Object { $null -ne $_ })
+        if ((Test-StandInGrant $perms $User $rights 'AccessRights') -and (Test-StandInGrant $perms $User $ExtendedRights 'ExtendedRights')) {
+            return Write-StandInRefusal $PSCmdlet "The permission for user '$User' already exists on '$Identity'." $Identity
+        }
+        $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = $rights; ExtendedRights = [string[]]@($ExtendedRights | Where-Object { $_ }) }
+        Set-Prop $db 'Permissions' @($perms + $perm)
+        Save-StandInData $data
+        [pscustomobject][ordered]@{ Identity = $Identity; User = $User; AccessRights = $rights; ExtendedRights = $perm.ExtendedRights }
+    }
+}
+
+function Get-ADPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [string] $User
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $db = Find-StandInDatabase $PSCmdlet $data $Identity
+        if (-not $db) { return }
+        foreach ($perm in @(Get-Prop $db 'Permissions' | Where-Object { $null -ne $_ -and (-not $User -or (Get-Prop $_ 'User') -eq $User) })) {
+            [pscustomobject][ordered]@{
+                Identity       = $Identity
+                User           = Get-Prop $perm 'User'
+                AccessRights   = [string[]]@(Get-Prop $perm 'AccessRights')
+                ExtendedRights = [string[]]@(Get-Prop $perm 'ExtendedRights')
+            }
+        }
+    }
+}
+
+function New-ManagementRoleAssignment {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0)] [string] $Name,
+        [Parameter(Mandatory)] [string] $Role,
+        [Parameter(Mandatory)] [string] $User
+    )
+    $data = Read-StandInData
+    # Exchange names an assignment after the role and the user, unless -Name is given.
+    if (-not $Name) { $Name = $Role + '-' + ($User -split '\\')[-1] }
+    $assignments = @(Get-Prop $data 'RoleAssignments' | Where-Object { $null -ne $_ })
+    if ($assignments | Where-Object { (Get-Prop $_ 'Name') -eq $Name -or ((Get-Prop $_ 'Role') -eq $Role -and (Get-Prop $_ 'RoleAssigneeName') -eq $User) }) {
+        return Write-StandInRefusal $PSCmdlet "The role assignment couldn't be created because '$User' is already assigned the role '$Role' as '$Name'." $Name
+    }
+    $assignment = [pscustomobject][ordered]@{ Name = $Name; Role = $Role; RoleAssigneeName = $User }
+    Set-Prop $data 'RoleAssignments' @($assignments + $assignment)
+    Save-StandInData $data
+    $assignment
+}
+
+function Get-ManagementRoleAssignment {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0)] [string] $Identity,
+        [string] $Role,
+        [string] $RoleAssignee
+    )
+    Get-Prop (Read-StandInData) 'RoleAssignments' | Where-Object {
+        $null -ne $_ -and (-not $Identity -or (Get-Prop $_ 'Name') -eq $Identity) -and
+        (-not $Role -or (Get-Prop $_ 'Role') -eq $Role) -and (-not $RoleAssignee -or (Get-Prop $_ 'RoleAssigneeName') -eq $RoleAssignee) }
+}
+
+function New-Mailbox {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0)] [string] $Name,
+        [Parameter(Mandatory)] [string] $UserPrincipalName,
+        [Parameter(Mandatory)] [securestring] $Password,
+        [string] $OrganizationalUnit
+    )
+    $data = Read-StandInData
+    $mailboxes = Get-StandInMailboxes $data
+    if ($mailboxes | Where-Object { (Get-Prop $_ 'Name') -eq $Name }) {
+        return Write-StandInRefusal $PSCmdlet "The name '$Name' is already being used. Please try another name." $Name
+    }
+    if ($mailboxes | Where-Object { (Get-Prop $_ 'UserPrincipalName') -eq $UserPrincipalName }) {
+        return Write-StandInRefusal $PSCmdlet "The user principal name '$UserPrincipalName' is already being used. Please try another one." $UserPrincipalName
+    }
+    # The password only creates the account; the stand-in keeps none.
+    $mbx = [pscustomobject][ordered]@{
+        Name = $Name; Alias = ($UserPrincipalName -split '@')[0]; DisplayName = $Name; UserPrincipalName = $UserPrincipalName
+        OrganizationalUnit = $OrganizationalUnit; RecipientTypeDetails = 'UserMailbox'; WhenCreated = (Get-Date).ToString('s')
+    }
+    Set-Prop $data 'Mailboxes' @($mailboxes + $mbx)
+    Save-StandInData $data
+    ConvertTo-MailboxOutput $mbx
+}
+
+# --- mailbox data jobs (P12, P13, P14, P15, P21, P22, P24) ------------------------------
+
+# Output form of one record of a mailbox (its statistics, its booking settings): Identity, the
+# mailbox's $MailboxKeys, then the record's own properties.
+function ConvertTo-MailboxRecord($Mailbox, $Record, [string[]] $MailboxKeys = @()) {
+    $o = [ordered]@{ Identity = Get-Prop $Mailbox 'Name' }
+    foreach ($key in $MailboxKeys) { $o[$key] = Get-Prop $Mailbox $key }
+    if ($Record) { foreach ($p in $Record.PSObject.Properties) { $o[$p.Name] = $p.Value } }
+    [pscustomobject]$o
+}
+
+function Get-MailboxStatistics {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [switch] $Archive
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if (-not $mbx) { return }
+        $stats = Get-Prop $mbx ($Archive ? 'ArchiveStatistics' : 'Statistics')
+        if ($Archive -and -not $stats) {
+            $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+                    [System.InvalidOperationException]::new("The mailbox '$Identity' doesn't have an archive."),
+                    'ArchiveNotFound', [System.Management.Automation.ErrorCategory]::InvalidOperation, $Identity))
+            return
+        }
+        ConvertTo-MailboxRecord $mbx $stats 'DisplayName', 'Database', 'ServerName'
+    }
+}
+
+function Get-CalendarProcessing {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity)
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if ($mbx) { ConvertTo-MailboxRecord $mbx (Get-Prop $mbx 'CalendarProcessing') }
+    }
+}
+
+# Exchange 2007's form of Get-CalendarProcessing.
+function Get-MailboxCalendarSettings {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity)
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Identity
+        if ($mbx) { ConvertTo-MailboxRecord $mbx (Get-Prop $mbx 'CalendarSettings') }
+    }
+}
+
+function Get-InboxRule {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, ValueFromPipelineByPropertyName)] [string] $Mailbox)
+    begin { $data = Read-StandInData }
+    process {
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $Mailbox
+        if (-not $mbx) { return }
+        $priority = 0
+        foreach ($rule in @(Get-Prop $mbx 'InboxRules' | Where-Object { $null -ne $_ })) {
+            $priority++
+            $o = [ordered]@{ MailboxOwnerId = Get-Prop $mbx 'Name'; Identity = "$(Get-Prop $mbx 'Name')\$(Get-Prop $rule 'Name')"
+                Enabled = $true; Priority = $priority }
+            foreach ($p in $rule.PSObject.Properties) { $o[$p.Name] = $p.Value }
+            foreach ($key in 'ForwardTo', 'ForwardAsAttachmentTo', 'RedirectTo') { $o[$key] = [string[]]@(Get-Prop $rule $key | Where-Object { $null -ne $_ }) }
+            [pscustomobject]$o
+        }
+    }
+}
+
+# -Identity is 'mailbox:\folder\subfolder', the folder being Folders[].FolderPath "/folder/subfolder".
+function Get-MailboxFolderPermission {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity)
+    begin { $data = Read-StandInData }
+    process {
+        $mailboxId, $path = $Identity -split ':\\', 2
+        $mbx = Resolve-StandInMailbox $PSCmdlet $data $mailboxId
+        if (-not $mbx) { return }
+        $folderPath = '/' + ("$path" -replace '\\', '/').Trim('/')
+        $folder = @(Get-Prop $mbx 'Folders' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'FolderPath') -eq $folderPath }) | Select-Object -First 1
+        if (-not $folder) {
+            $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+                    [System.Management.Automation.ItemNotFoundException]::new("The operation couldn't be performed because '$Identity' couldn't be found."),
+                    'ManagementObjectNotFound', [System.Management.Automation.ErrorCategory]::ObjectNotFound, $Identity))
+            return
+        }
+        foreach ($perm in @(Get-Prop $folder 'Permissions' | Where-Object { $null -ne $_ })) {
+            [pscustomobject][ordered]@{
+                Identity     = "$(Get-Prop $mbx 'Name'):$($folderPath -replace '/', '\')"
+                FolderName   = Get-Prop $folder 'Name'
+                User         = Get-Prop $perm 'User'
+                AccessRights = [string[]]@(Get-Prop $perm 'AccessRights')
+                IsValid      = $true
+            }
         }
     }
 }
