@@ -7,7 +7,6 @@ using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Net;
-using msclr.interop;
 
 namespace PowershellData
 {
@@ -519,12 +518,12 @@ namespace PowershellData
             _jobject* volumes = NewJNIList();
             String serverName = ConvertJStringToCSString(jserverName);
             initializeRunspace(jniEnv, domainCredentials, jrunspaceName);
-            colNames = convertJsObjArrayToList(jcolumnList);
             List<String> drives = convertJsObjArrayToList(jdrivesName).ConvertAll(drive => "DriveLetter = '" + drive + "'");
             if (drives.Count > 0)
             {
                 String filter = EscapeString(String.Join(" OR ", drives), "'");
-                sendRows(getWmiObject(serverName, "Win32_Volume -Filter '" + filter + "'", "getVolume"), volumes, serverName);
+                Collection<PSObject> results = getWmiObject(serverName, "Win32_Volume -Filter '" + filter + "'", "getVolume", false);
+                new Powershell(env, ps).sendRows(results, jcolumnList, null, volumes);
             }
             Log(2, "InvokeCmd::getVolume ends");
             return volumes;
@@ -542,7 +541,7 @@ namespace PowershellData
             initializeRunspace(jniEnv, domainCredentials, jrunspaceName);
             try
             {
-                foreach (PSObject pso in getWmiObject(serverName, "Win32_OperatingSystem", "getCulture"))
+                foreach (PSObject pso in getWmiObject(serverName, "Win32_OperatingSystem", "getCulture", false))
                 {
                     int locale = Convert.ToInt32(pso.Properties["Locale"].Value.ToString(), 16);
                     culture = (_jobject*)ConvertCSStringToJString(CultureInfo.GetCultureInfo(locale).Name);
@@ -558,14 +557,14 @@ namespace PowershellData
 
         /// <summary>
         /// Runs the caller's script, which finds the server in $ComputerName and the credential in
-        /// $Credential. Each output object becomes a row of its properties, sent to the listener
-        /// and added to monitorList.
+        /// $Credential, as a monitoring command. Each output object becomes a row of its
+        /// properties, sent to the listener and added to monitorList.
         /// </summary>
         public void getCPUDetails(_jstring* serverName, _jobject* monitorList, _jstring* script)
         {
             Log(2, "InvokeCmd::getCPUDetails starts");
             String server = ConvertJStringToCSString(serverName);
-            sendRows(runScript(server, ConvertJStringToCSString(script), "getCPUDetails"), monitorList, server);
+            sendMonitorRows(runScript(server, ConvertJStringToCSString(script), "getCPUDetails", true), monitorList);
             Log(2, "InvokeCmd::getCPUDetails ends");
         }
 
@@ -576,23 +575,23 @@ namespace PowershellData
         public void getMemoryDetails(_jstring* serverName, _jobject* monitorList)
         {
             Log(2, "InvokeCmd::getMemoryDetails starts");
-            String server = ConvertJStringToCSString(serverName);
             colNames = new List<String> { "TotalVisibleMemorySize", "FreePhysicalMemory", "TotalVirtualMemorySize", "FreeVirtualMemory" };
-            sendRows(getWmiObject(server, "Win32_OperatingSystem", "getMemoryDetails"), monitorList, server);
+            sendMonitorRows(getWmiObject(ConvertJStringToCSString(serverName), "Win32_OperatingSystem", "getMemoryDetails", true), monitorList);
             Log(2, "InvokeCmd::getMemoryDetails ends");
         }
 
-        private Collection<PSObject> getWmiObject(String serverName, String arguments, String method)
+        private Collection<PSObject> getWmiObject(String serverName, String arguments, String method, bool isMonitoring)
         {
-            return runScript(serverName, "Get-WmiObject -Class " + arguments + " -ComputerName $ComputerName" + (isCredRcvd ? " -Credential $Credential" : ""), method);
+            String credential = isCredRcvd ? " -Credential $Credential" : "";
+            return runScript(serverName, "Get-WmiObject -Class " + arguments + " -ComputerName $ComputerName" + credential, method, isMonitoring);
         }
 
         /// <summary>
         /// Runs the script in the runspace, with the server in $ComputerName and the credential in
         /// $Credential. A failure reinitialises the runspace once and runs the script again; a
-        /// failure after that is logged and reported.
+        /// failure after that is logged and reported under the server's name.
         /// </summary>
-        private Collection<PSObject> runScript(String serverName, String script, String method)
+        private Collection<PSObject> runScript(String serverName, String script, String method, bool isMonitoring)
         {
             Collection<PSObject> results = new Collection<PSObject>();
             String errMsg = null;
@@ -602,15 +601,9 @@ namespace PowershellData
                 {
                     throw new Exception("Unable to open the runspace " + runSpaceName);
                 }
-                ps.Streams.ClearStreams();
                 ps.Runspace.SessionStateProxy.SetVariable("ComputerName", serverName);
                 ps.Runspace.SessionStateProxy.SetVariable("Credential", creds);
-                ps.Commands = new PSCommand().AddScript(script);
-                results = ps.Invoke();
-                foreach (ErrorRecord error in ps.Streams.Error)
-                {
-                    errMsg += error.ToString();
-                }
+                results = new Powershell(env, ps).executeCommand(script, method, ref errMsg, isMonitoring);
             }
             catch (Exception e)
             {
@@ -622,7 +615,7 @@ namespace PowershellData
                 reloadOnException = false;
                 gotrunSpace = true;
                 reintializeRunspace();
-                return runScript(serverName, script, method);
+                return runScript(serverName, script, method, isMonitoring);
             }
             if (errMsg != null)
             {
@@ -633,57 +626,19 @@ namespace PowershellData
         }
 
         /// <summary>
-        /// Adds a row of each object to the list, and hands it to the listener when there is one.
+        /// Makes a row of colNames, or of all its properties when there are none, from each object;
+        /// each row goes to the listener and to monitorList.
         /// </summary>
-        private void sendRows(Collection<PSObject> results, _jobject* list, String serverName)
+        private void sendMonitorRows(Collection<PSObject> results, _jobject* monitorList)
         {
-            try
+            Powershell rows = new Powershell(env, ps);
+            foreach (PSObject pso in results)
             {
-                foreach (PSObject pso in results)
-                {
-                    _jobject* row = getRow(pso);
-                    if (nativeListener != null)
-                    {
-                        UpdateJNIListener(nativeListener, row);
-                    }
-                    AddJNIListValue(list, row);
-                    Module1.DeleteLocalRef(env, row);
-                }
+                _jobject* row = rows.getRow(pso, colNames ?? pso.Properties.Select(property => property.Name).ToList());
+                UpdateJNIListener(nativeListener, row);
+                AddJNIListValue(monitorList, row);
+                Module1.DeleteLocalRef(env, row);
             }
-            catch (Exception e)
-            {
-                Log(2, "InvokeCmd::sendRows exception: " + e.Message);
-                FillError(serverName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", e.Message);
-            }
-        }
-
-        /// <summary>
-        /// A java.util.Hashtable of colNames, or of all the object's properties when there are none,
-        /// to their text: "" when missing, "a;b;" when multi-valued.
-        /// </summary>
-        private _jobject* getRow(PSObject pso)
-        {
-            _jobject* row = NewJNIHashtable();
-            marshal_context context = new marshal_context();
-            foreach (String column in colNames ?? pso.Properties.Select(property => property.Name).ToList())
-            {
-                Object value = pso.Properties[column]?.Value;
-                String text = "";
-                if (value is ICollection)
-                {
-                    foreach (Object item in (ICollection)value)
-                    {
-                        text += item + ";";
-                    }
-                }
-                else if (value != null)
-                {
-                    text = value.ToString();
-                }
-                PutJNIHashValue(row, text, context.Marshal_AsSByte(column));
-            }
-            context.Dispose();
-            return row;
         }
     }
 }

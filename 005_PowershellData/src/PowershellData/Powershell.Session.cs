@@ -40,8 +40,8 @@ namespace PowershellData
         }
 
         /// <summary>
-        /// For O365Powershell: runs commands on its remote session and makes their rows. It opens
-        /// no session of its own.
+        /// For O365Powershell and InvokeCmd: runs commands on the PowerShell host that they hold,
+        /// and makes their rows. It opens no session of its own.
         /// </summary>
         public Powershell(JNIEnv_* jniEnv, PowerShell remoteHost)
         {
