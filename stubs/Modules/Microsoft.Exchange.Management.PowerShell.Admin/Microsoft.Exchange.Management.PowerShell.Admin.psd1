@@ -25,6 +25,10 @@
         'Get-MailboxCalendarSettings'
         'Get-InboxRule'
         'Get-MailboxFolderPermission'
+        'Get-PublicFolder'
+        'Get-PublicFolderStatistics'
+        'Get-PublicFolderAdministrativePermission'
+        'Get-PublicFolderClientPermission'
     )
     CmdletsToExport   = @()
     VariablesToExport = @()

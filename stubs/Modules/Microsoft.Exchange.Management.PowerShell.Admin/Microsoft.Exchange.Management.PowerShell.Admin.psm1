@@ -44,6 +44,12 @@
 #   #     root), "FolderClass" ("IPF.Note", "IPF.Appointment" ...),
 #   #     "Permissions": [ { "User", "AccessRights": [string] } ], "Items": [ item ] } ]
 #   #   "PublicFolders": [ { "Name", "ParentPath", "EntryID", "Replicas": [string], ... } ]
+#   #     with, for the public folder cmdlets: "ParentPath" "\" for a top-level folder, else
+#   #     the parent's path ("\Sales"), which with Name gives the folder's path ("\Sales\East");
+#   #     "Replicas" as "SERVER\Database"; "ItemCount": int; "TotalItemSize" as text
+#   #     ("48 KB (49,152 bytes)"); "LastModificationTime" (ISO 8601, emitted as [datetime]);
+#   #     "AdministrativePermissions": [ { "User", "AccessRights": [string], "InheritanceType",
+#   #       "IsInherited": bool, "Deny": bool } ]; "ClientPermissions": [ { "User", "AccessRights": [string] } ]
 #   # Later cmdlets add further top-level keys (e.g. "Servers", "AdminAuditLogs",
 #   # "RoleAssignments") and document them here.
 #   "RoleAssignments": [ {             # New-/Get-ManagementRoleAssignment
@@ -582,3 +588,111 @@ function Search-AdminAuditLog {
     }
 }
 
+# --- public folders (P9, P10, P11, P16, P17) ----------------------------------------------
+
+# A public folder's path: its ParentPath and Name, e.g. "\Sales\East".
+function Get-StandInPublicFolderPath($Folder) {
+    ([string](Get-Prop $Folder 'ParentPath')).TrimEnd('\') + '\' + (Get-Prop $Folder 'Name')
+}
+
+# The public folder that -Identity names (its EntryID or path) and, with -Recurse, the folders
+# below it; the root '\' (or no identity) holds them all. An unknown identity is written as a
+# non-terminating error through the calling cmdlet.
+function Resolve-StandInPublicFolder($Cmdlet, $Data, [string] $Identity, [switch] $Recurse) {
+    $folders = @(Get-Prop $Data 'PublicFolders' | Where-Object { $null -ne $_ })
+    if (-not $Identity -or $Identity -eq '\') { if ($Recurse) { $folders }; return }
+    $found = @($folders | Where-Object { (Get-Prop $_ 'EntryID') -eq $Identity -or (Get-StandInPublicFolderPath $_) -eq $Identity })
+    if ($found.Count -eq 0) {
+        $Cmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+                [System.Management.Automation.ItemNotFoundException]::new("The operation couldn't be performed because object '$Identity' couldn't be found."),
+                'ManagementObjectNotFound', [System.Management.Automation.ErrorCategory]::ObjectNotFound, $Identity))
+        return
+    }
+    $path = Get-StandInPublicFolderPath $found[0]
+    $found[0]
+    if ($Recurse) { $folders | Where-Object { (Get-StandInPublicFolderPath $_).StartsWith($path + '\') } }
+}
+
+function Get-PublicFolder {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [switch] $Recurse,
+        [string] $Server    # every server holds the whole hierarchy
+    )
+    begin { $data = Read-StandInData }
+    process {
+        foreach ($f in @(Resolve-StandInPublicFolder $PSCmdlet $data $Identity -Recurse:$Recurse)) {
+            [pscustomobject][ordered]@{
+                Identity   = Get-StandInPublicFolderPath $f
+                Name       = Get-Prop $f 'Name'
+                ParentPath = Get-Prop $f 'ParentPath'
+                EntryID    = Get-Prop $f 'EntryID'
+                Replicas   = [string[]]@(Get-Prop $f 'Replicas' | Where-Object { $null -ne $_ })
+            }
+        }
+    }
+}
+
+function Get-PublicFolderStatistics {
+    [CmdletBinding()]
+    param(
+        [Parameter(Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [string] $Server,
+        [object] $ResultSize
+    )
+    begin { $data = Read-StandInData }
+    process {
+        $folders = @(Resolve-StandInPublicFolder $PSCmdlet $data $Identity -Recurse:(-not $Identity))
+        # Statistics come from the replicas on -Server.
+        if ($Server) { $folders = @($folders | Where-Object { @(Get-Prop $_ 'Replicas') | Where-Object { "$_".Split('\')[0] -eq $Server } }) }
+        if ($null -ne $ResultSize -and "$ResultSize" -ne 'Unlimited') { $folders = @($folders | Select-Object -First ([int]"$ResultSize")) }
+        foreach ($f in $folders) {
+            $time = Get-Prop $f 'LastModificationTime'
+            [pscustomobject][ordered]@{
+                Name                 = Get-Prop $f 'Name'
+                FolderPath           = Get-StandInPublicFolderPath $f
+                EntryID              = Get-Prop $f 'EntryID'
+                ItemCount            = [int](Get-Prop $f 'ItemCount')
+                TotalItemSize        = [string](Get-Prop $f 'TotalItemSize')
+                LastModificationTime = if ($time) { [datetime]$time } else { $null }
+            }
+        }
+    }
+}
+
+# Rows of one permission list of the folder that -Identity names: $Key is
+# AdministrativePermissions or ClientPermissions.
+function Get-StandInPublicFolderPermission($Cmdlet, $Data, [string] $Identity, [string] $Key) {
+    foreach ($f in @(Resolve-StandInPublicFolder $Cmdlet $Data $Identity)) {
+        foreach ($perm in @(Get-Prop $f $Key | Where-Object { $null -ne $_ })) {
+            $o = [ordered]@{ Identity = Get-StandInPublicFolderPath $f; User = [string](Get-Prop $perm 'User'); AccessRights = [string[]]@(Get-Prop $perm 'AccessRights') }
+            if ($Key -eq 'AdministrativePermissions') {
+                $o.InheritanceType = [string](Get-Prop $perm 'InheritanceType')
+                $o.IsInherited = [bool](Get-Prop $perm 'IsInherited')
+                $o.Deny = [bool](Get-Prop $perm 'Deny')
+            }
+            [pscustomobject]$o
+        }
+    }
+}
+
+function Get-PublicFolderAdministrativePermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [string] $Server    # the server read from; each holds the whole hierarchy
+    )
+    begin { $data = Read-StandInData }
+    process { Get-StandInPublicFolderPermission $PSCmdlet $data $Identity 'AdministrativePermissions' }
+}
+
+function Get-PublicFolderClientPermission {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory, Position = 0, ValueFromPipeline, ValueFromPipelineByPropertyName)] [string] $Identity,
+        [string] $Server    # the server read from; each holds the whole hierarchy
+    )
+    begin { $data = Read-StandInData }
+    process { Get-StandInPublicFolderPermission $PSCmdlet $data $Identity 'ClientPermissions' }
+}
