@@ -30,6 +30,7 @@ namespace PowershellData
 			this.jClHashtable = jniEnv->FindClass(Utf8("java/util/Hashtable"u8));
 			this.jConHashtable = jniEnv->GetMethodID(this.jClHashtable, Utf8("<init>"u8), Utf8("()V"u8));
 			this.jMtdPutHashtable = jniEnv->GetMethodID(this.jClHashtable, Utf8("put"u8), Utf8("(Ljava/lang/Object;Ljava/lang/Object;)Ljava/lang/Object;"u8));
+			this.jMtdGetHashtable = jniEnv->GetMethodID(this.jClHashtable, Utf8("get"u8), Utf8("(Ljava/lang/Object;)Ljava/lang/Object;"u8));
 			this.listClass = jniEnv->FindClass(Utf8("java/util/ArrayList"u8));
 			this.listConID = jniEnv->GetMethodID(this.listClass, Utf8("<init>"u8), Utf8("()V"u8));
 			this.listAddID = jniEnv->GetMethodID(this.listClass, Utf8("add"u8), Utf8("(Ljava/lang/Object;)Z"u8));

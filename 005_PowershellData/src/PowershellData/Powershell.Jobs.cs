@@ -178,9 +178,66 @@ namespace PowershellData
             return env->NewObjectA(intClass, intConID, &arg);
         }
 
-        public void ExecuteCmdletAsync(CmdletDetails cmdLetDetails) { throw new NotImplementedException(); }
-        public void getPublicFolderSize(CmdletDetails cmdLetDetails) { throw new NotImplementedException(); }
-        public void executeCmdLets(CmdletDetails cmdLetDetails, _jobject* templateValues, _jobject* sourceListener, int index) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The remote path of getPublicFolderSize: runs the command on the remote host with
+        /// BeginInvoke, then sends its rows of the columns to the listener on this thread. Without
+        /// a session it runs nothing: initializeVariables has reported why.
+        /// </summary>
+        public void ExecuteCmdletAsync(CmdletDetails cmdLetDetails)
+        {
+            Log(2, "Powershell::ExecuteCmdletAsync starts");
+            PSDataCollection<PSObject> output = new PSDataCollection<PSObject>();
+            if (isRunSpaceLoaded)
+            {
+                invokeAsync(cmdLetDetails.GetConstructedCommand(), "ExecuteCmdletAsync", output);
+            }
+            sendRows(output.ReadAll(), cmdLetDetails.columns, nativeListener, null);
+            Log(2, "Powershell::ExecuteCmdletAsync ends");
+        }
+
+        /// <summary>
+        /// The local path: runs the statistics command and sends a row of the columns for each
+        /// folder to the listener.
+        /// </summary>
+        public void getPublicFolderSize(CmdletDetails cmdLetDetails)
+        {
+            Log(2, "Powershell::getPublicFolderSize starts");
+            sendRows(runCommand(cmdLetDetails.GetConstructedCommand(), "getPublicFolderSize"), cmdLetDetails.columns, nativeListener, null);
+            Log(2, "Powershell::getPublicFolderSize ends");
+        }
+
+        /// <summary>
+        /// For each row of templateValues (a java.util.ArrayList of java.util.Hashtable) from index
+        /// on, runs the command with the row's value of templateKey and sends the rows of the
+        /// columns to sourceListener. A row without that key is reported and the others still run.
+        /// </summary>
+        public void executeCmdLets(CmdletDetails cmdLetDetails, _jobject* templateValues, _jobject* sourceListener, int index)
+        {
+            Log(2, "Powershell::executeCmdLets starts");
+            jvalue key = default;
+            key.l = (_jobject*)ConvertCSStringToJString(cmdLetDetails.templateKey);
+            int size = templateValues == null ? 0 : env->CallIntMethodA(templateValues, listSizeID, null);
+            for (int i = index; i < size; i++)
+            {
+                jvalue position = default;
+                position.i = i;
+                _jobject* row = env->CallObjectMethodA(templateValues, listGetID, &position);
+                _jstring* value = (_jstring*)env->CallObjectMethodA(row, jMtdGetHashtable, &key);
+                String identity = ConvertJStringToCSString(value);
+                if (identity == null)
+                {
+                    FillError(ServerName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", "Template row " + i + " has no " + cmdLetDetails.templateKey);
+                }
+                else
+                {
+                    sendRows(runCommand(cmdLetDetails.GetConstructedCommand(identity), "executeCmdLets"), cmdLetDetails.columns, sourceListener, null);
+                    Module1.DeleteLocalRef(env, (_jobject*)value);
+                }
+                Module1.DeleteLocalRef(env, row);
+            }
+            Module1.DeleteLocalRef(env, key.l);
+            Log(2, "Powershell::executeCmdLets ends");
+        }
 
         /// <summary>
         /// For each mailbox DN, the archive's statistics give the columns, and the mailbox that
@@ -397,8 +454,40 @@ namespace PowershellData
             }
         }
 
-        public void GetPFAdminPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
-        public void GetPFClientPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The administrative permissions of serverName's public folders, as rows of jcolumns sent
+        /// to the listener. Exchange 2007's shell reads permissions from its own server unless
+        /// -Server names one, so for 2007 (a serverVersion such as "Exchange2007_SP1") the
+        /// permission cmdlet names the server too.
+        /// </summary>
+        public void GetPFAdminPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "Powershell::GetPFAdminPermission starts");
+            String server = new CmdletDetails("", null, "Server", null).GetConstructedCommand(ConvertJStringToCSString(serverName) ?? "");
+            String command = "Get-PublicFolder -Recurse" + server + " | Get-PublicFolderAdministrativePermission";
+            if ((ConvertJStringToCSString(serverVersion) ?? "").Contains("2007"))
+            {
+                command += server;
+            }
+            sendRows(runCommand(command, "GetPFAdminPermission"), jcolumns, nativeListener, null);
+            Log(2, "Powershell::GetPFAdminPermission ends");
+        }
+
+        /// <summary>
+        /// As GetPFAdminPermission, with the client permissions.
+        /// </summary>
+        public void GetPFClientPermission(_jstring* serverName, _jstring* serverVersion, _jobjectArray* jcolumns, _jobject* nativeListener)
+        {
+            Log(2, "Powershell::GetPFClientPermission starts");
+            String server = new CmdletDetails("", null, "Server", null).GetConstructedCommand(ConvertJStringToCSString(serverName) ?? "");
+            String command = "Get-PublicFolder -Recurse" + server + " | Get-PublicFolderClientPermission";
+            if ((ConvertJStringToCSString(serverVersion) ?? "").Contains("2007"))
+            {
+                command += server;
+            }
+            sendRows(runCommand(command, "GetPFClientPermission"), jcolumns, nativeListener, null);
+            Log(2, "Powershell::GetPFClientPermission ends");
+        }
 
         /// <summary>
         /// Gives domain\user read access (Reviewer) to each mailbox's Calendar folder. A mailbox

@@ -212,7 +212,11 @@ namespace PowershellData
         /// </summary>
         internal void sendRows(Collection<PSObject> results, _jobjectArray* columns, _jobject* listener, _jobject* list)
         {
-            List<String> columnNames = convertJsObjArrayToList(columns);
+            sendRows(results, convertJsObjArrayToList(columns), listener, list);
+        }
+
+        private void sendRows(Collection<PSObject> results, List<String> columnNames, _jobject* listener, _jobject* list)
+        {
             foreach (PSObject pso in results)
             {
                 _jobject* row = getRow(pso, columnNames);
