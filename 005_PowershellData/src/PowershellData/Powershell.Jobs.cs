@@ -11,7 +11,7 @@ using msclr.interop;
 
 namespace PowershellData
 {
-    // Declarations of the job members that later work fills; each throws until then.
+    // The job members of PSNativeHandler that the first commit calls but does not hold.
     public unsafe partial class Powershell
     {
         private JavaVM_* javaVM;
@@ -672,7 +672,7 @@ namespace PowershellData
         }
     }
 
-    // Declarations of the Exchange Online members that later work fills; each throws until then.
+    // The Exchange Online members that the first commit calls but does not hold.
     public unsafe partial class O365Powershell
     {
         /// <summary>
