@@ -27,8 +27,6 @@ public unsafe struct JNIEnv_
     private JNIEnv_* Self => (JNIEnv_*)Unsafe.AsPointer(ref this);
 
     public _jclass* FindClass(sbyte* name) => ((delegate* unmanaged<JNIEnv_*, sbyte*, _jclass*>)functions[6])(Self, name);
-    public void ExceptionDescribe() => ((delegate* unmanaged<JNIEnv_*, void>)functions[16])(Self);
-    public void ExceptionClear() => ((delegate* unmanaged<JNIEnv_*, void>)functions[17])(Self);
     public _jobject* NewGlobalRef(_jobject* obj) => ((delegate* unmanaged<JNIEnv_*, _jobject*, _jobject*>)functions[21])(Self, obj);
     public void DeleteGlobalRef(_jobject* obj) => ((delegate* unmanaged<JNIEnv_*, _jobject*, void>)functions[22])(Self, obj);
     public void DeleteLocalRef(_jobject* obj) => ((delegate* unmanaged<JNIEnv_*, _jobject*, void>)functions[23])(Self, obj);
@@ -49,7 +47,6 @@ public unsafe struct JNIEnv_
     public int GetArrayLength(_jarray* array) => ((delegate* unmanaged<JNIEnv_*, _jarray*, int>)functions[171])(Self, array);
     public _jobject* GetObjectArrayElement(_jobjectArray* array, int index) => ((delegate* unmanaged<JNIEnv_*, _jobjectArray*, int, _jobject*>)functions[173])(Self, array, index);
     public int GetJavaVM(JavaVM_** vm) => ((delegate* unmanaged<JNIEnv_*, JavaVM_**, int>)functions[219])(Self, vm);
-    public byte ExceptionCheck() => ((delegate* unmanaged<JNIEnv_*, byte>)functions[228])(Self);
 }
 
 /// <summary>

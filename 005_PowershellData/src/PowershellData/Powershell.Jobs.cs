@@ -394,7 +394,7 @@ namespace PowershellData
             {
                 invokeAsync(monitorCommand, "executeMonitorCommandAsync", output);
             }
-            return sendMonitorRows(output);
+            return NewJNIInteger(sendMonitorRows(output, colNames, nativeListener, jmonitorDetails));
         }
 
         /// <summary>
@@ -405,21 +405,25 @@ namespace PowershellData
         {
             Log(2, "Powershell::executeMonitorCommand starts");
             String status = null;
-            return sendMonitorRows(runCommand(monitorCommand, "executeMonitorCommand", ref status, true));
+            return NewJNIInteger(sendMonitorRows(runCommand(monitorCommand, "executeMonitorCommand", ref status, true), colNames, nativeListener, jmonitorDetails));
         }
 
-        private _jobject* sendMonitorRows(IEnumerable<PSObject> results)
+        /// <summary>
+        /// Makes a row of the columns, or of all its properties when there are none, from each
+        /// object; each row goes to the listener and to monitorList. Returns the rows made.
+        /// </summary>
+        internal int sendMonitorRows(IEnumerable<PSObject> results, List<String> columns, _jobject* listener, _jobject* monitorList)
         {
             int count = 0;
             foreach (PSObject pso in results)
             {
-                _jobject* row = getRow(pso, colNames);
-                UpdateJNIListener(nativeListener, row);
-                AddJNIListValue(jmonitorDetails, row);
+                _jobject* row = getRow(pso, columns ?? pso.Properties.Select(property => property.Name).ToList());
+                UpdateJNIListener(listener, row);
+                AddJNIListValue(monitorList, row);
                 env->DeleteLocalRef(row);
                 count++;
             }
-            return NewJNIInteger(count);
+            return count;
         }
 
         /// <summary>
@@ -698,30 +702,7 @@ namespace PowershellData
                 // The host owns its runspace, so removeRunSpace's Dispose of the cached host closes it.
                 ps = PowerShell.Create(RunspaceMode.NewRunspace);
                 runSpace = ps.Runspace;
-                PSCommand cmd = new PSCommand();
-                cmd.AddCommand("New-PSSession");
-                cmd.AddParameter("ConfigurationName", "Microsoft.Exchange");
-                cmd.AddParameter("ConnectionUri", connectionUri);
-                if (isCredRcvd)
-                {
-                    cmd.AddParameter("Credential", creds);
-                }
-                cmd.AddParameter("Authentication", "Basic");
-                cmd.AddParameter("AllowRedirection");
-                ps.Commands = cmd;
-                Collection<PSSession> sessions = ps.Invoke<PSSession>();
-                String errMsg = null;
-                Powershell session = new Powershell(env, ps);
-                session.readError("connectRemotePowerShell", ref errMsg);
-                if (sessions.Count != 1)
-                {
-                    throw new Exception(errMsg ?? "Unexpected number of Remote Runspace connections returned.");
-                }
-                cmd = new PSCommand();
-                cmd.AddCommand("Set-Variable").AddParameter("Name", "session").AddParameter("Value", sessions[0]);
-                ps.Commands = cmd;
-                ps.Invoke();
-                session.executeCommand("Import-PSSession -Session $session -AllowClobber", "connectRemotePowerShell", ref errMsg, false);
+                new Powershell(env, ps).importRemoteSession(connectionUri, creds, "Basic", true);
                 runSpaceHash = new Hashtable();
                 runSpaceHash.Add("powershell", ps);
                 O365RunSpaceCache.addRunSpaceHash(userNameFinal, runSpaceHash);
@@ -926,7 +907,7 @@ namespace PowershellData
         {
             Log(2, "InvokeCmd::getCPUDetails starts");
             String server = ConvertJStringToCSString(serverName);
-            sendMonitorRows(runScript(server, ConvertJStringToCSString(script), "getCPUDetails", true), monitorList);
+            new Powershell(env, ps).sendMonitorRows(runScript(server, ConvertJStringToCSString(script), "getCPUDetails", true), colNames, nativeListener, monitorList);
             Log(2, "InvokeCmd::getCPUDetails ends");
         }
 
@@ -938,7 +919,7 @@ namespace PowershellData
         {
             Log(2, "InvokeCmd::getMemoryDetails starts");
             colNames = new List<String> { "TotalVisibleMemorySize", "FreePhysicalMemory", "TotalVirtualMemorySize", "FreeVirtualMemory" };
-            sendMonitorRows(getWmiObject(ConvertJStringToCSString(serverName), "Win32_OperatingSystem", "getMemoryDetails", true), monitorList);
+            new Powershell(env, ps).sendMonitorRows(getWmiObject(ConvertJStringToCSString(serverName), "Win32_OperatingSystem", "getMemoryDetails", true), colNames, nativeListener, monitorList);
             Log(2, "InvokeCmd::getMemoryDetails ends");
         }
 
@@ -985,22 +966,6 @@ namespace PowershellData
                 FillError(serverName, "ERROR", "COMMAND_FAILED", "PowerShell", "Command", errMsg);
             }
             return results;
-        }
-
-        /// <summary>
-        /// Makes a row of colNames, or of all its properties when there are none, from each object;
-        /// each row goes to the listener and to monitorList.
-        /// </summary>
-        private void sendMonitorRows(Collection<PSObject> results, _jobject* monitorList)
-        {
-            Powershell rows = new Powershell(env, ps);
-            foreach (PSObject pso in results)
-            {
-                _jobject* row = rows.getRow(pso, colNames ?? pso.Properties.Select(property => property.Name).ToList());
-                UpdateJNIListener(nativeListener, row);
-                AddJNIListValue(monitorList, row);
-                Module1.DeleteLocalRef(env, row);
-            }
         }
     }
 }

@@ -131,32 +131,7 @@ namespace PowershellData
                 runSpace.Open();
                 PowerShellHost = PowerShell.Create();
                 PowerShellHost.Runspace = runSpace;
-                PSCommand cmd = new PSCommand();
-                cmd.AddCommand("New-PSSession");
-                cmd.AddParameter("ConfigurationName", "Microsoft.Exchange");
-                cmd.AddParameter("ConnectionUri", connectionUri);
-                if (Credential != null)
-                {
-                    cmd.AddParameter("Credential", Credential);
-                }
-                cmd.AddParameter("Authentication", authentication);
-                PowerShellHost.Commands = cmd;
-                Collection<PSSession> sessions = PowerShellHost.Invoke<PSSession>();
-                String errMsg = null;
-                readError("connectRemotePowerShell", ref errMsg);
-                if (sessions.Count != 1)
-                {
-                    throw new Exception(errMsg ?? "Unexpected number of Remote Runspace connections returned.");
-                }
-                cmd = new PSCommand();
-                cmd.AddCommand("Set-Variable").AddParameter("Name", "session").AddParameter("Value", sessions[0]);
-                PowerShellHost.Commands = cmd;
-                PowerShellHost.Invoke();
-                cmd = new PSCommand();
-                cmd.AddScript("Import-PSSession -Session $session -AllowClobber");
-                PowerShellHost.Commands = cmd;
-                PowerShellHost.Invoke();
-                readError("connectRemotePowerShell", ref errMsg);
+                importRemoteSession(connectionUri, Credential, authentication, false);
                 cacheRunSpace();
             }
             catch (Exception e)
@@ -169,6 +144,45 @@ namespace PowershellData
                 runSpace?.Dispose();
                 runSpace = null;
             }
+        }
+
+        /// <summary>
+        /// Opens a session of the Microsoft.Exchange configuration at connectionUri in PowerShellHost
+        /// and imports it as $session. It throws with the error when no session opens.
+        /// allowRedirection is for Exchange Online.
+        /// </summary>
+        internal void importRemoteSession(Uri connectionUri, PSCredential credential, String authentication, bool allowRedirection)
+        {
+            PSCommand cmd = new PSCommand();
+            cmd.AddCommand("New-PSSession");
+            cmd.AddParameter("ConfigurationName", "Microsoft.Exchange");
+            cmd.AddParameter("ConnectionUri", connectionUri);
+            if (credential != null)
+            {
+                cmd.AddParameter("Credential", credential);
+            }
+            cmd.AddParameter("Authentication", authentication);
+            if (allowRedirection)
+            {
+                cmd.AddParameter("AllowRedirection");
+            }
+            PowerShellHost.Commands = cmd;
+            Collection<PSSession> sessions = PowerShellHost.Invoke<PSSession>();
+            String errMsg = null;
+            readError("connectRemotePowerShell", ref errMsg);
+            if (sessions.Count != 1)
+            {
+                throw new Exception(errMsg ?? "Unexpected number of Remote Runspace connections returned.");
+            }
+            cmd = new PSCommand();
+            cmd.AddCommand("Set-Variable").AddParameter("Name", "session").AddParameter("Value", sessions[0]);
+            PowerShellHost.Commands = cmd;
+            PowerShellHost.Invoke();
+            cmd = new PSCommand();
+            cmd.AddScript("Import-PSSession -Session $session -AllowClobber");
+            PowerShellHost.Commands = cmd;
+            PowerShellHost.Invoke();
+            readError("connectRemotePowerShell", ref errMsg);
         }
 
         private void cacheRunSpace()

@@ -126,6 +126,13 @@ function Set-Prop($Object, [string] $Name, $Value) {
 
 function Get-StandInMailboxes($Data) { @(Get-Prop $Data 'Mailboxes' | Where-Object { $null -ne $_ }) }
 
+# Writes a non-terminating error through the calling cmdlet ($Cmdlet = caller's $PSCmdlet), as
+# Exchange does when it refuses a change or can't find an object.
+function Write-StandInError($Cmdlet, [string] $Message, $Target, [string] $Category = 'ResourceExists') {
+    $Cmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+            [System.InvalidOperationException]::new($Message), $Category, $Category, $Target))
+}
+
 # Resolves -Identity to one mailbox of $Data; on failure writes a non-terminating error
 # through the calling cmdlet ($Cmdlet = caller's $PSCmdlet) and returns nothing.
 function Resolve-StandInMailbox($Cmdlet, $Data, [string] $Identity) {
@@ -263,9 +270,7 @@ function Get-MailboxDatabase {
         if ($Identity) {
             $databases = @($databases | Where-Object { (Get-Prop $_ 'Name') -eq $Identity })
             if ($databases.Count -eq 0) {
-                $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
-                        [System.Management.Automation.ItemNotFoundException]::new("The operation couldn't be performed because object '$Identity' couldn't be found."),
-                        'ManagementObjectNotFound', [System.Management.Automation.ErrorCategory]::ObjectNotFound, $Identity))
+                Write-StandInError $PSCmdlet "The operation couldn't be performed because object '$Identity' couldn't be found." $Identity 'ObjectNotFound'
             }
         }
         foreach ($db in @($databases | Where-Object { -not $Server -or (Get-Prop $_ 'Server') -eq $Server })) {
@@ -279,12 +284,6 @@ function Get-MailboxDatabase {
 }
 
 # --- P18, P19, P20, P23: permission and provisioning -----------------------------------
-
-# Writes the error with which Exchange refuses a change, through the calling cmdlet.
-function Write-StandInRefusal($Cmdlet, [string] $Message, $Target, [string] $Category = 'ResourceExists') {
-    $Cmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
-            [System.InvalidOperationException]::new($Message), 'OperationRefused', $Category, $Target))
-}
 
 # Whether an entry of $Permissions already gives $User every right of $Rights (listed under $Key).
 function Test-StandInGrant($Permissions, [string] $User, [string[]] $Rights, [string] $Key) {
@@ -308,12 +307,12 @@ function Add-MailboxFolderPermission {
     if (-not $mbx) { return }
     $folder = @(Get-Prop $mbx 'Folders' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'FolderPath') -eq '/' + ($path -replace '\\', '/') })
     if (-not $folder) {
-        return Write-StandInRefusal $PSCmdlet "The operation couldn't be performed because '$Identity' couldn't be found." $Identity 'ObjectNotFound'
+        return Write-StandInError $PSCmdlet "The operation couldn't be performed because '$Identity' couldn't be found." $Identity 'ObjectNotFound'
     }
     $perms = @(Get-Prop $folder[0] 'Permissions' | Where-Object { $null -ne $_ })
     # A user holds one entry per folder: Exchange refuses a second one whatever its rights.
     if ($perms | Where-Object { (Get-Prop $_ 'User') -eq $User }) {
-        return Write-StandInRefusal $PSCmdlet "An existing permission entry was found for user: $User." $Identity
+        return Write-StandInError $PSCmdlet "An existing permission entry was found for user: $User." $Identity
     }
     $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = [string[]]$AccessRights }
     Set-Prop $folder[0] 'Permissions' @($perms + $perm)
@@ -334,7 +333,7 @@ function Add-MailboxPermission {
         if (-not $mbx) { return }
         $perms = @(Get-Prop $mbx 'Permissions' | Where-Object { $null -ne $_ })
         if (Test-StandInGrant $perms $User $AccessRights 'AccessRights') {
-            return Write-StandInRefusal $PSCmdlet "An existing permission entry was found for user: $User." $Identity
+            return Write-StandInError $PSCmdlet "An existing permission entry was found for user: $User." $Identity
         }
         $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = [string[]]$AccessRights; IsInherited = $false; Deny = $false }
         Set-Prop $mbx 'Permissions' @($perms + $perm)
@@ -347,7 +346,7 @@ function Add-MailboxPermission {
 function Find-StandInDatabase($Cmdlet, $Data, [string] $Identity) {
     $db = @(Get-Prop $Data 'Databases' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'Name') -eq $Identity })
     if ($db) { return $db[0] }
-    Write-StandInRefusal $Cmdlet "The operation couldn't be performed because object '$Identity' couldn't be found." $Identity 'ObjectNotFound'
+    Write-StandInError $Cmdlet "The operation couldn't be performed because object '$Identity' couldn't be found." $Identity 'ObjectNotFound'
 }
 
 function Add-ADPermission {
@@ -366,7 +365,7 @@ function Add-ADPermission {
         $rights = [string[]]@(if ($AccessRights) { $AccessRights } elseif ($ExtendedRights) { 'ExtendedRight' })
         $perms = @(Get-Prop $db 'Permissions' | Where-Object { $null -ne $_ })
         if ((Test-StandInGrant $perms $User $rights 'AccessRights') -and (Test-StandInGrant $perms $User $ExtendedRights 'ExtendedRights')) {
-            return Write-StandInRefusal $PSCmdlet "The permission for user '$User' already exists on '$Identity'." $Identity
+            return Write-StandInError $PSCmdlet "The permission for user '$User' already exists on '$Identity'." $Identity
         }
         $perm = [pscustomobject][ordered]@{ User = $User; AccessRights = $rights; ExtendedRights = [string[]]@($ExtendedRights | Where-Object { $_ }) }
         Set-Prop $db 'Permissions' @($perms + $perm)
@@ -408,7 +407,7 @@ function New-ManagementRoleAssignment {
     if (-not $Name) { $Name = $Role + '-' + ($User -split '\\')[-1] }
     $assignments = @(Get-Prop $data 'RoleAssignments' | Where-Object { $null -ne $_ })
     if ($assignments | Where-Object { (Get-Prop $_ 'Name') -eq $Name -or ((Get-Prop $_ 'Role') -eq $Role -and (Get-Prop $_ 'RoleAssigneeName') -eq $User) }) {
-        return Write-StandInRefusal $PSCmdlet "The role assignment couldn't be created because '$User' is already assigned the role '$Role' as '$Name'." $Name
+        return Write-StandInError $PSCmdlet "The role assignment couldn't be created because '$User' is already assigned the role '$Role' as '$Name'." $Name
     }
     $assignment = [pscustomobject][ordered]@{ Name = $Name; Role = $Role; RoleAssigneeName = $User }
     Set-Prop $data 'RoleAssignments' @($assignments + $assignment)
@@ -439,10 +438,10 @@ function New-Mailbox {
     $data = Read-StandInData
     $mailboxes = Get-StandInMailboxes $data
     if ($mailboxes | Where-Object { (Get-Prop $_ 'Name') -eq $Name }) {
-        return Write-StandInRefusal $PSCmdlet "The name '$Name' is already being used. Please try another name." $Name
+        return Write-StandInError $PSCmdlet "The name '$Name' is already being used. Please try another name." $Name
     }
     if ($mailboxes | Where-Object { (Get-Prop $_ 'UserPrincipalName') -eq $UserPrincipalName }) {
-        return Write-StandInRefusal $PSCmdlet "The user principal name '$UserPrincipalName' is already being used. Please try another one." $UserPrincipalName
+        return Write-StandInError $PSCmdlet "The user principal name '$UserPrincipalName' is already being used. Please try another one." $UserPrincipalName
     }
     # The password only creates the account; the stand-in keeps none.
     $mbx = [pscustomobject][ordered]@{
@@ -477,9 +476,7 @@ function Get-MailboxStatistics {
         if (-not $mbx) { return }
         $stats = Get-Prop $mbx ($Archive ? 'ArchiveStatistics' : 'Statistics')
         if ($Archive -and -not $stats) {
-            $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
-                    [System.InvalidOperationException]::new("The mailbox '$Identity' doesn't have an archive."),
-                    'ArchiveNotFound', [System.Management.Automation.ErrorCategory]::InvalidOperation, $Identity))
+            Write-StandInError $PSCmdlet "The mailbox '$Identity' doesn't have an archive." $Identity 'InvalidOperation'
             return
         }
         ConvertTo-MailboxRecord $mbx $stats 'DisplayName', 'Database', 'ServerName'
@@ -538,9 +535,7 @@ function Get-MailboxFolderPermission {
         $folderPath = '/' + ("$path" -replace '\\', '/').Trim('/')
         $folder = @(Get-Prop $mbx 'Folders' | Where-Object { $null -ne $_ -and (Get-Prop $_ 'FolderPath') -eq $folderPath }) | Select-Object -First 1
         if (-not $folder) {
-            $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
-                    [System.Management.Automation.ItemNotFoundException]::new("The operation couldn't be performed because '$Identity' couldn't be found."),
-                    'ManagementObjectNotFound', [System.Management.Automation.ErrorCategory]::ObjectNotFound, $Identity))
+            Write-StandInError $PSCmdlet "The operation couldn't be performed because '$Identity' couldn't be found." $Identity 'ObjectNotFound'
             return
         }
         foreach ($perm in @(Get-Prop $folder 'Permissions' | Where-Object { $null -ne $_ })) {
@@ -625,9 +620,7 @@ function Resolve-StandInPublicFolder($Cmdlet, $Data, [string] $Identity, [switch
     if (-not $Identity -or $Identity -eq '\') { if ($Recurse) { $folders }; return }
     $found = @($folders | Where-Object { (Get-Prop $_ 'EntryID') -eq $Identity -or (Get-StandInPublicFolderPath $_) -eq $Identity })
     if ($found.Count -eq 0) {
-        $Cmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
-                [System.Management.Automation.ItemNotFoundException]::new("The operation couldn't be performed because object '$Identity' couldn't be found."),
-                'ManagementObjectNotFound', [System.Management.Automation.ErrorCategory]::ObjectNotFound, $Identity))
+        Write-StandInError $Cmdlet "The operation couldn't be performed because object '$Identity' couldn't be found." $Identity 'ObjectNotFound'
         return
     }
     $path = Get-StandInPublicFolderPath $found[0]
