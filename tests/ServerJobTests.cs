@@ -12,7 +12,7 @@ namespace Tests
                 { "Name": "SRV01",
                   "Volumes": [ { "DriveLetter": "C:", "FreeSpace": 100 }, { "DriveLetter": "D:", "FreeSpace": 800 }, { "DriveLetter": "E:", "FreeSpace": 50 } ],
                   "OperatingSystem": { "Locale": "0409", "TotalVisibleMemorySize": 16777216, "FreePhysicalMemory": 4194304, "TotalVirtualMemorySize": 20971520, "FreeVirtualMemory": 8388608 },
-                  "Processors": [ { "DeviceID": "CPU0", "LoadPercentage": 12 }, { "DeviceID": "CPU1", "LoadPercentage": 30 } ] },
+                  "Processors": [ { "DeviceID": "CPU0", "LoadPercentage": 12, "PowerManagementCapabilities": [1, 3] }, { "DeviceID": "CPU1", "LoadPercentage": 30 } ] },
                 { "Name": "SRV02",
                   "Volumes": [ { "DriveLetter": "C:", "FreeSpace": 8 } ],
                   "OperatingSystem": { "Locale": "0407", "TotalVisibleMemorySize": 8388608, "FreePhysicalMemory": 1048576 },
@@ -50,7 +50,7 @@ namespace Tests
             StandIn.Start(Servers);
             // $runs counts the runs in a runspace: the second call under "wmi" finds it set.
             string output = JavaJob.Run("""
-                String script = "$runs++; Get-WmiObject Win32_Processor -ComputerName $ComputerName -Credential $Credential | Select-Object DeviceID, LoadPercentage, @{ n = 'Runs'; e = { $runs } }, @{ n = 'User'; e = { $Credential.UserName } }";
+                String script = "$runs++; Get-WmiObject Win32_Processor -ComputerName $ComputerName -Credential $Credential | Select-Object DeviceID, LoadPercentage, PowerManagementCapabilities, @{ n = 'Runs'; e = { $runs } }, @{ n = 'User'; e = { $Credential.UserName } }";
                 ArrayList monitor = new ArrayList();
                 ps.getNativeCPUDetails(creds, "SRV01", monitor, errors, listener, script, "wmi");
                 ps.getNativeCPUDetails(creds, "SRV02", monitor, errors, listener, script, "wmi");
@@ -58,8 +58,8 @@ namespace Tests
                 System.out.println("monitor " + monitor.size());
                 """);
 
-            Assert.Equal("row {DeviceID=CPU0, LoadPercentage=12, Runs=1, User=CONTOSO\\admin}\nrow {DeviceID=CPU1, LoadPercentage=30, Runs=1, User=CONTOSO\\admin}\n"
-                + "row {DeviceID=CPU0, LoadPercentage=75, Runs=2, User=CONTOSO\\admin}\nrow {DeviceID=CPU0, LoadPercentage=75, Runs=1, User=CONTOSO\\admin}\nmonitor 4\n", output);
+            Assert.Equal("row {DeviceID=CPU0, LoadPercentage=12, PowerManagementCapabilities=1;3;, Runs=1, User=CONTOSO\\admin}\nrow {DeviceID=CPU1, LoadPercentage=30, PowerManagementCapabilities=, Runs=1, User=CONTOSO\\admin}\n"
+                + "row {DeviceID=CPU0, LoadPercentage=75, PowerManagementCapabilities=, Runs=2, User=CONTOSO\\admin}\nrow {DeviceID=CPU0, LoadPercentage=75, PowerManagementCapabilities=, Runs=1, User=CONTOSO\\admin}\nmonitor 4\n", output);
         }
 
         [Fact]

@@ -866,7 +866,7 @@ namespace PowershellData
             {
                 String filter = EscapeString(String.Join(" OR ", drives), "'");
                 Collection<PSObject> results = getWmiObject(serverName, "Win32_Volume -Filter '" + filter + "'", "getVolume", false);
-                new Powershell(env, ps).sendRows(results, jcolumnList, null, volumes);
+                new Powershell(env, ps) { isRemoteShell = false }.sendRows(results, jcolumnList, null, volumes);
             }
             Log(2, "InvokeCmd::getVolume ends");
             return volumes;
@@ -907,7 +907,7 @@ namespace PowershellData
         {
             Log(2, "InvokeCmd::getCPUDetails starts");
             String server = ConvertJStringToCSString(serverName);
-            new Powershell(env, ps).sendMonitorRows(runScript(server, ConvertJStringToCSString(script), "getCPUDetails", true), colNames, nativeListener, monitorList);
+            new Powershell(env, ps) { isRemoteShell = false }.sendMonitorRows(runScript(server, ConvertJStringToCSString(script), "getCPUDetails", true), colNames, nativeListener, monitorList);
             Log(2, "InvokeCmd::getCPUDetails ends");
         }
 
@@ -919,7 +919,7 @@ namespace PowershellData
         {
             Log(2, "InvokeCmd::getMemoryDetails starts");
             colNames = new List<String> { "TotalVisibleMemorySize", "FreePhysicalMemory", "TotalVirtualMemorySize", "FreeVirtualMemory" };
-            new Powershell(env, ps).sendMonitorRows(getWmiObject(ConvertJStringToCSString(serverName), "Win32_OperatingSystem", "getMemoryDetails", true), colNames, nativeListener, monitorList);
+            new Powershell(env, ps) { isRemoteShell = false }.sendMonitorRows(getWmiObject(ConvertJStringToCSString(serverName), "Win32_OperatingSystem", "getMemoryDetails", true), colNames, nativeListener, monitorList);
             Log(2, "InvokeCmd::getMemoryDetails ends");
         }
 

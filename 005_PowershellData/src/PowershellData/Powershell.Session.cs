@@ -41,7 +41,8 @@ namespace PowershellData
 
         /// <summary>
         /// For O365Powershell and InvokeCmd: runs commands on the PowerShell host that they hold,
-        /// and makes their rows. It opens no session of its own.
+        /// and makes their rows. It opens no session of its own. InvokeCmd's runspace is local, so
+        /// its rows clear isRemoteShell.
         /// </summary>
         public Powershell(JNIEnv_* jniEnv, PowerShell remoteHost)
         {
