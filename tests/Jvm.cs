@@ -51,6 +51,15 @@ namespace Tests
             void** created;
             void* env;
             Assert(create(&created, &env, &args) == 0, "JNI_CreateJavaVM failed");
+            // HotSpot's SIGILL/SIGBUS/SIGFPE/SIGSEGV handlers chain to the CLR's, which must run on its alternate stack (SA_ONSTACK in glibc's 152-byte sigaction, sa_flags at 136).
+            var sigaction = (delegate* unmanaged<int, byte*, byte*, int>)NativeLibrary.GetExport(NativeLibrary.Load("libc.so.6"), "sigaction");
+            byte* action = stackalloc byte[152];
+            foreach (int signal in new[] { 4, 7, 8, 11 })
+            {
+                Assert(sigaction(signal, null, action) == 0, "sigaction failed");
+                *(int*)(action + 136) |= 0x08000000;
+                Assert(sigaction(signal, action, null) == 0, "sigaction failed");
+            }
             return created;
         }
 
