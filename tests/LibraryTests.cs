@@ -36,6 +36,9 @@ namespace Tests
 
             Assert.Equal("Invalid", perm.executeCommand("Get-MailboxPermission -Identity alice"));
             Assert.Contains("WSMan", Log(dir));
+            // The failed session leaves no runspace, so the next command tries the session again.
+            Assert.Equal("Invalid", perm.executeCommand("Get-MailboxPermission -Identity alice"));
+            Assert.Null(perm.runSpace);
         }
 
         [Fact]

@@ -143,15 +143,24 @@ namespace GetMailboxPerm
                 //Remote Powershell session
                 runSpace = RunspaceFactory.CreateRunspace();
                 runSpace.Open();
-                createRemotePowershell();
-                executeRemoteCommand("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force -Scope process", true);
-                string result = executeRemoteCommand("Import-PSSession -Session $session -CommandName 'Get-MailboxPermission' ,'Get-MailboxDatabase','Add-ADPermission', 'Get-ADPermission', 'Set-EventLogLevel', 'Get-EventLogLevel'", true);
-                // A "NoPrivileges" result is raised again as an exception, so a failed import does
-                // not leave an open runspace that later commands would reuse as ready.
-                if (result.Equals("NoPrivileges"))
+                try
                 {
-                    log("Unable to import session since the user is not belong to Organization Management Group");
-                    throw new Exception("NoPrivileges");
+                    createRemotePowershell();
+                    executeRemoteCommand("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force -Scope process", true);
+                    string result = executeRemoteCommand("Import-PSSession -Session $session -CommandName 'Get-MailboxPermission' ,'Get-MailboxDatabase','Add-ADPermission', 'Get-ADPermission', 'Set-EventLogLevel', 'Get-EventLogLevel'", true);
+                    // A "NoPrivileges" result is raised again as an exception, and a failed session
+                    // or import closes the runspace, so later commands initialize again instead of
+                    // reusing it as ready.
+                    if (result.Equals("NoPrivileges"))
+                    {
+                        log("Unable to import session since the user is not belong to Organization Management Group");
+                        throw new Exception("NoPrivileges");
+                    }
+                }
+                catch (Exception)
+                {
+                    closeRunSpace();
+                    throw;
                 }
                 log("Remote powershell initialization ends");
             }
@@ -262,7 +271,7 @@ namespace GetMailboxPerm
                 {
                     initializeRunspace();
                 }
-                Pipeline pipeline = runSpace.CreatePipeline();
+                using Pipeline pipeline = runSpace.CreatePipeline();
 
 
                 pipeline.Commands.AddScript(command);
