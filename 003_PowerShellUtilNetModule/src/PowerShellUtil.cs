@@ -105,7 +105,7 @@ namespace PowerShellUtilNetModule
                 }
                 
                 log("Command to be execute  -   " + command);
-                Pipeline pipe = runSpace.CreatePipeline();
+                using Pipeline pipe = runSpace.CreatePipeline();
                 pipe.Commands.AddScript(command);
                 // Out-String turns the formatted objects into text, so the results hold strings
                 // and joining them gives the same text the console would show.
