@@ -129,8 +129,9 @@ namespace PowershellData
 
 		public unsafe void FillError(sbyte* key, sbyte* severityLevel, string errorCodeStr, sbyte* Module, string category, string message)
 		{
-			// The jstring created for the key is not deleted here.
-			this.FillError(Module1.string2jstring(this.env, key), severityLevel, errorCodeStr, Module, category, message);
+			_jstring* key2 = Module1.string2jstring(this.env, key);
+			this.FillError(key2, severityLevel, errorCodeStr, Module, category, message);
+			Module1.DeleteLocalRef(this.env, (_jobject*)key2);
 		}
 
 		public unsafe _jobject* PutJNIHashValue(_jobject* pfHT, string value, sbyte* key)
@@ -220,6 +221,7 @@ namespace PowershellData
 				}
 			}
 			powerShell.Streams.ClearStreams();
+			powerShell.Dispose();
 			return result;
 		}
 
@@ -277,6 +279,7 @@ namespace PowershellData
 				}
 			}
 			powerShell.Streams.ClearStreams();
+			powerShell.Dispose();
 			return result;
 		}
 
@@ -332,6 +335,7 @@ namespace PowershellData
 				}
 			}
 			powerShell.Streams.ClearStreams();
+			powerShell.Dispose();
 			return result;
 		}
 
@@ -979,18 +983,26 @@ namespace PowershellData
 			AppDomain result = null;
 			AppDomainSetup appDomainSetup = null;
 			// The cache is keyed by session id, so each session gets exactly one AppDomain, named
-			// after that id. There is no lock around this check and the add below.
-			result = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
+			// after that id. The lock is held from this check to the add below.
 			AppDomain result2;
-			if (result != null)
+			try
 			{
-				result2 = result;
+				Monitor.Enter(PowershellData.AppDomainProcess.appDomainCache.SyncRoot);
+				result = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
+				if (result != null)
+				{
+					result2 = result;
+				}
+				else
+				{
+					AppDomain appDomain = AppDomain.CreateDomain(sessionId);
+					PowershellData.AppDomainProcess.appDomainCache.Add(sessionId, appDomain);
+					result2 = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
+				}
 			}
-			else
+			finally
 			{
-				AppDomain appDomain = AppDomain.CreateDomain(sessionId);
-				PowershellData.AppDomainProcess.appDomainCache.Add(sessionId, appDomain);
-				result2 = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
+				Monitor.Exit(PowershellData.AppDomainProcess.appDomainCache.SyncRoot);
 			}
 			return result2;
 		}
