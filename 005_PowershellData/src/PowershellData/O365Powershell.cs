@@ -114,6 +114,8 @@ namespace PowershellData
                 }
                 catch (Exception)
                 {
+                    ps?.Dispose();
+                    ps = null;
                     O365RunSpaceCache.removeRunSpaceHash(userNameFinal);
                 }
             }
@@ -150,6 +152,7 @@ namespace PowershellData
             {
                 e = ex;
                 Log(2, "O365Powershell::prepareRemotePowerShell exception" + e.Message);
+                isRemoteConnected = false;
             }
             return isRemoteConnected;
         }

@@ -104,6 +104,7 @@ namespace PowershellData
             Exception e = null;
             try
             {
+                Monitor.Enter(RunSpaceCacheInv.obj);
                 Log(2, "TotalRunSpaces Opened - " + RunSpaceCacheInv.runSpaceNameHash.Count);
                 runSpaceHash = RunSpaceCacheInv.getRunspaceHash(runSpaceName);
 
@@ -123,9 +124,8 @@ namespace PowershellData
                     runSpaceHash.Add("runspace", runSpace);
                     runSpaceHash.Add("powershell", ps);
 
-                    // Add throws on a duplicate key and that exception is swallowed by the cache,
-                    // so if two callers race here the second session is kept locally but never
-                    // cached.
+                    // The lock on RunSpaceCacheInv.obj is held from the lookup to this add, so two
+                    // callers cannot both create a session for the same name.
                     RunSpaceCacheInv.addRunSpaceHash(runSpaceName,runSpaceHash);
                 }
                 else
@@ -143,6 +143,10 @@ namespace PowershellData
                 Log(2, "InvokeCmd::configureRunspace Exception," + e.Message);
                 Log(1, "InvokeCmd::configureRunspace Exception" + e.StackTrace);
                 disposerunSpace();
+			}
+			finally
+			{
+				Monitor.Exit(RunSpaceCacheInv.obj);
 			}
         }
         /// <summary>

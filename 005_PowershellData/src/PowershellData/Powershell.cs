@@ -212,7 +212,9 @@ namespace PowershellData
 
                 _jstring* jsCommand = env->NewStringUTF(s_Command);
                 this.executeCommand(jsCommand, columns, nativeListener);
+                env->DeleteLocalRef((_jobject*)jsCommand);
             }
+            context.Dispose();
         }
 
 
@@ -598,15 +600,20 @@ namespace PowershellData
                 Log(1, "PipeLine command: " + command);
             }
             Pipeline = ((Runspace)runSpaceHash["runspace"]).CreatePipeline();
-            Pipeline.Commands.AddScript(command);
-            results = Pipeline.Invoke();
-			
-			readPipeLineError(method, ref errMsg);
-
-            if (Pipeline != null)
+            try
             {
-                Pipeline.Dispose();
-                Pipeline = null;
+                Pipeline.Commands.AddScript(command);
+                results = Pipeline.Invoke();
+
+                readPipeLineError(method, ref errMsg);
+            }
+            finally
+            {
+                if (Pipeline != null)
+                {
+                    Pipeline.Dispose();
+                    Pipeline = null;
+                }
             }
 
             return results;
@@ -780,6 +787,10 @@ namespace PowershellData
             else
             {
                 properties = (ICollection)pso.Properties[propertyName].Value;
+                if (properties == null)
+                {
+                    return null;
+                }
                 enumerator = properties.GetEnumerator();
                 try
                 {
