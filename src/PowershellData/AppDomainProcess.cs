@@ -1,0 +1,77 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using System.Threading;
+
+namespace PowershellData
+{
+	public class AppDomainProcess : CommonUtil
+	{
+		public AppDomain getAppDomain(string sessionId)
+		{
+			AppDomain result = null;
+			AppDomainSetup appDomainSetup = null;
+			// The cache is keyed by session id, so each session gets exactly one AppDomain, named
+			// after that id. The lock is held from this check to the add below.
+			AppDomain result2;
+			try
+			{
+				Monitor.Enter(PowershellData.AppDomainProcess.appDomainCache.SyncRoot);
+				result = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
+				if (result != null)
+				{
+					result2 = result;
+				}
+				else
+				{
+					AppDomain appDomain = AppDomain.CreateDomain(sessionId);
+					PowershellData.AppDomainProcess.appDomainCache.Add(sessionId, appDomain);
+					result2 = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
+				}
+			}
+			finally
+			{
+				Monitor.Exit(PowershellData.AppDomainProcess.appDomainCache.SyncRoot);
+			}
+			return result2;
+		}
+
+		/// <summary>
+		/// Every assembly request that cannot otherwise be resolved is answered with this bridge
+		/// assembly. This lets types such as MSOnlineAppDomain load inside the new domains.
+		/// </summary>
+		public static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs e)
+		{
+			return typeof(MSOnline).Assembly;
+		}
+
+		public static AppDomainProcess getInstance()
+		{
+			// The resolve handler is hooked only once, when the first instance is created.
+			if (PowershellData.AppDomainProcess.instance == null)
+			{
+				PowershellData.AppDomainProcess.instance = new AppDomainProcess();
+				AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AppDomainProcess.CurrentDomain_AssemblyResolve);
+			}
+			return PowershellData.AppDomainProcess.instance;
+		}
+
+		public AppDomainProcess()
+		{
+		}
+
+		public string sessionId;
+
+		public string assemblyName;
+
+		public string typeName;
+
+		public object source;
+
+		public ResolveEventArgs resolveArgs;
+
+		public static Hashtable appDomainCache = new Hashtable();
+
+		private static AppDomainProcess instance = null;
+	}
+}
