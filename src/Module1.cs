@@ -1,15 +1,15 @@
 internal partial class Module1 {
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State AppExitState;
+    internal static CrtImplementationDetails.Progress.State AppExitState;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
     internal static bool ExitHandled;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State InitProgress;
+    internal static CrtImplementationDetails.Progress.State InitProgress;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State UnloadProgress;
+    internal static CrtImplementationDetails.Progress.State UnloadProgress;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
     internal static int UnloadGuard;
@@ -18,7 +18,7 @@ internal partial class Module1 {
     internal static int UnloadEventsRegistered;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static b.Progress.State DefaultDomainProgress;
+    internal static CrtImplementationDetails.Progress.State DefaultDomainProgress;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
     internal static ulong __exit_list_size_app_domain;
@@ -670,13 +670,13 @@ internal partial class Module1 {
         return result != 0;
     }
 
-    internal static void ThrowHandlerFailure(System.Exception innerException, System.Exception nestedException) { throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException); }
+    internal static void ThrowHandlerFailure(System.Exception innerException, System.Exception nestedException) { throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException); }
 
-    internal static void ThrowModuleLoadException(string errorMessage) { throw new b.ModuleLoadException(errorMessage); }
+    internal static void ThrowModuleLoadException(string errorMessage) { throw new CrtImplementationDetails.ModuleLoadException(errorMessage); }
 
-    internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException) { throw new b.ModuleLoadException(errorMessage, innerException); }
+    internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException) { throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException); }
 
-    internal static void RegisterUninitializer(System.EventHandler handler) { b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler); }
+    internal static void RegisterUninitializer(System.EventHandler handler) { CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler); }
 
     [System.Security.SecuritySafeCritical]
     internal static unsafe int KeepCookieAlive(void* cookie) {
@@ -708,23 +708,23 @@ internal partial class Module1 {
 
     internal static void ResetExitHandled() { ExitHandled = false; }
 
-    internal static void ResetAppExitState() { AppExitState = b.Progress.State.NotStarted; }
+    internal static void ResetAppExitState() { AppExitState = CrtImplementationDetails.Progress.State.NotStarted; }
 
-    internal static void ResetUnloadProgress() { UnloadProgress = b.Progress.State.NotStarted; }
+    internal static void ResetUnloadProgress() { UnloadProgress = CrtImplementationDetails.Progress.State.NotStarted; }
 
-    internal static void ResetDefaultDomainProgress() { DefaultDomainProgress = b.Progress.State.NotStarted; }
+    internal static void ResetDefaultDomainProgress() { DefaultDomainProgress = CrtImplementationDetails.Progress.State.NotStarted; }
 
-    internal static void ResetInitProgress() { InitProgress = b.Progress.State.NotStarted; }
+    internal static void ResetInitProgress() { InitProgress = CrtImplementationDetails.Progress.State.NotStarted; }
 
     [System.Security.SecurityCritical]
-    internal static unsafe void ReportDefaultDomainFailure(b.LanguageSupport* e) {
+    internal static unsafe void ReportDefaultDomainFailure(CrtImplementationDetails.LanguageSupport* e) {
         SetGcHandleTarget((NativeBlock8*)e, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
-    internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* e) {
+    internal static unsafe void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* e) {
         SetGcHandleTarget((NativeBlock8*)e, "The C++ module failed to load during registration for the unload events.\n");
         RegisterUninitializer(new System.EventHandler(OnAppDomainUnload));
     }
@@ -769,7 +769,7 @@ internal partial class Module1 {
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
-    internal static unsafe void HandleLoadFailureCleanup(b.LanguageSupport* e, System.Exception innerException) {
+    internal static unsafe void HandleLoadFailureCleanup(CrtImplementationDetails.LanguageSupport* e, System.Exception innerException) {
         try {
             // Mirrors OnAppDomainUnload: decrement, run the exit callback, and uninitialize only
             // if the count dropped to zero.
@@ -786,18 +786,18 @@ internal partial class Module1 {
     }
 
     [System.Security.SecurityCritical]
-    internal static unsafe b.LanguageSupport* CreateGcHandleWrapper(b.LanguageSupport* e) {
+    internal static unsafe CrtImplementationDetails.LanguageSupport* CreateGcHandleWrapper(CrtImplementationDetails.LanguageSupport* e) {
         AllocGcHandle((NativeBlock8*)e);
         return e;
     }
 
     [System.Security.SecurityCritical]
-    internal static unsafe void ReleaseGcHandleWrapper(b.LanguageSupport* e) { FreeGcHandle((NativeBlock8*)e); }
+    internal static unsafe void ReleaseGcHandleWrapper(CrtImplementationDetails.LanguageSupport* e) { FreeGcHandle((NativeBlock8*)e); }
 
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]
-    internal static unsafe void InitializeModuleLoad(b.LanguageSupport* e) {
+    internal static unsafe void InitializeModuleLoad(CrtImplementationDetails.LanguageSupport* e) {
         // Records whether ActiveCallCount was raised, so a failure before the increment does not
         // decrement it during cleanup.
         bool previouslyIncremented = false;
@@ -824,12 +824,12 @@ internal partial class Module1 {
             }
             // Both catch paths rethrow as a ModuleLoadException carrying the stage message, so the
             // caller always sees a load failure rather than the raw exception.
-            throw new b.ModuleLoadException(GetGcHandleTarget((NativeBlock8*)e), ex);
+            throw new CrtImplementationDetails.ModuleLoadException(GetGcHandleTarget((NativeBlock8*)e), ex);
         } catch {
             if (previouslyIncremented) {
                 HandleLoadFailureCleanup(e, null);
             }
-            throw new b.ModuleLoadException(GetGcHandleTarget((NativeBlock8*)e), null);
+            throw new CrtImplementationDetails.ModuleLoadException(GetGcHandleTarget((NativeBlock8*)e), null);
         }
     }
 
@@ -1015,7 +1015,7 @@ internal partial class Module1 {
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static System.ModuleHandle GetThisModuleHandle() { return typeof(b.ThisModule).Module.ModuleHandle; }
+    internal static System.ModuleHandle GetThisModuleHandle() { return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle; }
 
     [System.Diagnostics.DebuggerStepThrough]
     [System.Security.SecurityCritical]

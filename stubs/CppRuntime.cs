@@ -2,7 +2,7 @@
 // the compiler runtime's, not this program's, and no job runs through them.
 using System;
 
-namespace b
+namespace CrtImplementationDetails
 {
     internal class Progress { internal enum State { NotStarted, Started, Completed } }
     internal struct LanguageSupport { }
@@ -61,7 +61,7 @@ internal partial class Module1
     internal static void UninitializeDefaultDomain() { }
     internal static void _app_exit_callback() { }
     internal static void _exit_callback() { }
-    internal static unsafe void InitializeLanguageSupport(b.LanguageSupport* e) { }
+    internal static unsafe void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* e) { }
     internal static void AssignHandleValue(object value) { lockObject = value; }
     internal static object GetLockObject() => lockObject;
     internal static void DestroyHandleValue() { lockObject = null; }

@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using System.Security;
 using System.Threading;
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Collects handlers run once when the domain unloads or the process exits. As a Stack, they
