@@ -10,30 +10,23 @@ namespace PowershellData
 		public AppDomain getAppDomain(string sessionId)
 		{
 			AppDomain result = null;
-			AppDomainSetup appDomainSetup = null;
 			// The cache is keyed by session id, so each session gets exactly one AppDomain, named
 			// after that id. The lock is held from this check to the add below.
-			AppDomain result2;
 			try
 			{
-				Monitor.Enter(PowershellData.AppDomainProcess.appDomainCache.SyncRoot);
-				result = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
-				if (result != null)
+				Monitor.Enter(appDomainCache.SyncRoot);
+				result = (AppDomain)appDomainCache[sessionId];
+				if (result == null)
 				{
-					result2 = result;
-				}
-				else
-				{
-					AppDomain appDomain = AppDomain.CreateDomain(sessionId);
-					PowershellData.AppDomainProcess.appDomainCache.Add(sessionId, appDomain);
-					result2 = (AppDomain)PowershellData.AppDomainProcess.appDomainCache[sessionId];
+					result = AppDomain.CreateDomain(sessionId);
+					appDomainCache.Add(sessionId, result);
 				}
 			}
 			finally
 			{
-				Monitor.Exit(PowershellData.AppDomainProcess.appDomainCache.SyncRoot);
+				Monitor.Exit(appDomainCache.SyncRoot);
 			}
-			return result2;
+			return result;
 		}
 
 		/// <summary>
@@ -48,16 +41,12 @@ namespace PowershellData
 		public static AppDomainProcess getInstance()
 		{
 			// The resolve handler is hooked only once, when the first instance is created.
-			if (PowershellData.AppDomainProcess.instance == null)
+			if (instance == null)
 			{
-				PowershellData.AppDomainProcess.instance = new AppDomainProcess();
+				instance = new AppDomainProcess();
 				AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(AppDomainProcess.CurrentDomain_AssemblyResolve);
 			}
-			return PowershellData.AppDomainProcess.instance;
-		}
-
-		public AppDomainProcess()
-		{
+			return instance;
 		}
 
 		public string sessionId;

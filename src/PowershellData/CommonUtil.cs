@@ -35,27 +35,15 @@ namespace PowershellData
 
 		public unsafe void Log(int level, string message, JNIEnv_* jniEnv)
 		{
-			marshal_context marshal_context = null;
-			marshal_context = new marshal_context();
-			_jclass* loggerClass = this.loggerClass;
-			_jmethodID* loggerMethodID = this.loggerMethodID;
-			int num = level;
-			// The native buffer belongs to marshal_context and stays valid only until the context
-			// is disposed at the end of this method.
-			sbyte* ptr = marshal_context.Marshal_AsSByte(message);
-			_jstring* logMsg = Module1.string2jstring(jniEnv, ptr);
-			Module1.Logging(jniEnv, loggerClass, loggerMethodID, num, logMsg);
+			marshal_context context = new marshal_context();
+			// The native buffer belongs to the context and stays valid only until the context is
+			// disposed at the end of this method.
+			_jstring* logMsg = Module1.string2jstring(jniEnv, context.Marshal_AsSByte(message));
+			Module1.Logging(jniEnv, this.loggerClass, this.loggerMethodID, level, logMsg);
 			// The Java string is a local reference. It is deleted once the logger call returns, so
 			// repeated logging does not fill the JNI local reference table.
 			Module1.DeleteLocalRef(jniEnv, (_jobject*)logMsg);
-			if (marshal_context != null)
-			{
-				IDisposable disposable = marshal_context;
-				if (disposable != null)
-				{
-					disposable.Dispose();
-				}
-			}
+			context.Dispose();
 		}
 
 		/// <summary>
@@ -70,7 +58,6 @@ namespace PowershellData
 		public string EscapeString(string escapedString, string escapeChar)
 		{
 			string result = null;
-			result = null;
 			// Only a single quote is handled, by doubling it as PowerShell single-quoted strings
 			// require ("a'b" becomes "a''b"). Any other escape character returns null.
 			if (escapeChar.Equals("'"))
@@ -87,101 +74,77 @@ namespace PowershellData
 
 		public unsafe void FillError(_jstring* key, sbyte* severityLevel, string errorCodeStr, sbyte* Module, string category, string message)
 		{
-			marshal_context marshal_context = null;
 			// Without an error object set through setErrorObject, errors are dropped silently.
 			if (this.errHdlr == null)
 			{
 				return;
 			}
-			marshal_context = new marshal_context();
-			char* ptr = marshal_context.Marshal_AsChar(message);
-			_jstring* message2 = Module1.wcstojstring(this.env, (ushort*)ptr, (int)Module1.wcslen(ptr));
-			char* ptr2 = marshal_context.Marshal_AsChar(category);
-			_jstring* category2 = Module1.wcstojstring(this.env, (ushort*)ptr2, (int)Module1.wcslen(ptr2));
-			_jstring* severityLevel2 = Module1.string2jstring(this.env, severityLevel);
-			char* ptr3 = marshal_context.Marshal_AsChar(errorCodeStr);
-			_jstring* errorCode = Module1.wcstojstring(this.env, (ushort*)ptr3, (int)Module1.wcslen(ptr3));
-			_jstring* module = null;
+			marshal_context context = new marshal_context();
+			char* messageChars = context.Marshal_AsChar(message);
+			_jstring* jsMessage = Module1.wcstojstring(this.env, (ushort*)messageChars, (int)Module1.wcslen(messageChars));
+			char* categoryChars = context.Marshal_AsChar(category);
+			_jstring* jsCategory = Module1.wcstojstring(this.env, (ushort*)categoryChars, (int)Module1.wcslen(categoryChars));
+			_jstring* jsSeverityLevel = Module1.string2jstring(this.env, severityLevel);
+			char* errorCodeChars = context.Marshal_AsChar(errorCodeStr);
+			_jstring* jsErrorCode = Module1.wcstojstring(this.env, (ushort*)errorCodeChars, (int)Module1.wcslen(errorCodeChars));
+			_jstring* jsModule = null;
 			// The module is optional. A null Module is passed on as a null jstring and is not
 			// deleted afterwards.
 			if (Module != null)
 			{
-				module = Module1.string2jstring(this.env, Module);
+				jsModule = Module1.string2jstring(this.env, Module);
 			}
-			Module1.ErrorDetails(this.env, this.errHdlr, this.SetErrListID, key, severityLevel2, errorCode, module, category2, message2);
-			Module1.DeleteLocalRef(this.env, (_jobject*)severityLevel2);
-			Module1.DeleteLocalRef(this.env, (_jobject*)errorCode);
-			Module1.DeleteLocalRef(this.env, (_jobject*)message2);
-			Module1.DeleteLocalRef(this.env, (_jobject*)category2);
-			if (module != null)
+			Module1.ErrorDetails(this.env, this.errHdlr, this.SetErrListID, key, jsSeverityLevel, jsErrorCode, jsModule, jsCategory, jsMessage);
+			Module1.DeleteLocalRef(this.env, (_jobject*)jsSeverityLevel);
+			Module1.DeleteLocalRef(this.env, (_jobject*)jsErrorCode);
+			Module1.DeleteLocalRef(this.env, (_jobject*)jsMessage);
+			Module1.DeleteLocalRef(this.env, (_jobject*)jsCategory);
+			if (jsModule != null)
 			{
-				Module1.DeleteLocalRef(this.env, (_jobject*)module);
+				Module1.DeleteLocalRef(this.env, (_jobject*)jsModule);
 			}
-			if (marshal_context != null)
-			{
-				IDisposable disposable = marshal_context;
-				if (disposable != null)
-				{
-					disposable.Dispose();
-				}
-			}
+			context.Dispose();
 		}
 
 		public unsafe void FillError(sbyte* key, sbyte* severityLevel, string errorCodeStr, sbyte* Module, string category, string message)
 		{
-			_jstring* key2 = Module1.string2jstring(this.env, key);
-			this.FillError(key2, severityLevel, errorCodeStr, Module, category, message);
-			Module1.DeleteLocalRef(this.env, (_jobject*)key2);
+			_jstring* jsKey = Module1.string2jstring(this.env, key);
+			this.FillError(jsKey, severityLevel, errorCodeStr, Module, category, message);
+			Module1.DeleteLocalRef(this.env, (_jobject*)jsKey);
 		}
 
 		public unsafe _jobject* PutJNIHashValue(_jobject* pfHT, string value, sbyte* key)
 		{
-			marshal_context marshal_context = null;
-			_jstring* key2 = Module1.string2jstring(this.env, key);
-			marshal_context = new marshal_context();
-			char* ptr = marshal_context.Marshal_AsChar(value);
-			_jstring* obj = Module1.wcstojstring(this.env, (ushort*)ptr, (int)Module1.wcslen(ptr));
+			_jstring* jsKey = Module1.string2jstring(this.env, key);
+			marshal_context context = new marshal_context();
+			char* valueChars = context.Marshal_AsChar(value);
+			_jstring* jsValue = Module1.wcstojstring(this.env, (ushort*)valueChars, (int)Module1.wcslen(valueChars));
 			// The key and value are local references and are deleted after the put, once the
 			// hashtable holds its own references. The same pfHT is returned so calls can be
 			// chained.
-			Module1.PutHashValue(this.env, pfHT, this.jMtdPutHashtable, key2, obj);
-			if (obj != null)
+			Module1.PutHashValue(this.env, pfHT, this.jMtdPutHashtable, jsKey, jsValue);
+			if (jsValue != null)
 			{
-				Module1.DeleteLocalRef(this.env, (_jobject*)obj);
+				Module1.DeleteLocalRef(this.env, (_jobject*)jsValue);
 			}
-			if (key2 != null)
+			if (jsKey != null)
 			{
-				Module1.DeleteLocalRef(this.env, (_jobject*)key2);
+				Module1.DeleteLocalRef(this.env, (_jobject*)jsKey);
 			}
-			if (marshal_context != null)
-			{
-				IDisposable disposable = marshal_context;
-				if (disposable != null)
-				{
-					disposable.Dispose();
-				}
-			}
+			context.Dispose();
 			return pfHT;
 		}
 
 		public bool checkInternetConnection()
 		{
 			bool result = true;
-			PSCommand pscommand = null;
-			PowerShell powerShell = null;
-			Collection<PSObject> collection = null;
-			IEnumerator<PSObject> enumerator = null;
-			IDisposable disposable = null;
-			PSObject psobject = null;
-			object obj = null;
-			result = true;
-			pscommand = new PSCommand();
+			PSCommand pscommand = new PSCommand();
 			// The script emits one object whose hasInternet property comes from the COM
 			// IsConnectedToInternet flag for the given CLSID.
 			pscommand.AddScript("$status = @();$internetStatus = New-Object PSObject;if([Activator]::CreateInstance([Type]::GetTypeFromCLSID([Guid]'{DCB00C01-570F-4A9B-8D69-199FDBA5723B}')).IsConnectedToInternet){$internetStatus | Add-Member NoteProperty -Name 'hasInternet' -Value true;}else { $internetStatus | Add-Member NoteProperty -Name 'hasInternet' -Value false;}$status += $internetStatus;$status|select hasInternet");
-			powerShell = PowerShell.Create();
+			PowerShell powerShell = PowerShell.Create();
 			powerShell.Commands = pscommand;
-			collection = powerShell.Invoke();
+			Collection<PSObject> collection = powerShell.Invoke();
 			// More than one output object is treated as no connection. An empty collection keeps
 			// the initial value, true.
 			if (collection.Count > 1)
@@ -190,33 +153,20 @@ namespace PowershellData
 			}
 			else
 			{
-				enumerator = collection.GetEnumerator();
-				try
+				foreach (PSObject psobject in collection)
 				{
-					while (enumerator.MoveNext())
+					// Throws NullReferenceException if the returned object has no hasInternet
+					// property. Only a property whose value is null takes the else branch.
+					object obj = psobject.Properties["hasInternet"].Value;
+					if (obj != null)
 					{
-						psobject = enumerator.Current;
-						// Throws NullReferenceException if the returned object has no hasInternet
-						// property. Only a property whose value is null takes the else branch.
-						obj = psobject.Properties["hasInternet"].Value;
-						if (obj != null)
-						{
-							result = Convert.ToBoolean(obj);
-							this.Log(1, "Value not null:" + result);
-						}
-						else
-						{
-							this.Log(1, "else value");
-							result = false;
-						}
+						result = Convert.ToBoolean(obj);
+						this.Log(1, "Value not null:" + result);
 					}
-				}
-				finally
-				{
-					disposable = enumerator;
-					if (disposable != null)
+					else
 					{
-						disposable.Dispose();
+						this.Log(1, "else value");
+						result = false;
 					}
 				}
 			}
@@ -231,19 +181,11 @@ namespace PowershellData
 		public static bool checkMsonlineModule()
 		{
 			bool result = true;
-			PSCommand pscommand = null;
-			PowerShell powerShell = null;
-			Collection<PSObject> collection = null;
-			IEnumerator<PSObject> enumerator = null;
-			IDisposable disposable = null;
-			PSObject psobject = null;
-			object obj = null;
-			result = true;
-			pscommand = new PSCommand();
+			PSCommand pscommand = new PSCommand();
 			pscommand.AddScript("$modules = @();$moduleStatus = New-Object PSObject;if (Get-Module -ListAvailable -Name msonline) {$moduleStatus | Add-Member NoteProperty -Name 'hasModule' -Value true;} else { $moduleStatus | Add-Member NoteProperty -Name 'hasModule' -Value false;}$modules += $moduleStatus;$modules|select hasModule");
-			powerShell = PowerShell.Create();
+			PowerShell powerShell = PowerShell.Create();
 			powerShell.Commands = pscommand;
-			collection = powerShell.Invoke();
+			Collection<PSObject> collection = powerShell.Invoke();
 			// As in checkInternetConnection, an empty result leaves the value true, and more than
 			// one result means false.
 			if (collection.Count > 1)
@@ -252,29 +194,16 @@ namespace PowershellData
 			}
 			else
 			{
-				enumerator = collection.GetEnumerator();
-				try
+				foreach (PSObject psobject in collection)
 				{
-					while (enumerator.MoveNext())
+					object obj = psobject.Properties["hasModule"].Value;
+					if (obj != null)
 					{
-						psobject = enumerator.Current;
-						obj = psobject.Properties["hasModule"].Value;
-						if (obj != null)
-						{
-							result = Convert.ToBoolean(obj);
-						}
-						else
-						{
-							result = false;
-						}
+						result = Convert.ToBoolean(obj);
 					}
-				}
-				finally
-				{
-					disposable = enumerator;
-					if (disposable != null)
+					else
 					{
-						disposable.Dispose();
+						result = false;
 					}
 				}
 			}
@@ -289,48 +218,27 @@ namespace PowershellData
 		public static bool checkAzureADModule()
 		{
 			bool result = true;
-			PSCommand pscommand = null;
-			PowerShell powerShell = null;
-			Collection<PSObject> collection = null;
-			IEnumerator<PSObject> enumerator = null;
-			IDisposable disposable = null;
-			PSObject psobject = null;
-			object obj = null;
-			result = true;
-			pscommand = new PSCommand();
+			PSCommand pscommand = new PSCommand();
 			pscommand.AddScript("$modules = @();$moduleStatus = New-Object PSObject;if (Get-Module -ListAvailable -Name AzureAD) {$moduleStatus | Add-Member NoteProperty -Name 'hasModule' -Value true;} else { $moduleStatus | Add-Member NoteProperty -Name 'hasModule' -Value false;}$modules += $moduleStatus;$modules|select hasModule");
-			powerShell = PowerShell.Create();
+			PowerShell powerShell = PowerShell.Create();
 			powerShell.Commands = pscommand;
-			collection = powerShell.Invoke();
+			Collection<PSObject> collection = powerShell.Invoke();
 			if (collection.Count > 1)
 			{
 				result = false;
 			}
 			else
 			{
-				enumerator = collection.GetEnumerator();
-				try
+				foreach (PSObject psobject in collection)
 				{
-					while (enumerator.MoveNext())
+					object obj = psobject.Properties["hasModule"].Value;
+					if (obj != null)
 					{
-						psobject = enumerator.Current;
-						obj = psobject.Properties["hasModule"].Value;
-						if (obj != null)
-						{
-							result = Convert.ToBoolean(obj);
-						}
-						else
-						{
-							result = false;
-						}
+						result = Convert.ToBoolean(obj);
 					}
-				}
-				finally
-				{
-					disposable = enumerator;
-					if (disposable != null)
+					else
 					{
-						disposable.Dispose();
+						result = false;
 					}
 				}
 			}

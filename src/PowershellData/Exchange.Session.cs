@@ -11,9 +11,8 @@ namespace PowershellData
 {
 	public partial class Exchange : CommonUtil
 	{
-		public unsafe Exchange(JNIEnv_* jniEnv, _jobject* domainCredentials, _jstring* sesssionId, _jobject* nativeException, bool isProxyConfigured)
+		public unsafe Exchange(JNIEnv_* jniEnv, _jobject* domainCredentials, _jstring* sessionId, _jobject* nativeException, bool isProxyConfigured)
 		{
-			marshal_context marshal_context = null;
 			this.InitializeJNIIDs(jniEnv);
 			this.localEnv = jniEnv;
 			this.sessionIdFinal = "";
@@ -24,9 +23,9 @@ namespace PowershellData
 			this.usingProxy = false;
 			this.proxyConfigured = isProxyConfigured;
 			this.Log(1, "Exchange::Exchange begins");
-			marshal_context = new marshal_context();
+			marshal_context context = new marshal_context();
 			this.setErrorObject(nativeException);
-			this.setCredentials(jniEnv, domainCredentials, sesssionId, marshal_context);
+			this.setCredentials(jniEnv, domainCredentials, sessionId, context);
 			// Runs after setCredentials because that call is what fills sessionIdFinal. With an
 			// empty id, the lookup uses the empty string as the key.
 			this.runSpaceHash = ExchangeRunSpaceCache.getRunspaceHash(this.sessionIdFinal);
@@ -46,8 +45,7 @@ namespace PowershellData
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				this.Log(2, "Exchange Stop object error: " + ex2.StackTrace);
+				this.Log(2, "Exchange Stop object error: " + ex.StackTrace);
 			}
 			finally
 			{
@@ -65,14 +63,7 @@ namespace PowershellData
 				this.Log(1, "Exchange got runSpaceHash");
 				this.useCachedRunSpace = true;
 			}
-			if (marshal_context != null)
-			{
-				IDisposable disposable = marshal_context;
-				if (disposable != null)
-				{
-					disposable.Dispose();
-				}
-			}
+			context.Dispose();
 			this.Log(1, "Exchange::Exchange ends");
 		}
 
@@ -102,21 +93,13 @@ namespace PowershellData
 					{
 						this.Log(2, "Exchange::Going to dispose runspace for user: " + this.sessionIdFinal);
 						this.runSpace.Close();
-						IDisposable disposable = this.runSpace;
-						if (disposable != null)
-						{
-							disposable.Dispose();
-						}
+						this.runSpace.Dispose();
 						this.runSpace = null;
 						this.Log(2, "Exchange::Session removed, runspace disposed for user:" + this.sessionIdFinal);
 					}
 					if (this.ps != null)
 					{
-						IDisposable disposable2 = this.ps;
-						if (disposable2 != null)
-						{
-							disposable2.Dispose();
-						}
+						this.ps.Dispose();
 						this.ps = null;
 						this.Log(2, "Exchange::Session removed, powershell object disposed for user:" + this.sessionIdFinal);
 					}
@@ -134,8 +117,7 @@ namespace PowershellData
 					}
 					catch (Exception ex)
 					{
-						Exception ex2 = ex;
-						this.Log(2, "Exchange Stop object remove error: " + ex2.StackTrace);
+						this.Log(2, "Exchange Stop object remove error: " + ex.StackTrace);
 					}
 					finally
 					{
@@ -173,31 +155,18 @@ namespace PowershellData
 				}
 				else
 				{
-					IEnumerator<PSObject> enumerator = collection.GetEnumerator();
-					try
+					foreach (PSObject psobject in collection)
 					{
-						while (enumerator.MoveNext())
+						object obj = psobject.Properties["isSessionOpen"].Value;
+						if (obj != null)
 						{
-							PSObject psobject = enumerator.Current;
-							object obj = psobject.Properties["isSessionOpen"].Value;
-							if (obj != null)
-							{
-								result = Convert.ToBoolean(obj);
-								this.Log(1, string.Format("isSessionOpen:{0}", result));
-							}
-							else
-							{
-								this.Log(1, "session is invalid");
-								result = false;
-							}
+							result = Convert.ToBoolean(obj);
+							this.Log(1, string.Format("isSessionOpen:{0}", result));
 						}
-					}
-					finally
-					{
-						IDisposable disposable = enumerator;
-						if (disposable != null)
+						else
 						{
-							disposable.Dispose();
+							this.Log(1, "session is invalid");
+							result = false;
 						}
 					}
 				}
@@ -232,8 +201,7 @@ namespace PowershellData
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				this.Log(2, "Exchange Stop error: " + ex2.StackTrace);
+				this.Log(2, "Exchange Stop error: " + ex.StackTrace);
 			}
 			finally
 			{

@@ -9,9 +9,9 @@ namespace PowershellData
 		/// <summary>
 		/// Takes the session id that keys the caches and the credential of domainCredentials.
 		/// </summary>
-		public unsafe void setCredentials(JNIEnv_* jniEnv, _jobject* domainCredentials, _jstring* sesssionId, marshal_context marshal_context)
+		public unsafe void setCredentials(JNIEnv_* jniEnv, _jobject* domainCredentials, _jstring* sessionId, marshal_context context)
 		{
-			this.sessionIdFinal = this.ConvertJStringToCSString(sesssionId) ?? "";
+			this.sessionIdFinal = this.ConvertJStringToCSString(sessionId) ?? "";
 			this.creds = this.GetJNICredential(domainCredentials);
 			this.isCredRcvd = this.creds != null;
 			this.Log(1, "Exchange::setCredentials session: " + this.sessionIdFinal);

@@ -10,36 +10,33 @@ namespace PowershellData
 		/// Lookups, adds and removes all take sysobj, because instances for different sessions
 		/// share the static table. A missing id returns null.
 		/// </summary>
-		public static Hashtable getRunspaceHash(string sesssionId)
+		public static Hashtable getRunspaceHash(string sessionId)
 		{
 			Hashtable result = null;
-			Hashtable result2;
 			try
 			{
 				Monitor.Enter(ExchangeRunSpaceCache.sysobj);
-				Hashtable hashtable = (Hashtable)ExchangeRunSpaceCache.userRunSpaceHash[sesssionId];
-				result = hashtable;
-				result2 = result;
+				result = (Hashtable)ExchangeRunSpaceCache.userRunSpaceHash[sessionId];
 			}
 			catch (Exception)
 			{
-				result2 = null;
+				result = null;
 			}
 			finally
 			{
 				Monitor.Exit(ExchangeRunSpaceCache.sysobj);
 			}
-			return result2;
+			return result;
 		}
 
-		public static void addRunSpaceHash(string sesssionId, Hashtable runSpaceHash)
+		public static void addRunSpaceHash(string sessionId, Hashtable runSpaceHash)
 		{
 			try
 			{
 				Monitor.Enter(ExchangeRunSpaceCache.sysobj);
 				// Hashtable.Add throws when the key already exists. That exception is swallowed,
 				// so the entry added first stays in the table.
-				ExchangeRunSpaceCache.userRunSpaceHash.Add(sesssionId, runSpaceHash);
+				ExchangeRunSpaceCache.userRunSpaceHash.Add(sessionId, runSpaceHash);
 			}
 			catch (Exception)
 			{
@@ -50,14 +47,14 @@ namespace PowershellData
 			}
 		}
 
-		public static void removeRunSpaceHash(string sesssionId)
+		public static void removeRunSpaceHash(string sessionId)
 		{
 			try
 			{
 				Monitor.Enter(ExchangeRunSpaceCache.sysobj);
 				// Removing a key that is not present does nothing, so calling this twice for the
 				// same session is harmless.
-				ExchangeRunSpaceCache.userRunSpaceHash.Remove(sesssionId);
+				ExchangeRunSpaceCache.userRunSpaceHash.Remove(sessionId);
 			}
 			catch (Exception)
 			{
@@ -66,10 +63,6 @@ namespace PowershellData
 			{
 				Monitor.Exit(ExchangeRunSpaceCache.sysobj);
 			}
-		}
-
-		public ExchangeRunSpaceCache()
-		{
 		}
 
 		public static object sysobj = new object();

@@ -36,7 +36,7 @@ namespace PowershellData
 					pscommand = new PSCommand();
 					pscommand.AddScript("Remove-module msonline");
 					pscommand.Commands.Add("Out-String");
-					PowershellData.MSOnlineAppDomain.commonUtil.Log(1, string.Format("MSOnline::Grmcommands: {0}", pscommand));
+					commonUtil.Log(1, string.Format("MSOnline::Grmcommands: {0}", pscommand));
 					powerShell.Commands = pscommand;
 					powerShell.Invoke();
 					this.sessionIdFinal = this.sessionId;
@@ -45,31 +45,22 @@ namespace PowershellData
 					MSOnlineRunSpaceCache.removeRunSpaceHash(this.sessionIdFinal);
 					if (this.runSpace != null)
 					{
-						PowershellData.MSOnlineAppDomain.commonUtil.Log(1, "MSOnline::Going to dispose runspace for user: " + this.sessionIdFinal);
+						commonUtil.Log(1, "MSOnline::Going to dispose runspace for user: " + this.sessionIdFinal);
 						this.runSpace.Close();
-						IDisposable disposable = this.runSpace;
-						if (disposable != null)
-						{
-							disposable.Dispose();
-						}
+						this.runSpace.Dispose();
 						this.runSpace = null;
-						PowershellData.MSOnlineAppDomain.commonUtil.Log(1, "MSOnline::Session removed, runspace disposed for user:" + this.sessionIdFinal);
+						commonUtil.Log(1, "MSOnline::Session removed, runspace disposed for user:" + this.sessionIdFinal);
 					}
 					if (powerShell != null)
 					{
-						IDisposable disposable2 = powerShell;
-						if (disposable2 != null)
-						{
-							disposable2.Dispose();
-						}
+						powerShell.Dispose();
 						powerShell = null;
-						PowershellData.MSOnlineAppDomain.commonUtil.Log(1, "MSOnline::Session removed, powershell object disposed for user:" + this.sessionIdFinal);
+						commonUtil.Log(1, "MSOnline::Session removed, powershell object disposed for user:" + this.sessionIdFinal);
 					}
 				}
 				catch (Exception ex)
 				{
-					Exception ex2 = ex;
-					PowershellData.MSOnlineAppDomain.commonUtil.Log(2, "Error occured while removing runspace" + ex2.StackTrace);
+					commonUtil.Log(2, "Error occured while removing runspace" + ex.StackTrace);
 				}
 			}
 		}
@@ -78,7 +69,7 @@ namespace PowershellData
 		{
 			// The flag is written on the shared static CommonUtil, not on this instance's
 			// isReportStopping field.
-			PowershellData.MSOnlineAppDomain.commonUtil.isReportStopping = true;
+			commonUtil.isReportStopping = true;
 		}
 
 		public AppDomain parentAppDomain;
@@ -89,7 +80,7 @@ namespace PowershellData
 
 		public string sessionId;
 
-		public unsafe JNIEnv_* envron;
+		public unsafe JNIEnv_* jniEnv;
 
 		public static CommonUtil commonUtil;
 
@@ -180,10 +171,6 @@ namespace PowershellData
 			{
 				Monitor.Exit(MSOnlineRunSpaceCache.sysobj);
 			}
-		}
-
-		public MSOnlineRunSpaceCache()
-		{
 		}
 
 		public static object sysobj = new object();

@@ -7,10 +7,6 @@ namespace msclr.interop
 {
 	internal class context_node_base
 	{
-		public context_node_base()
-		{
-		}
-
 		public static bool _Needs_Context = true;
 	}
 
@@ -18,26 +14,16 @@ namespace msclr.interop
 	{
 		internal readonly LinkedList<object> _clean_up_list = new LinkedList<object>();
 
-		public marshal_context()
-		{
-		}
-
 		private void CleanUp()
 		{
-			IDisposable disposable = null;
-			object obj = null;
 			// Every holder the context created is disposed together, which frees all native
 			// buffers handed out by this context.
-			using (LinkedList<object>.Enumerator enumerator = this._clean_up_list.GetEnumerator())
+			foreach (object obj in this._clean_up_list)
 			{
-				while (enumerator.MoveNext())
+				IDisposable disposable = obj as IDisposable;
+				if (disposable != null)
 				{
-					obj = enumerator.Current;
-					disposable = (obj as IDisposable);
-					if (disposable != null)
-					{
-						disposable.Dispose();
-					}
+					disposable.Dispose();
 				}
 			}
 		}
@@ -83,9 +69,6 @@ namespace msclr.interop
 
 		public class ContextCleanupHelper
 		{
-			public ContextCleanupHelper()
-			{
-			}
 		}
 
 		public class StringMarshaler
@@ -94,17 +77,10 @@ namespace msclr.interop
 			{
 				return Module1.ConvertCharPtrStringWrapper(_from);
 			}
-
-			public StringMarshaler()
-			{
-			}
 		}
 
 		public class ContextStateHelper
 		{
-			public ContextStateHelper()
-			{
-			}
 		}
 	}
 
@@ -153,8 +129,7 @@ namespace msclr.interop
 		{
 			// The string is copied as UTF-16 into unmanaged memory. The caller's pointer stays
 			// valid only until this holder is disposed.
-			IntPtr ptr = Marshal.StringToHGlobalUni(_from_object);
-			this._ip = ptr;
+			this._ip = Marshal.StringToHGlobalUni(_from_object);
 			*_to_object = (char*)this._ip.ToPointer();
 		}
 
