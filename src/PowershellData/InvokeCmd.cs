@@ -58,7 +58,6 @@ namespace PowershellData
 		/// </summary>
 		public void disposerunSpace() 
 		{
-            Exception e = null;
             try
             {
                 runSpaceHash = RunSpaceCacheInv.getRunspaceHash(runSpaceName);
@@ -87,9 +86,8 @@ namespace PowershellData
                 // cannot stay in the shared cache.
                 RunSpaceCacheInv.removeRunSpaceHash(runSpaceName);
 			}
-			catch(Exception e1)
+			catch(Exception e)
 			{
-				e = e1;
 				Log(2, "Powershell::dispose exception" + e.Message);
 				Log(1, "Powershell::dispose exception" + e.StackTrace);
 			}
@@ -101,7 +99,6 @@ namespace PowershellData
         /// </summary>
         public void configureRunspace(string runSpaceName)
         {
-            Exception e = null;
             try
             {
                 Monitor.Enter(RunSpaceCacheInv.obj);
@@ -136,9 +133,8 @@ namespace PowershellData
                     ps = (PowerShell)runSpaceHash["powershell"];
                 }
 			}
-			catch(Exception e1)
+			catch(Exception e)
 			{
-				e = e1;
                 gotrunSpace = false;
                 Log(2, "InvokeCmd::configureRunspace Exception," + e.Message);
                 Log(1, "InvokeCmd::configureRunspace Exception" + e.StackTrace);
@@ -204,16 +200,14 @@ namespace PowershellData
 		}
 		public static Hashtable  getRunspaceHash(string runSpaceName)
 		{
-			Hashtable returnRtf = null;	
-			Hashtable returnRtf1=null;
+			Hashtable result = null;
 			try
 			{
 				Monitor.Enter(obj);
 
 				// A missing name yields null from the Hashtable indexer, which callers treat as no
 				// session.
-				returnRtf1 = (Hashtable) runSpaceNameHash[runSpaceName];	
-				returnRtf = returnRtf1 ;
+				result = (Hashtable) runSpaceNameHash[runSpaceName];
 			}
 			catch(Exception)
 			{
@@ -222,7 +216,7 @@ namespace PowershellData
 			{
 				Monitor.Exit(obj);
 			}
-			return returnRtf;
+			return result;
 		}
 	
 	}	//End of RunSpaceCacheInv

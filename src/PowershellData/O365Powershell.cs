@@ -58,13 +58,7 @@ namespace PowershellData
                 useCachedRunSpace = true;
             }
 
-            if (context != null)
-            {
-             	context.Dispose();
-                {
-                    context = null;
-                }
-            }
+            context.Dispose();
 
             Log(2, "O365Powershell::O365Powershell ends");
         }
@@ -82,7 +76,6 @@ namespace PowershellData
                 {
                     ps = (PowerShell)runSpaceHash["powershell"];
 
-                    cmd = new PSCommand();
                     cmd = new PSCommand();
                     cmd.AddScript("Remove-PSSession $session");
                     cmd.Commands.Add("Out-String");
@@ -131,8 +124,6 @@ namespace PowershellData
             bool isRemoteConnected = true;
             Uri connectionUri = null;
             Uri connectionUriChinaCloud = null;
-            Exception e = null;
-            isRemoteConnected = true;
             // Cleared so that the message check only sees errors from this attempt.
             errMessage = "";
             try
@@ -148,9 +139,8 @@ namespace PowershellData
                     isRemoteConnected = connectRemotePowerShell(connectionUriChinaCloud, 1);
                 }
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 Log(2, "O365Powershell::prepareRemotePowerShell exception" + e.Message);
                 isRemoteConnected = false;
             }

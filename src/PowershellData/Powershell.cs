@@ -85,8 +85,6 @@ namespace PowershellData
         [return: MarshalAs(UnmanagedType.U1)]
         public bool prepareRemotePowerShell()
         {
-            Exception e = null;
-
             Uri connectionUri = null;
             Uri connectionUriFinal = null;
             Uri connectionUriSp = null;
@@ -125,9 +123,8 @@ namespace PowershellData
                     connectRemotePowerShell(connectionUriSp, "CredSSP");
                 }
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 gotpowershellConnection = false;
                 Log(2, "Powershell::prepareRemotePowerShell() exception: " + e.Message);
             }
@@ -186,8 +183,6 @@ namespace PowershellData
             String deviceIdCmd = " ";
 
             Log(2, "Powershell::executeCommand-Sync device method starts");
- 
-            deviceIdCmd = " ";
 
             marshal_context context = new marshal_context();
 
@@ -205,9 +200,7 @@ namespace PowershellData
                 // Escapes quote characters in the id so it stays a single quoted argument.
                 deviceIdCmd = EscapeString(deviceIdCmd, "'");
 
-                string c = ConvertJStringToCSString(command) + "'" + deviceIdCmd + "'";
-
-                sCommand = c;
+                sCommand = ConvertJStringToCSString(command) + "'" + deviceIdCmd + "'";
                 sbyte* s_Command = context.Marshal_AsSByte(sCommand);
 
                 _jstring* jsCommand = env->NewStringUTF(s_Command);
@@ -224,10 +217,8 @@ namespace PowershellData
         /// </summary>
         public void disposerunspace(String serverName)
         {
-            String cmd;
+            String cmd = null;
             PSCommand cmd1 = null;
-
-            cmd = null;
             try
             {
                 Log(2, "Going to dispose session for server " + serverName);
@@ -301,7 +292,6 @@ namespace PowershellData
             PSDataCollection<PSObject> outputCollection = null;
             IAsyncResult async = null;
             PSCommand cmd = null;
-            Exception e = null;
 
             Log(1, "ExecuteSearchCmdletASync starts.. - " + identity);
             command = "";
@@ -357,9 +347,8 @@ namespace PowershellData
             {
                 throw;
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 Log(2, "PowerShell::ExecuteCmdletSync() Exception Occured while running Command " + command);
                 Log(2, "PowerShell::ExecuteCmdletSync() - Exception Occured " + e.StackTrace);
             }
@@ -411,8 +400,6 @@ namespace PowershellData
             Collection<PSObject> results = null;
 
             Log(1, "ExecuteCmdletSync starts..");
-            results = null;
-            Exception e = null;
             try
             {
                 if (parameterValue != null)
@@ -438,9 +425,8 @@ namespace PowershellData
             {
                 throw;
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 Log(2, "PowerShell::ExecuteCmdletSync() Exception Occured while running Command " +  cmdLetDetails.GetConstructedCommand(parameterValue));
                 Log(2, "PowerShell::ExecuteCmdletSync() - Exception Occured " + e.StackTrace);
             }
@@ -453,7 +439,6 @@ namespace PowershellData
         /// </summary>
         public void clearMemory(marshal_context context, Collection<PSObject> result1, Collection<PSObject> result2, _jobject* hashtableObj)
         {
-            Exception e = null;
             try
             {
                 try
@@ -502,9 +487,8 @@ namespace PowershellData
                     hashtableObj = null;
                 }
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 Log(2, "PowerShell::clearMemory() - Exception Occured " + e.StackTrace);
             }
         }
@@ -751,12 +735,6 @@ namespace PowershellData
             ICollection properties = null;
             Object a = null;
             ArrayList ar = null;
-            e = null;
-            o = null;
-            properties = null;
-            enumerator = null;
-            a = null;
-            str = null;
             // Remote results arrive as a PSObject that wraps an ArrayList, while local ones are
             // the collection itself, so each path is unwrapped differently.
             if (this.isRemoteShell)
