@@ -573,34 +573,34 @@ internal partial class Module1 {
 
     internal static unsafe void ReleaseStringHandle(msclr.interop.details.StringHandleHolder* e) { FreeNative(*(void**)e); }
 
-    internal static unsafe sbyte* GetHandleValue(msclr.interop.details.StringHandleHolder* e) { sbyte* value = *(sbyte**)e; return value; }
+    internal static unsafe sbyte* GetHandleValue(msclr.interop.details.StringHandleHolder* e) { return *(sbyte**)e; }
 
     /// <summary>
     /// Ownership passes to the caller: the holder is nulled so its release frees nothing, and the
     /// caller must free the buffer.
     /// </summary>
-    internal static unsafe sbyte* DetachHandle(msclr.interop.details.StringHandleHolder* e) { sbyte* result; sbyte* pointer = *(sbyte**)e; *(sbyte**)e = null; result = pointer; return result; }
+    internal static unsafe sbyte* DetachHandle(msclr.interop.details.StringHandleHolder* e) { sbyte* pointer = *(sbyte**)e; *(sbyte**)e = null; return pointer; }
 
     /// <summary>
     /// A null native pointer becomes a null string, not an empty one.
     /// </summary>
-    internal static unsafe string ConvertCharPtrToString(char** _from_object) { string result; if (*_from_object == null) result = null; else result = new string(*_from_object); return result; }
+    internal static unsafe string ConvertCharPtrToString(char** _from_object) { return *_from_object == null ? null : new string(*_from_object); }
 
-    internal static unsafe string ConvertCharPtrStringWrapper(char** _from_object) { string result = ConvertCharPtrToString(_from_object); return result; }
+    internal static unsafe string ConvertCharPtrStringWrapper(char** _from_object) { return ConvertCharPtrToString(_from_object); }
 
     /// <summary>
     /// Rejects lengths above int.MaxValue because MultiByteToWideChar takes an int count; the cast
     /// would otherwise wrap to a negative length.
     /// </summary>
-    internal static unsafe ulong MeasureWideCharCount(sbyte* _str, ulong _count) { ulong result = 0; if (_count > 2147483647ul) { throw new System.ArgumentOutOfRangeException("Size of string exceeds INT_MAX."); } result = (ulong)MultiByteToWideChar(3, 0, _str, (int)_count, null, 0); if (result == 0 && _count != 0) { throw new System.ArgumentException("Conversion from MultiByte to WideChar failed.  Please check the content of the string and/or locale settings."); } result += 1; ulong count = result; return count; }
+    internal static unsafe ulong MeasureWideCharCount(sbyte* _str, ulong _count) { ulong result = 0; if (_count > int.MaxValue) { throw new System.ArgumentOutOfRangeException("Size of string exceeds INT_MAX."); } result = (ulong)MultiByteToWideChar(3, 0, _str, (int)_count, null, 0); if (result == 0 && _count != 0) { throw new System.ArgumentException("Conversion from MultiByte to WideChar failed.  Please check the content of the string and/or locale settings."); } result += 1; return result; }
 
     /// <summary>
     /// Null maps to null; otherwise the whole string up to the terminator is converted with its
     /// measured length.
     /// </summary>
-    internal static unsafe string ConvertSbytePtrToString(sbyte** _from_object) { string result; if (*_from_object == null) result = null; else result = ConvertAnsiToString(*_from_object, strlen(*_from_object)); return result; }
+    internal static unsafe string ConvertSbytePtrToString(sbyte** _from_object) { return *_from_object == null ? null : ConvertAnsiToString(*_from_object, strlen(*_from_object)); }
 
-    internal static unsafe string ConvertAnsiPtrToStringWrapper(sbyte** _from_object) { string result = ConvertSbytePtrToString(_from_object); return result; }
+    internal static unsafe string ConvertAnsiPtrToStringWrapper(sbyte** _from_object) { return ConvertSbytePtrToString(_from_object); }
 
     internal static unsafe msclr.interop.details.WideBufferHolder* AllocateWideBuffer(msclr.interop.details.WideBufferHolder* e, ulong _size) {
         ulong size = _size;
@@ -608,7 +608,7 @@ internal partial class Module1 {
         // Guards the doubling against overflow: any size above 2^63 - 1 would wrap when multiplied
         // by 2, so the request is pinned to ulong.MaxValue, which the allocator cannot satisfy.
         // Example: size 10 chars gives 20 bytes.
-        if (size <= 9223372036854775807ul) {
+        if (size <= long.MaxValue) {
             byteCount = size * 2;
         } else {
             byteCount = ulong.MaxValue;
@@ -620,13 +620,13 @@ internal partial class Module1 {
 
     internal static unsafe void FreeWideBuffer(msclr.interop.details.WideBufferHolder* e) { FreeNative(*(void**)e); }
 
-    internal static unsafe char* GetWideBufferPointer(msclr.interop.details.WideBufferHolder* e) { char* buffer = *(char**)e; return buffer; }
+    internal static unsafe char* GetWideBufferPointer(msclr.interop.details.WideBufferHolder* e) { return *(char**)e; }
 
     /// <summary>
     /// uint.MaxValue marks that no DllMain reason has been recorded yet.
     /// </summary>
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool IsModuleLoaded() { int result; if (__native_dllmain_reason == uint.MaxValue) result = 0; else result = 1; return result != 0; }
+    internal static bool IsModuleLoaded() { return __native_dllmain_reason != uint.MaxValue; }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsProcessAttach() { return __native_dllmain_reason == 1; }
@@ -635,7 +635,7 @@ internal partial class Module1 {
     internal static bool IsProcessDetach() { return __native_dllmain_reason == 0; }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool IsVcclritActive() { int result; if (__native_vcclrit_reason == uint.MaxValue) result = 0; else result = 1; return result != 0; }
+    internal static bool IsVcclritActive() { return __native_vcclrit_reason != uint.MaxValue; }
 
     /// <summary>
     /// Returns true when DllMain has not reported a reason or the vcclrit path is active; otherwise
@@ -643,31 +643,13 @@ internal partial class Module1 {
     /// </summary>
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsShutdownInProgress() {
-        int inDllMain;
         if (__native_dllmain_reason == uint.MaxValue) {
-            inDllMain = 0;
-        } else {
-            inDllMain = 1;
-        }
-        if (inDllMain == 0) {
             return true;
         }
-        int inVcclrit;
-        if (__native_vcclrit_reason == uint.MaxValue) {
-            inVcclrit = 0;
-        } else {
-            inVcclrit = 1;
-        }
-        if (inVcclrit != 0) {
+        if (__native_vcclrit_reason != uint.MaxValue) {
             return true;
         }
-        int result;
-        if (__native_dllmain_reason != 1 && __native_dllmain_reason != 0) {
-            result = 1;
-        } else {
-            result = 0;
-        }
-        return result != 0;
+        return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
     }
 
     internal static void ThrowHandlerFailure(System.Exception innerException, System.Exception nestedException) { throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException); }
@@ -681,22 +663,16 @@ internal partial class Module1 {
     [System.Security.SecuritySafeCritical]
     internal static unsafe int KeepCookieAlive(void* cookie) {
         // Keeps this method from being reduced to nothing; the cookie itself is not read.
-        System.GC.KeepAlive((object)int.MaxValue);
+        System.GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
     [System.Security.SecuritySafeCritical]
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool ShouldRunExitCallback() {
-        int result;
         // Runs the exit callback when per-process state exists and no domain is still loading, or
         // when native state exists, no startup is pending and native startup never completed.
-        if (HasPerProcess() && !IsAppDomainLoading || HasNative() && !IsStartupPending && __native_startup_state == __enative_startup_state.__uninitialized) {
-            result = 1;
-        } else {
-            result = 0;
-        }
-        return result != 0;
+        return HasPerProcess() && !IsAppDomainLoading || HasNative() && !IsStartupPending && __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -896,13 +872,7 @@ internal partial class Module1 {
     [System.Security.SecuritySafeCritical]
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool HasHandleValue() {
-        int result;
-        if (GetLockObject() == null) {
-            result = 0;
-        } else {
-            result = 1;
-        }
-        return result != 0;
+        return GetLockObject() != null;
     }
 
     [System.Diagnostics.DebuggerStepThrough]
