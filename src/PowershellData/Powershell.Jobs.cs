@@ -11,7 +11,7 @@ using msclr.interop;
 
 namespace PowershellData
 {
-    // The job members of PSNativeHandler that the first commit calls but does not hold.
+    // The job members of PSNativeHandler.
     public unsafe partial class Powershell
     {
         private JavaVM_* javaVM;
@@ -676,7 +676,7 @@ namespace PowershellData
         }
     }
 
-    // The Exchange Online members that the first commit calls but does not hold.
+    // The Exchange Online job members.
     public unsafe partial class O365Powershell
     {
         /// <summary>
@@ -831,7 +831,7 @@ namespace PowershellData
         }
     }
 
-    // The WMI jobs (P26-P29), each in the runspace cached under the name that Java gives.
+    // The WMI jobs, each in the runspace cached under the name that Java gives.
     public unsafe partial class InvokeCmd
     {
         /// <summary>

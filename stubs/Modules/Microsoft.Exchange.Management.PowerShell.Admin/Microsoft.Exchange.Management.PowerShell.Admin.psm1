@@ -58,7 +58,7 @@
 #   #     ("48 KB (49,152 bytes)"); "LastModificationTime" (ISO 8601, emitted as [datetime]);
 #   #     "AdministrativePermissions": [ { "User", "AccessRights": [string], "InheritanceType",
 #   #       "IsInherited": bool, "Deny": bool } ]; "ClientPermissions": [ { "User", "AccessRights": [string] } ]
-#   # EWS (stubs/EwsManagedApi.cs, jobs E1-E7) reads these keys as well:
+#   # EWS (stubs/EwsManagedApi.cs) reads these keys as well:
 #   #   Folders[].Items and PublicFolders[].Items: [ item ]; a folder's size is the sum of its
 #   #   items' Size. Its items' ids are counted from 0 in this order.
 #   #   item (all keys optional): "Subject", "Body" (text), "Size" (bytes), "IsRead" (default
@@ -283,7 +283,7 @@ function Get-MailboxDatabase {
     }
 }
 
-# --- P18, P19, P20, P23: permission and provisioning -----------------------------------
+# --- permission and provisioning -------------------------------------------------------
 
 # Whether an entry of $Permissions already gives $User every right of $Rights (listed under $Key).
 function Test-StandInGrant($Permissions, [string] $User, [string[]] $Rights, [string] $Key) {
@@ -453,7 +453,7 @@ function New-Mailbox {
     ConvertTo-MailboxOutput $mbx
 }
 
-# --- mailbox data jobs (P12, P13, P14, P15, P21, P22, P24) ------------------------------
+# --- mailbox data jobs -----------------------------------------------------------------
 
 # Output form of one record of a mailbox (its statistics, its booking settings): Identity, the
 # mailbox's $MailboxKeys, then the record's own properties.
@@ -550,7 +550,7 @@ function Get-MailboxFolderPermission {
     }
 }
 
-# --- P6, P7: audit log searches ----------------------------------------------------------
+# --- audit log searches ----------------------------------------------------------------
 
 # Entries of $Entries whose $DateKey falls between StartDate and EndDate (either may be absent),
 # newest first, with that date as [datetime].
@@ -605,7 +605,7 @@ function Search-AdminAuditLog {
     }
 }
 
-# --- public folders (P9, P10, P11, P16, P17) ----------------------------------------------
+# --- public folders --------------------------------------------------------------------
 
 # A public folder's path: its ParentPath and Name, e.g. "\Sales\East".
 function Get-StandInPublicFolderPath($Folder) {

@@ -1,4 +1,4 @@
-# Stand-in for Windows servers' WMI (Get-WmiObject), used by the InvokeCmd jobs (P26-P29).
+# Stand-in for Windows servers' WMI (Get-WmiObject), used by the InvokeCmd jobs.
 # It answers from the "Servers" key of the Exchange stand-in's JSON file, named by
 # $env:EXCHANGE_STANDIN_DATA (its shape is defined at the top of the Exchange module's .psm1).
 # An unknown server fails as an unreachable one does on Windows.

@@ -28,26 +28,26 @@ public class Example {
         NativeException errors = new NativeException();
         PSNativeHandler ps = new PSNativeHandler();
 
-        System.out.println("P5 testPowershellConnectionPS " + server);
+        System.out.println("testPowershellConnectionPS " + server);
         ps.testPowershellConnectionPS(server, uri, credentials, errors);
 
-        System.out.println("P1 executeCommand Get-Mailbox");
+        System.out.println("executeCommand Get-Mailbox");
         ps.executeCommand(server, uri, "Get-Mailbox",
                 new String[] { "Name", "PrimarySmtpAddress", "WhenCreated" },
                 credentials, listener, errors, snapIn);
 
         String set = "Set-AdminAuditLogConfig -AdminAuditLogEnabled $false -LogLevel Verbose";
-        System.out.println("P4 configureUnconfigureAdminAuditLogPolicy " + set);
+        System.out.println("configureUnconfigureAdminAuditLogPolicy " + set);
         System.out.println("  status: "
                 + ps.configureUnconfigureAdminAuditLogPolicy(server, uri, credentials, set, errors));
 
-        System.out.println("P3 getAdminAuditLogPolicy Get-AdminAuditLogConfig");
+        System.out.println("getAdminAuditLogPolicy Get-AdminAuditLogConfig");
         ArrayList rows = ps.getAdminAuditLogPolicy(server, uri, credentials,
                 "Get-AdminAuditLogConfig",
                 new String[] { "AdminAuditLogEnabled", "LogLevel", "AdminAuditLogAgeLimit" }, errors);
         System.out.println("  rows: " + rows);
 
-        System.out.println("E2 getMailboxFolder alice@contoso.com, o'neil@contoso.com");
+        System.out.println("getMailboxFolder alice@contoso.com, o'neil@contoso.com");
         Object sent = new EwsNativeHandler().getMailboxFolder("https://" + server + "/EWS/Exchange.asmx",
                 "2013", credentials, errors,
                 new String[] { "alice@contoso.com", "o'neil@contoso.com" }, listener);

@@ -6,7 +6,7 @@ import com.welrerel.erp.server.datacollection.NativeException;
 import com.welrerel.erp.server.datacollection.NativeListener;
 
 /**
- * The EWS jobs (E1 to E7) of libPowershellData.so. Each native method is bound by JNI naming to
+ * The EWS native methods of libPowershellData.so. Each is bound by JNI naming to
  * the Java_..._Ews_EwsNativeHandler_* entry point of the same name; the parameters are in that
  * entry point's order. Mailbox and public folder ids (mbxIds, pfIds) are java.lang.Long.
  */
@@ -15,18 +15,15 @@ public class EwsNativeHandler {
         System.loadLibrary("PowershellData");
     }
 
-    // E1
     public native Object getRoomUsage(String[] jroomarray, String ewsUrl, String serverversion,
             Properties domainCredentials, NativeListener nativeListener,
             NativeException nativeException, String startDate, String endDate,
             String[] jdatarequired);
 
-    // E2
     public native Object getMailboxFolder(String ewsUrl, String serverversion,
             Properties domainCredentials, NativeException nativeException, String[] mailboxUserDNs,
             NativeListener nativeListener);
 
-    // E4
     public native Object searchMailbox(String ewsUrl, String serverversion,
             Properties domainCredentials, NativeException nativeException, String[] emailIds,
             Long[] mbxIds, String messageSubjectKeywords, String messageBodyKeywords,
@@ -34,7 +31,6 @@ public class EwsNativeHandler {
             int attachmentFileSizeKeyword, String[] folderArray, String startDate, String endDate,
             String jFileName, boolean jisMSSQL);
 
-    // E5
     public native Object searchPublicFolder(String ewsUrl, String serverversion,
             Properties domainCredentials, NativeException nativeException, String[] entryIds,
             Long[] pfIds, String messageSubjectKeywords, String messageBodyKeywords,
@@ -42,18 +38,15 @@ public class EwsNativeHandler {
             int attachmentFileSizeKeyword, String startDate, String endDate, String jFileName,
             boolean jisMSSQL);
 
-    // E3
     public native Object getUnreadMails(String ewsUrl, String serverversion,
             Properties domainCredentials, NativeException nativeException, String[] mailboxUserDNs,
             NativeListener nativeListener);
 
-    // E6
     public native Object getAgeOfMessage(String ewsUrl, String serverversion,
             Properties domainCredentials, NativeException nativeException, String[] emailIds,
             Long[] mbxIds, String[] folderArray, String startDate, String endDate, String jFileName,
             boolean jisMSSQL, String tableName, String[] columns);
 
-    // E7
     public native Object getMailRespTime(String ewsUrl, String serverversion,
             Properties domainCredentials, NativeException nativeException, String[] emailIds,
             Long[] mbxIds, String startDate, String endDate, String jFileName, boolean jisMSSQL);
