@@ -152,29 +152,9 @@ namespace PowershellData
         /// </summary>
         public void readError(String method)
         {
-            IEnumerator<ErrorRecord> enumerator = null;
-            ErrorRecord errorRecord = null;
-            String e = null;
-            Collection<ErrorRecord> errors = null;
-
-            errors = ps.Streams.Error.ReadAll();
-            enumerator = errors.GetEnumerator();
-
-            try
+            foreach (ErrorRecord errorRecord in ps.Streams.Error.ReadAll())
             {
-                while (enumerator.MoveNext())
-                {
-                    errorRecord = enumerator.Current;
-                    e = errorRecord.Exception.Message;
-                    Log(1, "Method: " + method + ", ERROR: " + e);
-                }
-            }
-            finally
-            {
-                if (enumerator != null)
-                {
-                    enumerator.Dispose();
-                }
+                Log(1, "Method: " + method + ", ERROR: " + errorRecord.Exception.Message);
             }
         }
     }

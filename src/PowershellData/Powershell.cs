@@ -361,30 +361,11 @@ namespace PowershellData
         /// </summary>
         public void readError(String method, ref String errMsg)
         {
-            IEnumerator<ErrorRecord> enumerator = null;
-            ErrorRecord errorRecord = null;
-            String e = null;
-            Collection<ErrorRecord> errors = null;
-
-            errors = PowerShellHost.Streams.Error.ReadAll();
-            enumerator = errors.GetEnumerator();
-
-            try
+            foreach (ErrorRecord errorRecord in PowerShellHost.Streams.Error.ReadAll())
             {
-                while (enumerator.MoveNext())
-                {
-                    errorRecord = enumerator.Current;
-                    e = errorRecord.Exception.Message;
-                    Log(2, "Method: " + method + ", ERROR: " + e);
-                    errMsg += e;
-                }
-            }
-            finally
-            {
-                if (enumerator != null)
-                {
-                    enumerator.Dispose();
-                }
+                String e = errorRecord.Exception.Message;
+                Log(2, "Method: " + method + ", ERROR: " + e);
+                errMsg += e;
             }
             // Clears all streams, so the next command starts with empty ones.
             clearStreams();
