@@ -586,29 +586,15 @@ namespace PowershellData
         
 		public void readPipeLineError(String method, ref String errMsg)
         {
-            IEnumerator<object> enumerator = null;
-            object errorRecord = null;
             // Errors are appended to errMsg in the same way as in readError.
             if (Pipeline.Error != null)
             {
                 if (Pipeline.Error.Count > 0)
                 {
-                    enumerator = Pipeline.Error.ReadToEnd().GetEnumerator();
-                    try
+                    foreach (object errorRecord in Pipeline.Error.ReadToEnd())
                     {
-                        while (enumerator.MoveNext())
-                        {
-                            errorRecord = enumerator.Current;
-                            Log(2, "Method: " + method + ", ERROR: " + errorRecord.ToString());
-                            errMsg += errorRecord.ToString();
-                        }
-                    }
-                    finally
-                    {
-                        if (enumerator != null)
-                        {
-                            enumerator.Dispose();
-                        }
+                        Log(2, "Method: " + method + ", ERROR: " + errorRecord.ToString());
+                        errMsg += errorRecord.ToString();
                     }
                 }
             }
@@ -709,12 +695,8 @@ namespace PowershellData
         public String getMultiValuedStr(PSObject pso, String propertyName)
         {
             String str = null;
-            IEnumerator enumerator = null;
             PSObject innerObj = null;
-            IEnumerator e = null;
-            Object o = null;
             ICollection properties = null;
-            Object a = null;
             ArrayList ar = null;
             // Remote results arrive as a PSObject that wraps an ArrayList, while local ones are
             // the collection itself, so each path is unwrapped differently.
@@ -724,22 +706,9 @@ namespace PowershellData
                 if (innerObj != null)
                 {
                     ar = (ArrayList)innerObj.BaseObject;
-                    e = ar.GetEnumerator();
-                    try
+                    foreach (Object o in ar)
                     {
-                        while (e.MoveNext())
-                        {
-                            o = e.Current;
-                            str += o.ToString() + ";";
-                        }
-                    }
-                    finally
-                    {
-                        IDisposable disposable = e as IDisposable;
-                        if (disposable != null)
-                        {
-                            disposable.Dispose();
-                        }
+                        str += o.ToString() + ";";
                     }
                 }
             }
@@ -750,22 +719,9 @@ namespace PowershellData
                 {
                     return null;
                 }
-                enumerator = properties.GetEnumerator();
-                try
+                foreach (Object a in properties)
                 {
-                    while (enumerator.MoveNext())
-                    {
-                        a = enumerator.Current;
-                        str += a.ToString() + ";";
-                    }
-                }
-                finally
-                {
-                    IDisposable disposable = enumerator as IDisposable;
-                    if (disposable != null)
-                    {
-                        disposable.Dispose();
-                    }
+                    str += a.ToString() + ";";
                 }
             }
             return str;
